@@ -1,0 +1,1 @@
+using UnityEngine; namespace RtsPrototype { public sealed class RtsCanonicalCapitalOutskirtResourceV148 : MonoBehaviour {} }
