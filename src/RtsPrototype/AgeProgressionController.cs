@@ -134,7 +134,7 @@ namespace RtsPrototype
             }
             AgeLevel = nextAge;
             Status = $"Đã phát triển lên {AgeName}";
-            Visuals.BuildingWorldSpriteVisual.BroadcastFactionAgeUpgradeV196(AgeLevel);
+            BuildingWorldSpriteVisual.BroadcastFactionAgeUpgradeV196(AgeLevel);
             GameEventLog.Instance?.Add(Status);
             RtsTopNotification.Show($"LÊN ĐỜI THÀNH CÔNG • {AgeName.ToUpperInvariant()}", RtsNotificationType.AgeUp, 5f);
             RtsGameAudioFeedbackV1.PlayAgeUp();
@@ -154,7 +154,7 @@ namespace RtsPrototype
 
             AgeLevel++;
             Status = $"TEST AUTO-AGE • Đã phát triển lên {AgeName}";
-            Visuals.BuildingWorldSpriteVisual.BroadcastFactionAgeUpgradeV196(AgeLevel);
+            BuildingWorldSpriteVisual.BroadcastFactionAgeUpgradeV196(AgeLevel);
             GameEventLog.Instance?.Add(Status);
             return true;
         }

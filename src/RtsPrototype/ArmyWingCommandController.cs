@@ -152,7 +152,7 @@ namespace RtsPrototype
             GameEventLog.Instance?.Add($"CHỦ SOÁI {hero.HeroName}: Thống soái {command} • chỉ huy {directInfluenced} quân • sở trường {specialtyBoosted} quân.");
         }
 
-        private static float GetSpecialtyMultiplier(HeroUnitSpecialtyRecord[] rows, RtsUnitRole role)
+        internal static float GetSpecialtyMultiplier(HeroUnitSpecialtyRecord[] rows, RtsUnitRole role)
         {
             string roleSpec = RoleSpecialty(role);
             float best = 1f;

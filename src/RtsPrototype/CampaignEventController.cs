@@ -67,25 +67,25 @@ namespace RtsPrototype
             {
                 // The flags are set at the start of each trigger, before any spawn, so an event
                 // whose spawns fail does not fire again every quarter second.
-                if (!feudalReinforcementsTriggered && stage == (int)ScenarioStage.InitialContact) TriggerBannersTradeDividend();
-                if (!campAmbushTriggered && stage == (int)ScenarioStage.FrontierRaids) TriggerBannersAllianceGuard();
-                if (!castleSuppliesTriggered && stage == (int)ScenarioStage.CoalitionBroken) TriggerBannersPunitiveWave();
-                if (!finalCounterattackTriggered && stage == (int)ScenarioStage.RelieveSiege) TriggerBannersCoalitionArmy();
+                if (!feudalReinforcementsTriggered && stage == (int)RtsScenarioStage.SecureNeutralCamp) TriggerBannersTradeDividend();
+                if (!campAmbushTriggered && stage == (int)RtsScenarioStage.DefeatRaiders) TriggerBannersAllianceGuard();
+                if (!castleSuppliesTriggered && stage == (int)RtsScenarioStage.ReachCastleAge) TriggerBannersPunitiveWave();
+                if (!finalCounterattackTriggered && stage == (int)RtsScenarioStage.BreakEnemyStronghold) TriggerBannersCoalitionArmy();
                 return;
             }
             if (scenario.ScenarioId == RtsScenarioId.IronSiege)
             {
-                if (!feudalReinforcementsTriggered && stage == (int)ScenarioStage.InitialContact) TriggerIronDefenseAid();
-                if (!campAmbushTriggered && stage == (int)ScenarioStage.FrontierRaids) TriggerIronAssaultWave();
-                if (!castleSuppliesTriggered && stage == (int)ScenarioStage.CoalitionBroken) TriggerIronSiegeSupplies();
-                if (!finalCounterattackTriggered && stage == (int)ScenarioStage.RelieveSiege) TriggerIronFinalBreakout();
+                if (!feudalReinforcementsTriggered && stage == (int)RtsScenarioStage.SecureNeutralCamp) TriggerIronDefenseAid();
+                if (!campAmbushTriggered && stage == (int)RtsScenarioStage.DefeatRaiders) TriggerIronAssaultWave();
+                if (!castleSuppliesTriggered && stage == (int)RtsScenarioStage.ReachCastleAge) TriggerIronSiegeSupplies();
+                if (!finalCounterattackTriggered && stage == (int)RtsScenarioStage.BreakEnemyStronghold) TriggerIronFinalBreakout();
                 return;
             }
             // Any scenario other than ThreeBanners and IronSiege uses this default set.
-            if (!feudalReinforcementsTriggered && stage == (int)ScenarioStage.InitialContact) TriggerFeudalReinforcements();
-            if (!campAmbushTriggered && stage == (int)ScenarioStage.FrontierRaids) TriggerCampAmbush();
-            if (!castleSuppliesTriggered && stage == (int)ScenarioStage.CoalitionBroken) TriggerCastleSupplies();
-            if (!finalCounterattackTriggered && stage == (int)ScenarioStage.RelieveSiege) TriggerFinalCounterattack();
+            if (!feudalReinforcementsTriggered && stage == (int)RtsScenarioStage.SecureNeutralCamp) TriggerFeudalReinforcements();
+            if (!campAmbushTriggered && stage == (int)RtsScenarioStage.DefeatRaiders) TriggerCampAmbush();
+            if (!castleSuppliesTriggered && stage == (int)RtsScenarioStage.ReachCastleAge) TriggerCastleSupplies();
+            if (!finalCounterattackTriggered && stage == (int)RtsScenarioStage.BreakEnemyStronghold) TriggerFinalCounterattack();
         }
 
         private void TriggerBannersTradeDividend()

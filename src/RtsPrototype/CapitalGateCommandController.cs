@@ -43,7 +43,7 @@ namespace RtsPrototype
                 // Scans the scene on every access. DrawWindow reads this once per GUI event, which
                 // can happen several times per frame.
                 return Object.FindObjectsByType<RtsBuilding>()
-                    .Where(b => b != null && b.IsAlive && b.Team == RtsTeam.Blue && b.Type == RtsBuildingType.Gate)
+                    .Where(b => b != null && b.IsAlive && b.Team == RtsTeam.Player && b.Type == RtsBuildingType.Gate)
                     .OrderBy(b => (b.transform.position - capital).sqrMagnitude)
                     .FirstOrDefault();
             }
@@ -54,7 +54,7 @@ namespace RtsPrototype
             get
             {
                 return Object.FindObjectsByType<RtsBuilding>()
-                    .Count(b => b != null && b.IsAlive && b.Team == RtsTeam.Blue && b.Type == RtsBuildingType.WatchTower);
+                    .Count(b => b != null && b.IsAlive && b.Team == RtsTeam.Player && b.Type == RtsBuildingType.WatchTower);
             }
         }
 
@@ -63,7 +63,7 @@ namespace RtsPrototype
             int changed = 0;
             foreach (var b in Object.FindObjectsByType<RtsBuilding>())
             {
-                if (b != null && b.IsAlive && b.Team == RtsTeam.Blue && b.Type == RtsBuildingType.Gate)
+                if (b != null && b.IsAlive && b.Team == RtsTeam.Player && b.Type == RtsBuildingType.Gate)
                 {
                     // Only gates where SetGateLocked reports a change are counted in the log
                     // message.
@@ -78,7 +78,7 @@ namespace RtsPrototype
             int changed = 0;
             foreach (var b in Object.FindObjectsByType<RtsBuilding>())
             {
-                if (b != null && b.IsAlive && b.Team == RtsTeam.Blue && b.Type == RtsBuildingType.Gate)
+                if (b != null && b.IsAlive && b.Team == RtsTeam.Player && b.Type == RtsBuildingType.Gate)
                 {
                     if (b.SetGateLocked(false)) changed++;
                 }

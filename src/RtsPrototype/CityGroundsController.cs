@@ -31,7 +31,7 @@ namespace RtsPrototype
             // Sorting by x then z gives each building a stable index within this pass, which the
             // pair keys in Rebuild depend on.
             var buildings = FindObjectsByType<RtsBuilding>()
-                .Where(b => b != null && b.Team == CombatTeam.Player && b.IsAlive && !b.IsUnderConstruction &&
+                .Where(b => b != null && b.Team == RtsTeam.Player && b.IsAlive && !b.IsUnderConstruction &&
                             b.Type != RtsBuildingType.Wall && b.Type != RtsBuildingType.Gate && b.Type != RtsBuildingType.Farm)
                 .OrderBy(b => b.transform.position.x)
                 .ThenBy(b => b.transform.position.z)

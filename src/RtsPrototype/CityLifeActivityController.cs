@@ -109,7 +109,7 @@ namespace RtsPrototype
         private void RefreshIfNeeded()
         {
             List<RtsBuilding> buildings = UnityEngine.Object.FindObjectsByType<RtsBuilding>()
-                .Where(b => b != null && b.Team == RtsTeam.Ally && b.IsAlive && !b.IsUnderConstruction)
+                .Where(b => b != null && b.Team == RtsTeam.Player && b.IsAlive && !b.IsUnderConstruction)
                 .ToList();
             // Signature order: the count is seeded first, then each building type is folded in
             // with a factor of 31. Two different building sets can still produce the same value,

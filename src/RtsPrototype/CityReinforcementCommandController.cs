@@ -27,14 +27,14 @@ public sealed class CityReinforcementCommandController : MonoBehaviour {
         Vector3 threat;
         if(!StrategicMapController.TryGetRecentAttackPosition(out threat,12f)) {
             // With no recent attack position, the lowest-health live gate becomes the front.
-            var gate=Object.FindObjectsByType<RtsBuilding>().Where(b=>b!=null&&b.Team==FactionType.Player&&b.IsAlive&&b.Type==RtsBuildingType.Gate).OrderBy(b=>b.Health).FirstOrDefault();
+            var gate=Object.FindObjectsByType<RtsBuilding>().Where(b=>b!=null&&b.Team==RtsTeam.Player&&b.IsAlive&&b.Type==RtsBuildingType.Gate).OrderBy(b=>b.Health).FirstOrDefault();
             if(gate==null){LastOrder="Không xác định được mặt trận";LastDispatched=0;return 0;}
             threat=gate.transform.position;
         }
-        var militaryBases=Object.FindObjectsByType<RtsBuilding>().Where(b=>b!=null&&b.Team==FactionType.Player&&b.IsAlive&&!b.IsUnderConstruction&&(b.Type==RtsBuildingType.Barracks||b.Type==RtsBuildingType.Stable||b.Type==RtsBuildingType.Armory||b.Type==RtsBuildingType.TownCenter)).ToList();
+        var militaryBases=Object.FindObjectsByType<RtsBuilding>().Where(b=>b!=null&&b.Team==RtsTeam.Player&&b.IsAlive&&!b.IsUnderConstruction&&(b.Type==RtsBuildingType.Barracks||b.Type==RtsBuildingType.Stable||b.Type==RtsBuildingType.Armory||b.Type==RtsBuildingType.TownCenter)).ToList();
         // 225 is 15 squared, so units must be within 15 of a base; with no bases, any unit
         // qualifies. At most 10 are sent, by role priority, then nearest first.
-        var eligible=Object.FindObjectsByType<RtsUnit>().Where(u=>u!=null&&u.Exists&&u.Team==FactionType.Player&&u.IsAlive&&!u.IsGarrisoned&&u.Role!=RtsUnitRole.Builder&&u.Role!=RtsUnitRole.Siege).Where(u=>militaryBases.Count==0||militaryBases.Any(b=>(u.transform.position-b.transform.position).sqrMagnitude<=225f)).OrderByDescending(u=>ResponsePriority(u.Role,threat)).ThenBy(u=>(u.transform.position-threat).sqrMagnitude).Take(10).ToList();
+        var eligible=Object.FindObjectsByType<RtsUnit>().Where(u=>u!=null&&u.Exists&&u.Team==RtsTeam.Player&&u.IsAlive&&!u.IsGarrisoned&&u.Role!=RtsUnitRole.Worker&&u.Role!=RtsUnitRole.Siege).Where(u=>militaryBases.Count==0||militaryBases.Any(b=>(u.transform.position-b.transform.position).sqrMagnitude<=225f)).OrderByDescending(u=>ResponsePriority(u.Role,threat)).ThenBy(u=>(u.transform.position-threat).sqrMagnitude).Take(10).ToList();
         int count=0;
         foreach(var unit in eligible) {
             // Golden-angle steps keep destinations from stacking, and the radius cycles 3.2, 3.85,

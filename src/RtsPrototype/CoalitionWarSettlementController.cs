@@ -69,7 +69,7 @@ namespace RtsPrototype
         {
             int units = 0;
             foreach (var u in UnityEngine.Object.FindObjectsByType<RtsUnit>())
-                if (u != null && u.IsAlive && u.Team == Team.Player) units++;
+                if (u != null && u.IsAlive && u.Team == RtsTeam.Player) units++;
             int heroes = 0;
             foreach (var h in UnityEngine.Object.FindObjectsByType<RtsHero>())
                 if (h != null && h.gameObject.activeInHierarchy) heroes++;

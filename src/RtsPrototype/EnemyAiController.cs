@@ -1084,7 +1084,7 @@ namespace RtsPrototype
             if (role == RtsUnitRole.Archer || role == RtsUnitRole.FemaleArcher)
             {
                 RtsUnit ranged = playerUnits
-                    .OrderBy(candidate => candidate.Role == RtsUnitRole.Worker || candidate.Role == RtsUnitRole.Healer ? 0 : candidate.ArmorClass == UnitArmorClass.LightInfantry ? 1 : 2)
+                    .OrderBy(candidate => candidate.Role == RtsUnitRole.Worker || candidate.Role == RtsUnitRole.Healer ? 0 : candidate.ArmorClass == RtsArmorClass.Light ? 1 : 2)
                     .ThenBy(candidate => (candidate.transform.position - attacker.transform.position).sqrMagnitude)
                     .FirstOrDefault();
                 if (ranged != null)

@@ -104,7 +104,7 @@ namespace RtsPrototype
             if (strategic == null) return;
 
             // Không phản bội ở giữa lãnh thổ lâu dài; ưu tiên thành/trấn thuộc thế lực đang suy yếu.
-            var n = strategic.Nodes.Where(x => x.owner == c.faction && (x.kind == StrategicNodeKind.Capital || x.kind == StrategicNodeKind.Village)).OrderByDescending(x => FactionFrontlineController.Instance != null && FactionFrontlineController.Instance.IsFrontline(x)).ThenBy(x => x.supplyValue).FirstOrDefault();
+            var n = strategic.Nodes.Where(x => x.owner == c.faction && (x.kind == StrategicNodeKind.County || x.kind == StrategicNodeKind.Village)).OrderByDescending(x => FactionFrontlineController.Instance != null && FactionFrontlineController.Instance.IsFrontline(x)).ThenBy(x => x.supplyValue).FirstOrDefault();
             if (n == null) return;
             string target = BestNearbyFaction(c.faction, n.position);
             // BestNearbyFaction returns "" when no other faction survives or the collapse

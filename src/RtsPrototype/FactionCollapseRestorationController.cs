@@ -128,7 +128,7 @@ namespace RtsPrototype
             if (strategic == null) return;
             // Only this faction's Capital or Pass nodes qualify. Highest supplyValue wins, and
             // ties go to the node nearest the capital center.
-            var candidate = strategic.Nodes.Where(n => n.owner == s.faction && (n.kind == StrategicNodeKind.Capital || n.kind == StrategicNodeKind.Pass)).OrderByDescending(n => n.supplyValue).ThenBy(n => Vector3.Distance(n.position, FactionCapitalController.Instance != null ? FactionCapitalController.Instance.GetCapitalCenter(s.faction) : ThreeKingdomsMapController.WorldCenter)).FirstOrDefault();
+            var candidate = strategic.Nodes.Where(n => n.owner == s.faction && (n.kind == StrategicNodeKind.County || n.kind == StrategicNodeKind.Pass)).OrderByDescending(n => n.supplyValue).ThenBy(n => Vector3.Distance(n.position, FactionCapitalController.Instance != null ? FactionCapitalController.Instance.GetCapitalCenter(s.faction) : ThreeKingdomsMapController.WorldCenter)).FirstOrDefault();
             if (candidate == null)
             {
                 s.state = FactionSurvivalState.Destroyed;

@@ -106,7 +106,7 @@ namespace RtsPrototype
                 // The fallback faction also considers cities. With no owned city or pass it
                 // pacifies instead.
                 StrategicNodeSovereigntyController.Node edge=nodes.Nodes
-                    .Where(n=>n.owner==b.faction && (n.kind==StrategicNodeKind.City || n.kind==StrategicNodeKind.Pass))
+                    .Where(n=>n.owner==b.faction && (n.kind==StrategicNodeKind.County || n.kind==StrategicNodeKind.Pass))
                     .OrderByDescending(n=>FactionFrontlineController.Instance!=null && FactionFrontlineController.Instance.IsFrontline(n))
                     .ThenByDescending(n=>n.supplyValue).FirstOrDefault();
                 if(edge!=null)

@@ -23,7 +23,7 @@ namespace RtsPrototype
         public FormationDataRecord Formation => ThreeKingdomsGameData.GetFormation(formationCode) ?? ThreeKingdomsGameData.GetFormation("fang_zhen");
         private string ActiveCode => heroController != null ? heroController.ActiveHeroCode : string.Empty;
         private RtsHero Hero => heroController != null ? heroController.ActiveHero : null;
-        private HeroCommandRuleRecord Rule => ThreeKingdomsGameData.GetCommandRule(faction != null ? faction.CurrentFaction : RtsFaction.Player);
+        private HeroCommandRuleRecord Rule => ThreeKingdomsGameData.GetCommandRule(faction != null ? faction.CurrentFaction : RtsFaction.HanCourt);
 
         private void Awake() => Instance = this;
         public void Initialize(RtsSelectionController s, HeroController h, FactionController f) => (selection, heroController, faction) = (s, h, f);

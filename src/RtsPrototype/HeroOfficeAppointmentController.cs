@@ -169,10 +169,10 @@ namespace RtsPrototype
             int capacity = Mathf.Clamp(6 + command / 8 + office.capacityBonus, 6, 40);
             float armor = command * 0.012f * office.commandMultiplier * fit + office.armorBonus;
             float atk = 1f + command * 0.00028f * office.commandMultiplier * fit;
-            var posts = FindObjectsByType<RtsBuilding>().Where(b => b != null && b.Team == RtsTeamId.SanGoBlue && b.IsAlive && (b.Type == RtsBuildingType.Gate || b.Type == RtsBuildingType.WatchTower || b.Type == RtsBuildingType.TownCenter)).ToArray();
+            var posts = FindObjectsByType<RtsBuilding>().Where(b => b != null && b.Team == RtsTeam.Player && b.IsAlive && (b.Type == RtsBuildingType.Gate || b.Type == RtsBuildingType.WatchTower || b.Type == RtsBuildingType.TownCenter)).ToArray();
             // Only non-worker, non-siege blue units within 15 of a live gate, watch tower or town
             // centre qualify, nearest to the general first. A speed of 1 leaves speed unchanged.
-            foreach (var unit in FindObjectsByType<RtsUnit>().Where(u => u != null && u.Exists && u.Team == RtsTeamId.SanGoBlue && u.IsAlive && u.Role != RtsUnitRole.Worker && u.Role != RtsUnitRole.Siege && posts.Any(p => (u.transform.position - p.transform.position).sqrMagnitude <= 15f * 15f)).OrderBy(u => (u.transform.position - hero.transform.position).sqrMagnitude).Take(capacity).ToList())
+            foreach (var unit in FindObjectsByType<RtsUnit>().Where(u => u != null && u.Exists && u.Team == RtsTeam.Player && u.IsAlive && u.Role != RtsUnitRole.Worker && u.Role != RtsUnitRole.Siege && posts.Any(p => (u.transform.position - p.transform.position).sqrMagnitude <= 15f * 15f)).OrderBy(u => (u.transform.position - hero.transform.position).sqrMagnitude).Take(capacity).ToList())
                 unit.ApplyArmyCommand(6f, atk, armor, 1f);
         }
 

@@ -370,7 +370,7 @@ namespace RtsPrototype
                 // Mirrors Promote's own checks, so the button is live only when a promotion would
                 // go through.
                 GUI.enabled = idx < ranks.Length - 1 && s.merit >= ranks[Mathf.Min(idx + 1, ranks.Length - 1)].minMerit && Time.time >= s.nextPromoteAt;
-                if (GUI.Button(new Rect(content.width - 122f, y + 8f, 114f, 26f), RtsUiIconRegistry.ContentWithText(GUI.enabled ? UiIconId.Promote : UiIconId.Locked, nextLabel, GUI.enabled ? "Phong chức tiếp theo" : "Chưa đủ điều kiện phong chức"))) Promote(row.code);
+                if (GUI.Button(new Rect(content.width - 122f, y + 8f, 114f, 26f), RtsUiIconRegistry.ContentWithText(GUI.enabled ? UiIconId.Promote : UiIconId.Lock, nextLabel, GUI.enabled ? "Phong chức tiếp theo" : "Chưa đủ điều kiện phong chức"))) Promote(row.code);
                 // Reset after each button so one button's state does not carry into the next
                 // control.
                 GUI.enabled = true;

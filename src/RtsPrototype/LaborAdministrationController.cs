@@ -29,14 +29,14 @@ namespace RtsPrototype
             // Only a finished, living allied Household Office counts; one under construction does
             // not unlock orders.
             return FindObjectsByType<RtsBuilding>().Any(b =>
-                b != null && b.Team == RtsTeam.Allied && b.IsAlive && !b.IsUnderConstruction &&
+                b != null && b.Team == RtsTeam.Player && b.IsAlive && !b.IsUnderConstruction &&
                 b.Type == RtsBuildingType.HouseholdOffice);
         }
 
         private List<RtsUnit> Workers()
         {
             return FindObjectsByType<RtsUnit>()
-                .Where(u => u != null && u.Exists && u.Team == RtsTeam.Allied && u.Role == RtsUnitRole.Worker)
+                .Where(u => u != null && u.Exists && u.Team == RtsTeam.Player && u.Role == RtsUnitRole.Worker)
                 .ToList();
         }
 

@@ -117,7 +117,7 @@ namespace RtsPrototype
 
             // The unit role follows the same CampId % 3 split as NeutralFaction, so each faction
             // always yields one fixed role.
-            RtsUnitRole role = CampId % 3 == 0 ? RtsUnitRole.Knight : CampId % 3 == 1 ? RtsUnitRole.OrcWarrior : RtsUnitRole.ArcherInfantry;
+            RtsUnitRole role = CampId % 3 == 0 ? RtsUnitRole.Cavalry : CampId % 3 == 1 ? RtsUnitRole.Swordsman : RtsUnitRole.Archer;
             Vector3 spawn = transform.position + new Vector3(2.5f, 0f, -2.5f);
             RtsUnit mercenary = bootstrap.SpawnTrainedPlayerUnit(spawn, role, null);
             // Population and cooldown are only charged when the spawn succeeds, so a failed spawn

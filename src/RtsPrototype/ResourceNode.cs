@@ -137,7 +137,7 @@ namespace RtsPrototype
             if (nodeCollider != null) nodeCollider.enabled = Remaining > 0;
             if (visualDetails != null) visualDetails.SetActive(Remaining > 0);
             if (Remaining <= 0) regenerateAt = Time.time + regenerationDelay;
-            GetComponent<ResourceWorldSpriteVisual>()?.RefreshVisualState(immediate: true);
+            GetComponent<ResourceWorldSpriteVisual>()?.RefreshVisualState(force: true);
         }
 
         private void Update()

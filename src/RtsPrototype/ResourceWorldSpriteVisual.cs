@@ -77,7 +77,7 @@ namespace RtsPrototype
             GameObject billboardGo = new GameObject(type + " Resource Sprite");
             SpriteRenderer spriteRenderer = billboardGo.AddComponent<SpriteRenderer>();
             spriteRenderer.sprite = sprite;
-            spriteRenderer.sortingOrder = type == ResourceType.Wood || type == ResourceType.Berry ? 40 : 1;
+            spriteRenderer.sortingOrder = type == ResourceType.Wood || type == ResourceType.Food ? 40 : 1;
 
             Collider collider = root.GetComponent<Collider>();
             // When there is no collider, the transform's local scale is used as the bounds size,
@@ -108,8 +108,8 @@ namespace RtsPrototype
 
             BoxCollider picker = billboardGo.AddComponent<BoxCollider>();
             picker.name = "Resource Sprite Picker";
-            float pickWidth = type == ResourceType.Wood ? 6f : type == ResourceType.Berry ? 5f : 8f;
-            float pickHeight = type == ResourceType.Wood ? 18f : type == ResourceType.Berry ? 9f : 11f;
+            float pickWidth = type == ResourceType.Wood ? 6f : type == ResourceType.Food ? 5f : 8f;
+            float pickHeight = type == ResourceType.Wood ? 18f : type == ResourceType.Food ? 9f : 11f;
             // The picker is a child of the scaled billboard, so its size is divided by the scale
             // to get a fixed world-space hit box. For example, at scale 40 a width of 8 is stored
             // as 0.2 local units.
@@ -151,7 +151,7 @@ namespace RtsPrototype
             if (string.Equals(kind, "gold_mine", System.StringComparison.OrdinalIgnoreCase)) return 17f;
             if (string.Equals(kind, "iron_mine", System.StringComparison.OrdinalIgnoreCase)) return 17f;
             if (type == ResourceType.Wood) return 20f;
-            if (type == ResourceType.Berry) return 12f;
+            if (type == ResourceType.Food) return 12f;
             if (type == ResourceType.Stone) return 18f;
             if (type == ResourceType.Gold || type == ResourceType.Iron) return 17f;
             if (type == ResourceType.Silver) return 16f;
@@ -264,8 +264,8 @@ namespace RtsPrototype
             // same world-sized hit box.
             float inverseScale = Mathf.Max(0.01f, billboard.lossyScale.y);
             picker.name = "Resource Sprite Picker";
-            float pickWidth = node != null && node.Type == ResourceType.Wood ? 6f : node != null && node.Type == ResourceType.Berry ? 5f : 8f;
-            float pickHeight = node != null && node.Type == ResourceType.Wood ? 18f : node != null && node.Type == ResourceType.Berry ? 9f : 11f;
+            float pickWidth = node != null && node.Type == ResourceType.Wood ? 6f : node != null && node.Type == ResourceType.Food ? 5f : 8f;
+            float pickHeight = node != null && node.Type == ResourceType.Wood ? 18f : node != null && node.Type == ResourceType.Food ? 9f : 11f;
             picker.center = new Vector3(0f, Mathf.Clamp(spriteRenderer.sprite.bounds.center.y, -0.5f, 0.5f), 0f);
             picker.size = new Vector3(pickWidth / inverseScale, pickHeight / inverseScale, Mathf.Max(0.08f, 0.35f / inverseScale));
             picker.isTrigger = true;
@@ -363,7 +363,7 @@ namespace RtsPrototype
                 desiredWorldScale.y / safeParentScale.y,
                 desiredWorldScale.z / safeParentScale.z);
 
-            if (node.Type == ResourceType.Wood || node.Type == ResourceType.Berry)
+            if (node.Type == ResourceType.Wood || node.Type == ResourceType.Food)
                 AlignPrimaryToTerrainV151();
 
             RtsResourceFieldIdentityV131 identity = GetComponent<RtsResourceFieldIdentityV131>();

@@ -23,7 +23,9 @@ namespace RtsPrototype
         MoveBoat, FishingBoat, TouristBoat, TransportBoat, Warship, LoadPassengers, UnloadPassengers, Fishing, WaterRally, ReturnToHarbor,
         Settings, Save, Load, MainMenu, Resume, Surrender, ExitGame, Statistics, Help, Practice, Credits,
         Close, Back, Next, Previous, Confirm, Cancel, Warning, Information, Lock, Unlock, Selected,
-        Disabled, Cooldown, Unavailable, Friendly, Enemy, Neutral, Critical
+        Disabled, Cooldown, Unavailable, Friendly, Enemy, Neutral, Critical,
+        Ability, ControlGroupActive, ControlGroupEmpty, DiplomacyAlly, Physics, Explored, Garrison, Recruit, Worker,
+        Resource, Promote, Loyalty, Missing, Mute, Speaker, Refresh
     }
 
     public enum RtsUiVisualState
@@ -49,6 +51,7 @@ namespace RtsPrototype
         LiuBiao,
         LiuZhang,
         MengHuo,
+        None,
 
         /// <summary>
         /// Kingdom equals HanCourt (0), so a switch cannot list both, and converting 0 to a string
@@ -116,11 +119,10 @@ namespace RtsPrototype
         SteppeLancer,
         FemaleSwordsman,
         FemalePikeman,
-        FemaleArcher
+        FemaleArcher,
+        None,
+        Infantry
     }
-
-    public enum RtsDamageType { Normal, Slash, Pierce, Spear, Bolt, Siege }
-    public enum RtsArmorClass { Light, Heavy, Mounted, Fortified }
 
     /// <summary>
     /// Anything that can be attacked; CombatId identifies the target and IsAlive should be checked
@@ -136,7 +138,7 @@ namespace RtsPrototype
     }
 
     public enum StrategicSiteKind { County, Pass, Village }
-    public enum StrategicNodeKind { County, Village, Pass, Bridge, Ferry }
+    public enum StrategicNodeKind { County, Village, Pass, Bridge, Ferry, Fortress, RoyalCity, Stronghold }
     public enum StrategicSkillKind { SupplyRaid, Discord, Ambush, Hex, Assassinate }
     public enum StrategicAIMode { DefendCapital, SecurePass, SeizeCounty, RaidSupply, GatherStrength, AssaultCapital }
     public enum CourtOpinionKind { Administration, Defense, Warfare }
@@ -243,7 +245,6 @@ namespace RtsPrototype
 
     public enum GovernmentOfficeType { ChancellorOffice, GrandGeneralOffice, GrandCommandantOffice, GovernorOffice }
     public enum FactionSurvivalState { Stable, CapitalLost, ExiledCourt, Restoration, Destroyed }
-    public enum CapitalSiegeLayer { OuterCity, InnerCity, LordResidence, Captured }
     public enum CapitalDepotType { Granary, Arsenal, SiegeWorkshop, TradeDepot }
     public enum HeroArchetype { Warrior, Champion, Strategist, Mystic, Assassin }
     public enum HeroDataGradeV63 { ExistingSnapshot, DonorCommandStaff, BalancedRosterCompletion }
@@ -252,7 +253,6 @@ namespace RtsPrototype
     public enum ArmyWing { Vanguard, Center, Rear, MobileCavalry }
     public enum LogisticsTerrainType { ImperialRoad, DirtRoad, ForestTrack, MountainTrack, Bridge, Ferry }
     public enum TacticalTerrainType { Plains, Forest, MountainRoad, RiverBank, ImperialRoad, Pass }
-    public enum EngineerMissionType { RepairCrossing, FortifyRoad, ClearTerrain, DemolishCrossing }
     public enum SiegeEngineMode { BatteringRam, Catapult, AssaultLadder }
     public enum SiegeEngineType { Ram, Ladder, Catapult }
     public enum FactionBannerPatternV63 { Solid, Border, VerticalStripe, HorizontalStripe, Diagonal, DoubleStripe, CenterBand, Quartered }
@@ -378,7 +378,9 @@ namespace RtsPrototype
         ArrowVolley,
         BattleCry,
         Heal,
-        CavalryCharge
+        CavalryCharge,
+        Slash,
+        Thrust
     }
 
     public enum DiplomacyRelation

@@ -160,12 +160,12 @@ namespace RtsPrototype
         /// Nearest units within 22 board first, up to Capacity. Boarded units are deactivated, and
         /// the cargo list keeps the only reference used to bring them back.
         /// </summary>
-        public int LoadNearby(){if(Type!=RtsBoatTypeV135.Tourist)return 0;int moved=0;foreach(var u in FindObjectsByType<RtsUnit>().Where(u=>u!=null&&u.IsAlive&&u.Team==TeamId.Player&&Vector3.Distance(u.transform.position,transform.position)<=22).OrderBy(u=>Vector3.Distance(u.transform.position,transform.position))){if(cargo.Count>=Capacity)break;if(cargo.Contains(u))continue;cargo.Add(u);u.gameObject.SetActive(false);moved++;}Debug.Log("[Naval V157] EMBARK NEARBY • "+DisplayName+" • added="+moved+" • cargo="+cargo.Count+"/"+Capacity);return moved;}
+        public int LoadNearby(){if(Type!=RtsBoatTypeV135.Tourist)return 0;int moved=0;foreach(var u in FindObjectsByType<RtsUnit>().Where(u=>u!=null&&u.IsAlive&&u.Team==RtsTeam.Player&&Vector3.Distance(u.transform.position,transform.position)<=22).OrderBy(u=>Vector3.Distance(u.transform.position,transform.position))){if(cargo.Count>=Capacity)break;if(cargo.Contains(u))continue;cargo.Add(u);u.gameObject.SetActive(false);moved++;}Debug.Log("[Naval V157] EMBARK NEARBY • "+DisplayName+" • added="+moved+" • cargo="+cargo.Count+"/"+Capacity);return moved;}
         /// <summary>
         /// Units already inactive, such as those aboard another boat, are skipped. Selected units
         /// here may board from as far as 28.
         /// </summary>
-        public int LoadSelectedNearby(IEnumerable<RtsUnit> units){if(Type!=RtsBoatTypeV135.Tourist||units==null)return 0;int moved=0;foreach(var u in units.Where(u=>u!=null&&u.IsAlive&&u.Team==TeamId.Player&&u.gameObject.activeInHierarchy).OrderBy(u=>Vector3.Distance(u.transform.position,transform.position))){if(cargo.Count>=Capacity)break;if(cargo.Contains(u)||Vector3.Distance(u.transform.position,transform.position)>28)continue;cargo.Add(u);u.gameObject.SetActive(false);moved++;}Debug.Log("[Naval V157] EMBARK SELECTED • "+DisplayName+" • added="+moved+" • cargo="+cargo.Count+"/"+Capacity);return moved;}
+        public int LoadSelectedNearby(IEnumerable<RtsUnit> units){if(Type!=RtsBoatTypeV135.Tourist||units==null)return 0;int moved=0;foreach(var u in units.Where(u=>u!=null&&u.IsAlive&&u.Team==RtsTeam.Player&&u.gameObject.activeInHierarchy).OrderBy(u=>Vector3.Distance(u.transform.position,transform.position))){if(cargo.Count>=Capacity)break;if(cargo.Contains(u)||Vector3.Distance(u.transform.position,transform.position)>28)continue;cargo.Add(u);u.gameObject.SetActive(false);moved++;}Debug.Log("[Naval V157] EMBARK SELECTED • "+DisplayName+" • added="+moved+" • cargo="+cargo.Count+"/"+Capacity);return moved;}
         public int Unload()
         {
             if(Type!=RtsBoatTypeV135.Tourist||cargo.Count==0)return 0;

@@ -16,7 +16,7 @@ namespace RtsPrototype
             {
                 RtsUnitRole role = team == RtsTeam.Player
                     ? RtsUnitRole.Worker
-                    : (index % 3 == 0 ? RtsUnitRole.Artillery : RtsUnitRole.Swordsman);
+                    : (index % 3 == 0 ? RtsUnitRole.Siege : RtsUnitRole.Swordsman);
 
                 RtsUnit spawned = null;
                 for (int attempt = 0; attempt < 24 && spawned == null; attempt++)
@@ -140,7 +140,7 @@ namespace RtsPrototype
                 return null;
             }
 
-            RtsUnit hero = CreateUnit(RtsTeam.Player, spawnPosition, new Color(0.95f, 0.72f, 0.12f), role, canBuild: true);
+            RtsUnit hero = CreateUnit(RtsTeam.Player, spawnPosition, new Color(0.95f, 0.72f, 0.12f), role, registerPopulation: true);
             if (hero != null)
             {
                 Debug.Log($"[Population V43] HERO REGISTERED • role={role} • population={(economy != null ? economy.Population : -1)}/{(economy != null ? economy.PopulationCapacity : -1)}");

@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
-using RtsPrototype.VisualPolishV16;
 
 namespace RtsPrototype
 {
@@ -460,8 +459,8 @@ public sealed partial class RtsBootstrap : MonoBehaviour
     public void ShowGatherMarker(Vector3 worldPosition, ResourceType resourceType)
     {
         // Any resource type other than wood or food shows gold feedback.
-        var feedback = resourceType == ResourceType.Wood ? CommandFeedbackType.Wood :
-                       resourceType == ResourceType.Food ? CommandFeedbackType.Food : CommandFeedbackType.Gold;
+        var feedback = resourceType == ResourceType.Wood ? CommandFeedbackType.GatherWood :
+                       resourceType == ResourceType.Food ? CommandFeedbackType.GatherFood : CommandFeedbackType.GatherGold;
         CommandFeedbackVfx.Show(worldPosition, feedback);
     }
 
@@ -494,7 +493,7 @@ public sealed partial class RtsBootstrap : MonoBehaviour
         {
             difficulty = gameFlow.Difficulty,
             scenarioId = scenario != null ? scenario.ScenarioId : gameFlow.SelectedScenario,
-            faction = faction != null ? faction.CurrentFaction : RtsFaction.Human,
+            faction = faction != null ? faction.CurrentFaction : RtsFaction.HanCourt,
             waveNumber = enemyAi.WaveNumber,
             secondsToNextWave = enemyAi.SecondsToNextWave,
 
@@ -514,7 +513,7 @@ public sealed partial class RtsBootstrap : MonoBehaviour
             heroAbilityCooldownSeconds = heroController != null ? heroController.AbilityCooldownRemaining : 0f,
             heroRespawnSeconds = heroController != null ? heroController.RespawnRemaining : 0f,
             activeHeroCode = heroController != null ? heroController.ActiveHeroCode : string.Empty,
-            heroArmyFormationType = heroArmyController != null ? heroArmyController.CaptureFormationType() : (int)HeroArmyFormationType.Vanguard,
+            heroArmyFormationType = heroArmyController != null ? heroArmyController.CaptureFormationType() : (int)RtsFormationType.Grid,
             heroProgression = heroController != null ? heroController.CaptureProgression() : new List<SavedHeroProgression>(),
             enemyKills = statistics.EnemyKills,
             resourcesCollected = statistics.ResourcesCollected,

@@ -73,7 +73,7 @@ namespace RtsPrototype
                 g.transform.localScale = Vector3.one * Mathf.Max(0.05f, p.scale * scale);
                 var sr = g.AddComponent<SpriteRenderer>();
                 sr.sortingOrder = 10;
-                g.AddComponent<RtsBillboardV19>();
+                g.AddComponent<MtPracticeLandscapeBillboardV29>();
                 var entry = new Entry { unit = u, sr = sr, profile = p, last = u.transform.position };
                 Load(entry);
                 map[id] = entry;

@@ -64,7 +64,7 @@ namespace RtsPrototype {
                 if(!buildingSprites.TryGetValue(building.Type,out string path))continue;
                 var sprite=Resources.Load<Sprite>(path);if(sprite==null)continue;
                 var child=new GameObject("V25 Existing Building Asset");child.transform.SetParent(building.transform,false);
-                var renderer=child.AddComponent<SpriteRenderer>();renderer.sprite=sprite;renderer.sortingOrder=3;child.AddComponent<RtsBillboardV19>();
+                var renderer=child.AddComponent<SpriteRenderer>();renderer.sprite=sprite;renderer.sortingOrder=3;child.AddComponent<MtPracticeLandscapeBillboardV29>();
             }
         }
         void BindUnits(){

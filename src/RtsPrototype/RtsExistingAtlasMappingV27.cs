@@ -15,6 +15,11 @@ public sealed partial class RtsExistingAtlasMappingV27:MonoBehaviour{
     /// 3 s of unscaled time, even while the window is closed.
     /// </summary>
     void Update(){if(RtsGameplayUiGate.InputAllowed&&Input.GetKey(KeyCode.LeftControl)&&Input.GetKey(KeyCode.LeftShift)&&Input.GetKeyDown(KeyCode.F11))auditOpen=!auditOpen;if(Time.unscaledTime>=nextAudit){nextAudit=Time.unscaledTime+3f;Audit();}}
+    /// <summary>
+    /// Checks every unit role's world atlas mapping (path set, texture loads, UV inside 0..1) into
+    /// the issue list the window shows, and logs the result only when it changes.
+    /// </summary>
+    string lastAuditLog;void Audit(){issues.Clear();foreach(RtsUnitRole role in Enum.GetValues(typeof(RtsUnitRole))){var spec=ThreeKingdomsWorldSpriteCatalog.GetUnit(role);Rect uv=spec.Uv;if(string.IsNullOrWhiteSpace(spec.ResourcePath))issues.Add(role+" • thiếu đường dẫn atlas");else if(LoadTexture(spec.ResourcePath)==null)issues.Add(role+" • không tải được "+spec.ResourcePath);if(uv.width<=0f||uv.height<=0f||uv.xMin<-0.001f||uv.yMin<-0.001f||uv.xMax>1.001f||uv.yMax>1.001f)issues.Add(role+" • UV ngoài 0..1: "+uv);}string log=issues.Count==0?"OK • "+Enum.GetValues(typeof(RtsUnitRole)).Length+" unit roles mapped":issues.Count+" issue(s) • "+string.Join(" | ",issues);if(log==lastAuditLog)return;lastAuditLog=log;if(issues.Count==0)Debug.Log("[V27 Atlas Audit] "+log);else Debug.LogWarning("[V27 Atlas Audit] "+log);}
     public Texture2D GetUnitWorldAtlas(RtsUnitRole role,out Rect uv,out Vector2 size,out float centerHeight){
         // The out values are filled from the catalog even when the texture fails to load.
         var spec=ThreeKingdomsWorldSpriteCatalog.GetUnit(role);uv=spec.Uv;size=spec.Size;centerHeight=spec.CenterHeight;return LoadTexture(spec.ResourcePath);

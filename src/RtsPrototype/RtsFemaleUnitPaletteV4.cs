@@ -19,7 +19,7 @@ namespace RtsPrototype
         {
             // Non-ally units use their force slot, falling back to slot 1 when unassigned; allies
             // follow the current player faction, or slot 0 without a controller.
-            return owner != null && owner.Team != RtsUnitTeam.Ally
+            return owner != null && owner.Team != RtsTeam.Player
                 ? RtsMatchSetup.GetFactionSlot(owner.ForceSlotIndexV4 >= 0 ? owner.ForceSlotIndexV4 : 1)
                 : (FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsMatchSetup.GetFactionSlot(0));
         }

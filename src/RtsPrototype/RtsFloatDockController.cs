@@ -174,10 +174,10 @@ namespace RtsPrototype
             GUI.Box(new Rect(x - 4f, top - 8f, W + 8f, dockH), GUIContent.none, dockStyle);
 
             Rect drag = new Rect(x, top, W, 26f);
-            var miniIcon = RtsUiIconRegistry.Content(RtsUiWindowManager.FloatDockLocked ? UiIconId.Lock : (left ? UiIconId.ChevronLeft : UiIconId.ChevronRight), RtsUiWindowManager.FloatDockLocked ? "Dock đang khóa" : (left ? "Thu dock sang trái" : "Thu dock sang phải"), RtsUiWindowManager.FloatDockLocked ? "LOCK" : (left ? "TRÁI" : "PHẢI"));
+            var miniIcon = RtsUiIconRegistry.Content(RtsUiWindowManager.FloatDockLocked ? UiIconId.Lock : (left ? UiIconId.Previous : UiIconId.Next), RtsUiWindowManager.FloatDockLocked ? "Dock đang khóa" : (left ? "Thu dock sang trái" : "Thu dock sang phải"), RtsUiWindowManager.FloatDockLocked ? "LOCK" : (left ? "TRÁI" : "PHẢI"));
             GUI.Label(new Rect(x + 5f, top + 4f, 28f, 20f), miniIcon, collapseStyle);
             var collapseBtn = new Rect(x + 31f, top + 2f, 25f, 22f);
-            UiIconId collapseIcon = left ? (collapsed ? UiIconId.ChevronRight : UiIconId.ChevronLeft) : (collapsed ? UiIconId.ChevronLeft : UiIconId.ChevronRight);
+            UiIconId collapseIcon = left ? (collapsed ? UiIconId.Next : UiIconId.Previous) : (collapsed ? UiIconId.Previous : UiIconId.Next);
             if (GUI.Button(collapseBtn, RtsUiIconRegistry.Content(collapseIcon, collapsed ? "Mở dock" : "Thu gọn dock", collapsed ? "OPEN" : "COLLAPSE"), collapseStyle))
             {
                 collapsed = !collapsed; PlayerPrefs.SetInt("RTS.UI.FloatDock." + side + "Collapsed", collapsed ? 1 : 0); PlayerPrefs.Save();

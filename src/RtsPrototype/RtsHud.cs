@@ -926,7 +926,7 @@ namespace RtsPrototype
             // 5 nút lệnh, mỗi nút có icon riêng.
             UiIconId specialIcon = building.GarrisonedCount > 0 ? UiIconId.Garrison :
                 building.Type == RtsBuildingType.RecruitmentHall ? UiIconId.Recruit :
-                building.Type == RtsBuildingType.Gate ? UiIconId.WallGate :
+                building.Type == RtsBuildingType.Gate ? UiIconId.Gate :
                 building.Type == RtsBuildingType.SiegeWorkshop ? UiIconId.SiegeWorkshop :
                 building.Type == RtsBuildingType.HouseholdOffice ? UiIconId.Worker :
                 building.Type == RtsBuildingType.Armory ? UiIconId.Armory :
@@ -945,7 +945,7 @@ namespace RtsPrototype
                 // Disabled buttons show the Invalid icon and a generic tooltip instead of the
                 // action's own.
                 GUIContent actionContent = RtsUiIconRegistry.ContentWithText(
-                    available[i] ? actionIcons[i] : UiIconId.Invalid, actionNames[i],
+                    available[i] ? actionIcons[i] : UiIconId.Unavailable, actionNames[i],
                     available[i] ? actionNames[i] : "Lệnh chưa khả dụng");
                 if (GUI.Button(new Rect(administratorX + i * 75f,
                     panel.y + 17f, 70f, 38f), actionContent))
@@ -1542,7 +1542,7 @@ namespace RtsPrototype
 
             // Without a FactionController, the unique slot uses the unique role for NgueVuong.
             RtsFaction playerFaction = FactionController.Instance != null
-                ? FactionController.Instance.CurrentFaction : RtsFaction.NgueVuong;
+                ? FactionController.Instance.CurrentFaction : RtsFaction.Wei;
             RtsUnitRole uniqueRole = FactionUniqueContent.GetUniqueRole(playerFaction);
             // roles and hotkeys are parallel, 13 entries each. Slot 9 changes with the faction;
             // the others are fixed.
@@ -1746,7 +1746,7 @@ namespace RtsPrototype
         /// </summary>
         private void DrawTechnologyGrid(Rect panel)
         {
-            RtsFaction currentFaction = FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.NgueVuong;
+            RtsFaction currentFaction = FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.Wei;
             string[] names = { "THỜI ĐẠI", "CÔNG KÍCH", "SINH LỰC", "GIÁP",
                                "CẬN CHIẾN", "TẦM XA", "KỴ THUẬT", "CÔNG THÀNH", "ĐỔI FOOD", "ĐỔI WOOD", "HỦY HÀNG", "XUNG TRẬN", "CHUÔNG LÀNG", "ĐỘC QUYỀN" };
             UiIconId[] icons =
@@ -1882,7 +1882,7 @@ namespace RtsPrototype
                     abilities.BattleCryCooldown > 0 ||
                     i == 12 && abilities != null &&
                     abilities.TownBellCooldown > 0;
-                RtsUiVisualState state = !available[i] ? (oldCommand ? RtsUiVisualState.CoolingDown : RtsUiVisualState.Disabled) : (tileRect.Contains(Event.current.mousePosition) ? RtsUiVisualState.Hover : RtsUiVisualState.Normal);
+                RtsUiVisualState state = !available[i] ? (oldCommand ? RtsUiVisualState.Cooldown : RtsUiVisualState.Disabled) : (tileRect.Contains(Event.current.mousePosition) ? RtsUiVisualState.Hover : RtsUiVisualState.Normal);
                 GUI.backgroundColor = available[i]
                     ? colors[i] : new Color(0.24f, 0.25f, 0.27f);
                 GUI.color = RtsUiIconRegistry.StateTint(state);

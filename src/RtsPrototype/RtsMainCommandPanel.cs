@@ -909,7 +909,7 @@ namespace RtsPrototype
                     // Defensive, 3 HoldGround, 4 NoAutoAttack. Index 0 selects instead of setting
                     // a stance.
                     if (i == 0) SelectAllMilitary();
-                    else SetSelectedStance(i == 1 ? RtsCombatStance.Aggressive : (i == 2 ? RtsCombatStance.Defensive : (i == 3 ? RtsCombatStance.HoldGround : RtsCombatStance.NoAutoAttack)));
+                    else SetSelectedStance(i == 1 ? RtsCombatStance.Aggressive : (i == 2 ? RtsCombatStance.Defensive : (i == 3 ? RtsCombatStance.HoldGround : RtsCombatStance.NoAttack)));
                 }
             }
 

@@ -209,7 +209,7 @@ namespace RtsPrototype
                 return;
             }
 
-            if (RtsMatchSetup.VictoryMode == RtsVictoryMode.DestroyEnemyForces && EnemyUnits == 0 && EnemyBuildings == 0)
+            if (RtsMatchSetup.VictoryMode == RtsVictoryMode.Conquest && EnemyUnits == 0 && EnemyBuildings == 0)
             {
                 FinishMatch(true, "Enemy forces eliminated");
                 return;

@@ -208,7 +208,7 @@ namespace RtsPrototype
                 var f = states.FirstOrDefault(x=>x.RegionId==r.Id); float intel = f!=null ? f.Intel : (r.PlayerOwned?1f:.1f);
                 string owner = r.PlayerOwned ? "TA" : r.EnemyOwned ? "ĐỊCH" : "TRUNG LẬP";
                 string truth = intel>=.35f ? string.Format(" Garrison {0}/{1}", r.PlayerGarrison, r.EnemyGarrison) : " Garrison ???";
-                if (GUILayout.Button(RtsUiIconRegistry.ContentWithText(r.PlayerOwned ? UiIconId.StatusPlayer : r.EnemyOwned ? UiIconId.StatusEnemy : UiIconId.StatusNeutral, string.Format("{0} • {1} • Intel {2:0}% •{3}",r.DisplayName,owner,intel*100f,truth), "Focus khu vực trên REAL MultiMap"), GUILayout.Height(34f))) passage.FocusRegion(r.Id);
+                if (GUILayout.Button(RtsUiIconRegistry.ContentWithText(r.PlayerOwned ? UiIconId.Friendly : r.EnemyOwned ? UiIconId.Enemy : UiIconId.Neutral, string.Format("{0} • {1} • Intel {2:0}% •{3}",r.DisplayName,owner,intel*100f,truth), "Focus khu vực trên REAL MultiMap"), GUILayout.Height(34f))) passage.FocusRegion(r.Id);
             }
             // Only the top 28 pixels, the title bar, act as a drag handle, so the buttons stay
             // clickable.

@@ -93,7 +93,7 @@ namespace RtsPrototype
                     tent.transform.localScale = new Vector3(0.8f, 0.45f, 0.8f);
                     var renderer = tent.GetComponent<Renderer>();
                     if (renderer != null)
-                        renderer.material.color = siege.Attacker == RtsTeamId.Player ? new Color(0.30f, 0.48f, 0.80f) : new Color(0.72f, 0.22f, 0.16f);
+                        renderer.material.color = siege.Attacker == RtsTeam.Player ? new Color(0.30f, 0.48f, 0.80f) : new Color(0.72f, 0.22f, 0.16f);
                     // Colliders are removed so the decorative tents do not block clicks or
                     // physics.
                     var c = tent.GetComponent<Collider>();

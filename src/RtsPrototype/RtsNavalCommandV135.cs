@@ -306,7 +306,7 @@ namespace RtsPrototype {
                 RtsSelectionController selection = FindAnyObjectByType<RtsSelectionController>();
                 int landSelected = selection != null ? selection.SelectedCount : 0;
                 // These two types stop on a non-water right-click instead of holding course.
-                if (selected.Type == RtsBoatTypeV135.TugFerry || selected.Type == RtsBoatTypeV135.Tourist)
+                if (selected.Type == RtsBoatTypeV135.Fishing || selected.Type == RtsBoatTypeV135.Tourist)
                 {
                     if (TryResolveStrictWaterClickV161(commandRay, out Vector3 simpleWaterPoint, out string simpleWaterName))
                     {

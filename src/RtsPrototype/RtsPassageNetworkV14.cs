@@ -190,7 +190,7 @@ namespace RtsPrototype
                 GUI.enabled=!locked;
                 var danger=dest.EnemyOwned||dest.Threat>=.55f;
                 var label=danger?"TIẾN VÀO VÙNG ĐỊCH":"ĐI TỚI "+dest.DisplayName;
-                var icon=locked?UiIconId.Locked:danger?UiIconId.Warning:UiIconId.AttackMove;
+                var icon=locked?UiIconId.Lock:danger?UiIconId.Warning:UiIconId.AttackMove;
                 var content=RtsUiIconRegistry.ContentWithText(icon,label,locked?"Đích đến yêu cầu kiểm soát thân thiện":danger?"Cảnh báo: tiến vào vùng địch":"Di chuyển qua lối thông");
                 if(GUI.Button(r,content))RequestTravel(p,dest);
                 GUI.enabled=true;

@@ -1123,7 +1123,7 @@ namespace RtsPrototype
                 if (all[i] == WorkerAgriculturalTech.FoodGatherSpeed || all[i] == WorkerAgriculturalTech.FoodYield) techIcon = UiIconId.Food;
                 else if (all[i] == WorkerAgriculturalTech.MiningGatherSpeed || all[i] == WorkerAgriculturalTech.IronYield) techIcon = UiIconId.Iron;
                 else if (all[i] == WorkerAgriculturalTech.CarryCapacity) techIcon = UiIconId.Population;
-                GUIContent techContent = RtsUiIconRegistry.ContentWithText(enabled ? techIcon : UiIconId.Locked, tech.GetButtonLabel(all[i]), enabled ? "Nghiên cứu kỹ thuật nông dân" : "Chưa đủ điều kiện nghiên cứu");
+                GUIContent techContent = RtsUiIconRegistry.ContentWithText(enabled ? techIcon : UiIconId.Lock, tech.GetButtonLabel(all[i]), enabled ? "Nghiên cứu kỹ thuật nông dân" : "Chưa đủ điều kiện nghiên cứu");
                 if (GUI.Button(cell, techContent, compactBuildingButtonStyleV26) && !tech.Research(all[i])) Notify(tech.Status);
                 // GUI.enabled is reset to true after every cell so the following controls draw
                 // enabled.
@@ -1339,7 +1339,7 @@ namespace RtsPrototype
         private static void DrawUnitImage(Rect rect, RtsUnit unit)
         {
             // Falls back to the Player faction when no faction controller exists.
-            RtsFaction faction = FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.Player;
+            RtsFaction faction = FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.HanCourt;
             UnitVisualAssetDataRecord asset = ThreeKingdomsGameData.GetUnitVisualAsset(unit.Role, faction);
             string key = asset != null ? asset.spriteKey : string.Empty;
             Texture2D tex = LoadTexture(key);
@@ -1356,7 +1356,7 @@ namespace RtsPrototype
 
         private static void DrawBuildingImage(Rect rect, RtsBuilding building)
         {
-            RtsFaction faction = FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.Player;
+            RtsFaction faction = FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.HanCourt;
             BuildingVisualAssetDataRecord asset = ThreeKingdomsGameData.GetBuildingVisualAsset(building.Type, faction);
             // A non-blank previewKey wins, otherwise spriteKey is used. A null asset passes null,
             // which ends in the placeholder.

@@ -247,7 +247,7 @@ namespace RtsPrototype
                 bool known = rt.Faction == "Shu" || rt.Intel >= 0.35f;
                 GUI.backgroundColor = FactionColor(rt.Faction, known);
 
-                UiIconId cityIcon = c.capital ? UiIconId.Capital : c.pass ? UiIconId.Pass : c.port ? UiIconId.Port : UiIconId.City;
+                UiIconId cityIcon = c.capital ? UiIconId.Capital : c.pass ? UiIconId.Passage : c.port ? UiIconId.Harbor : UiIconId.City;
                 Rect cityRect = new Rect(p.x - 34, p.y - 18, 68, 36);
                 if (GUI.Button(cityRect, RtsUiIconRegistry.ContentWithText(cityIcon, c.name, c.capital ? "Thủ phủ" : c.pass ? "Cửa ải" : c.port ? "Cảng" : "Thành"), cityStyle))
                 {
@@ -310,7 +310,7 @@ namespace RtsPrototype
                 }
 
                 Color armyColor =
-                    army.Team == RtsPrototype.Team.Player
+                    army.Team == RtsPrototype.RtsTeam.Player
                         ? new Color(0.25f, 0.62f, 1.0f)
                         : new Color(0.92f, 0.24f, 0.18f);
 

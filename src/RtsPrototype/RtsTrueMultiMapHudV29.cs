@@ -65,7 +65,7 @@ namespace RtsPrototype
                 string suffix = r.PlayerOwned ? " [Ta]" :
                     r.EnemyOwned ? " [Địch]" : "";
 
-                GUIContent regionContent = RtsUiIconRegistry.ContentWithText(active ? UiIconId.Refresh : r.PlayerOwned ? UiIconId.City : r.EnemyOwned ? UiIconId.Missing : UiIconId.Port, r.DisplayName + suffix, active ? "Khu vực hiện tại" : "Focus/di chuyển camera tới khu vực");
+                GUIContent regionContent = RtsUiIconRegistry.ContentWithText(active ? UiIconId.Refresh : r.PlayerOwned ? UiIconId.City : r.EnemyOwned ? UiIconId.Missing : UiIconId.Harbor, r.DisplayName + suffix, active ? "Khu vực hiện tại" : "Focus/di chuyển camera tới khu vực");
                 Color oldColor = GUI.color;
                 if (active) GUI.color = RtsUiIconRegistry.StateTint(RtsUiVisualState.Selected);
                 if (GUI.Button(new Rect(panel.x + 8, y, 205, 23), regionContent))

@@ -343,6 +343,9 @@ namespace RtsPrototype
                 case UiIconId.Occupy: return "Commands/Occupy";
                 case UiIconId.Plunder: return "Commands/Plunder";
                 case UiIconId.RallyPoint: return "Commands/RallyPoint";
+                case UiIconId.Ability: return "Commands/Ability";
+                case UiIconId.ControlGroupActive: return "Commands/ControlGroupActive";
+                case UiIconId.ControlGroupEmpty: return "Commands/ControlGroupEmpty";
 
                 // Units
                 case UiIconId.Health: return "Units/Health";
@@ -368,6 +371,9 @@ namespace RtsPrototype
                 case UiIconId.Disembark: return "Units/Disembark";
                 case UiIconId.Heal: return "Units/Heal";
                 case UiIconId.Repair: return "Units/Repair";
+                case UiIconId.Worker: return "Units/Worker";
+                case UiIconId.Promote: return "Units/Promote";
+                case UiIconId.Loyalty: return "Units/Loyalty";
 
                 // Buildings
                 case UiIconId.Build: return "Buildings/Build";
@@ -377,6 +383,8 @@ namespace RtsPrototype
                 case UiIconId.CancelTraining: return "Buildings/CancelTraining";
                 case UiIconId.SetRallyPoint: return "Buildings/SetRallyPoint";
                 case UiIconId.CaptureBuilding: return "Buildings/CaptureBuilding";
+                case UiIconId.Garrison: return "Buildings/Garrison";
+                case UiIconId.Recruit: return "Buildings/Recruit";
 
                 case UiIconId.TownCenter: return "Buildings/TownCenter";
                 case UiIconId.Barracks: return "Buildings/Barracks";
@@ -411,6 +419,7 @@ namespace RtsPrototype
                 case UiIconId.Wood: return "Resources/Wood";
                 case UiIconId.Food: return "Resources/Food";
                 case UiIconId.Herbs: return "Resources/Herbs";
+                case UiIconId.Resource: return "Resources/Resource";
 
                 // Map
                 case UiIconId.WorldMap: return "Map/WorldMap";
@@ -443,6 +452,7 @@ namespace RtsPrototype
                 case UiIconId.HomeCapital: return "Map/HomeCapital";
                 case UiIconId.PingMap: return "Map/PingMap";
                 case UiIconId.ObjectiveMarker: return "Map/ObjectiveMarker";
+                case UiIconId.Explored: return "Map/Explored";
 
                 // Naval
                 case UiIconId.MoveBoat: return "Naval/MoveBoat";
@@ -478,6 +488,10 @@ namespace RtsPrototype
                 case UiIconId.Information: return "System/Information";
                 case UiIconId.Lock: return "System/Lock";
                 case UiIconId.Unlock: return "System/Unlock";
+                case UiIconId.Physics: return "System/Physics";
+                case UiIconId.Mute: return "System/Mute";
+                case UiIconId.Speaker: return "System/Speaker";
+                case UiIconId.Refresh: return "System/Refresh";
 
                 // States
                 case UiIconId.Selected: return "Status/Selected";
@@ -488,6 +502,8 @@ namespace RtsPrototype
                 case UiIconId.Enemy: return "Status/Enemy";
                 case UiIconId.Neutral: return "Status/Neutral";
                 case UiIconId.Critical: return "Status/Critical";
+                case UiIconId.DiplomacyAlly: return "Status/DiplomacyAlly";
+                case UiIconId.Missing: return "Status/Missing";
                 default: return "System/Information";
             }
         }

@@ -788,7 +788,7 @@ namespace RtsPrototype
             y += 38f;
             bool cycle = RtsUserSettings.DayNightMode == RtsDayNightMode.Cycle;
             bool newCycle = GUI.Toggle(new Rect(18f, y, width - 36f, 28f), cycle, "Cho phép chuyển đổi Ngày / Đêm trong trận", parchmentToggleStyle);
-            if (newCycle != cycle) { RtsUserSettings.DayNightMode = newCycle ? RtsDayNightMode.Cycle : RtsDayNightMode.FixedDay; RtsUserSettings.Save(); DayNightController.Instance?.ApplyUserMode(); }
+            if (newCycle != cycle) { RtsUserSettings.DayNightMode = newCycle ? RtsDayNightMode.Cycle : RtsDayNightMode.DayOnly; RtsUserSettings.Save(); DayNightController.Instance?.ApplyUserMode(); }
             y += 40f;
 
             Section("CỬA SỔ HUD", ref y, width);

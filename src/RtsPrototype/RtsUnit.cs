@@ -1026,7 +1026,7 @@ namespace RtsPrototype
             if (Role != RtsUnitRole.Siege || Data == null) return;
             RtsUnitData specialized = UnityEngine.Object.Instantiate(Data);
             specialized.name = Data.name + " " + mode;
-            if (mode == SiegeEngineMode.Assault)
+            if (mode == SiegeEngineMode.BatteringRam)
             {
                 specialized.attackRange = 1.8f;
                 specialized.attackDamage *= 1.1f;
@@ -2009,7 +2009,7 @@ namespace RtsPrototype
             cargoVisual.transform.localScale = new Vector3(visualSize / parentScale.x, visualSize / parentScale.y, visualSize / parentScale.z);
         }
 
-        private static Color GetResourceColor(ResourceType type)
+        internal static Color GetResourceColor(ResourceType type)
         {
             switch (type)
             {

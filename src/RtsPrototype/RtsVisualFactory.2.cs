@@ -57,7 +57,7 @@ namespace RtsPrototype
             // layout. The same value drives the V5 architecture and both material passes.
             RtsFaction factionLayout = team == RtsTeam.Player && FactionController.Instance != null
                 ? FactionController.Instance.CurrentFaction
-                : RtsFaction.Neutral;
+                : RtsFaction.None;
             AddFactionArchitectureV5(group, type, scale, factionLayout);
             AddBuildingArchitectureV7(group, type, scale, bannerColor);
             AddFortificationArchitectureV8(group, type, scale, bannerColor);

@@ -24,7 +24,7 @@ namespace RtsPrototype
 
             // Only the player's team is tinted with the chosen faction. Every other team, and the
             // player when FactionController.Instance is null, falls back to the Han palette.
-            var faction = team == RtsTeam.Player && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.Han;
+            var faction = team == RtsTeam.Player && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.HanCourt;
             // Wu, Shu and Wei each have their own colour, and any other faction takes the last
             // value as the default.
             var secondary = faction == RtsFaction.Wu ? new Color(0.46f, 0.1f, 0.055f) : faction == RtsFaction.Shu ? new Color(0.18f, 0.4f, 0.2f) :
@@ -172,7 +172,7 @@ namespace RtsPrototype
 
             // This must match the faction choice in AddArchitecturalIdentityV7, so the player's
             // grounds and buildings share one palette and every non-player team gets Han.
-            var palette = team == RtsTeam.Player && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.Han;
+            var palette = team == RtsTeam.Player && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.HanCourt;
             var pavement = new Color(0.43f, 0.41f, 0.37f);
             var compact = new Color(0.43f, 0.31f, 0.19f);
             var darkWood = new Color(0.31f, 0.16f, 0.065f);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RtsPrototype.Data;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;

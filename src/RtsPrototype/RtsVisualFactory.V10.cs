@@ -18,7 +18,7 @@ namespace RtsPrototype
                     // while a FactionController exists; every other team falls back to
                     // default(RtsFaction), which then picks whatever colour that enum value maps
                     // to below.
-                    RtsFaction faction = team == RtsTeam.Agent0 && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : default(RtsFaction);
+                    RtsFaction faction = team == RtsTeam.Player && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : default(RtsFaction);
                     // Anything other than Wu, Shu or Wei, including the default faction, takes the
                     // final red, so adding a faction without a branch here silently gives it that
                     // colour.
@@ -128,7 +128,7 @@ namespace RtsPrototype
                 return;
             }
 
-            RtsFaction faction = team == RtsTeam.Agent0 && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : default(RtsFaction);
+            RtsFaction faction = team == RtsTeam.Player && FactionController.Instance != null ? FactionController.Instance.CurrentFaction : default(RtsFaction);
             Color plaster = faction == RtsFaction.Wu ? new Color(0.66f, 0.58f, 0.47f) : faction == RtsFaction.Shu ? new Color(0.73f, 0.66f, 0.48f) : faction == RtsFaction.Wei ? new Color(0.67f, 0.66f, 0.61f) : new Color(0.72f, 0.61f, 0.45f);
             // Shu has no branch of its own here, so it shares the fallback wood colour with the
             // default faction.

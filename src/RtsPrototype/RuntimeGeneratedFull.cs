@@ -179,7 +179,7 @@ namespace RtsPrototype
                 bool selected = i == trackIndex;
                 GUI.color = selected ? new Color(.95f, .68f, .18f) : Color.white;
                 GUIContent trackItem = RtsUiIconRegistry.ContentWithText(
-                    selected ? UiIconId.Info : UiIconId.Resource,
+                    selected ? UiIconId.Information : UiIconId.Resource,
                     (selected ? "ĐANG PHÁT • " : "") + Tracks[i].Name,
                     selected ? "Bài đang phát" : "Phát bài này");
                 if (GUI.Button(new Rect(panelRect.x + 14, y, panelRect.width - 28, 34), trackItem, trackStyle))

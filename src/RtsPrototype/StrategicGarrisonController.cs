@@ -46,8 +46,8 @@ namespace RtsPrototype
                 {
                     // Max troops are Pass 16, Bridge 14, CapitalCenter 12, Ferry 10 and anything
                     // else 8. The start is max/3 if neutral, else 2/3: a Pass starts at 5 or 10.
-                    int max = n.kind == StrategicNodeKind.Pass ? 16 : n.kind == StrategicNodeKind.Bridge ? 14 : n.kind == StrategicNodeKind.CapitalCenter ? 12 : n.kind == StrategicNodeKind.Ferry ? 10 : 8;
-                    float def = n.kind == StrategicNodeKind.Pass ? 1.55f : n.kind == StrategicNodeKind.Bridge ? 1.35f : n.kind == StrategicNodeKind.CapitalCenter ? 1.20f : n.kind == StrategicNodeKind.Ferry ? 1.15f : 1.05f;
+                    int max = n.kind == StrategicNodeKind.Pass ? 16 : n.kind == StrategicNodeKind.Bridge ? 14 : n.kind == StrategicNodeKind.County ? 12 : n.kind == StrategicNodeKind.Ferry ? 10 : 8;
+                    float def = n.kind == StrategicNodeKind.Pass ? 1.55f : n.kind == StrategicNodeKind.Bridge ? 1.35f : n.kind == StrategicNodeKind.County ? 1.20f : n.kind == StrategicNodeKind.Ferry ? 1.15f : 1.05f;
                     g = new Garrison { nodeCode = n.code, faction = n.owner, maxTroops = max, troops = n.owner == "neutral" ? max / 3 : max * 2 / 3, defenseBonus = def, morale = n.owner == "neutral" ? 55f : 70f };
                     data[n.code] = g;
                 }

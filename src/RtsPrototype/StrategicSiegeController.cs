@@ -43,10 +43,10 @@ namespace RtsPrototype
                 {
                     // Pass is strongest and city is next. Any other fortified kind, which can only
                     // be a bridge, takes the last value.
-                    float baseHp = n.kind == StrategicNodeKind.Pass ? 360f : n.kind == StrategicNodeKind.City ? 280f : 220f;
-                    float gate = n.kind == StrategicNodeKind.Pass ? 240f : n.kind == StrategicNodeKind.City ? 190f : 150f;
+                    float baseHp = n.kind == StrategicNodeKind.Pass ? 360f : n.kind == StrategicNodeKind.County ? 280f : 220f;
+                    float gate = n.kind == StrategicNodeKind.Pass ? 240f : n.kind == StrategicNodeKind.County ? 190f : 150f;
                     f = new Fortification
-                    { nodeCode = n.code, faction = n.owner, wallHp = baseHp, wallMax = baseHp, gateHp = gate, gateMax = gate, defenseMultiplier = n.kind == StrategicNodeKind.Pass ? 1.45f : n.kind == StrategicNodeKind.City ? 1.25f : 1.15f };
+                    { nodeCode = n.code, faction = n.owner, wallHp = baseHp, wallMax = baseHp, gateHp = gate, gateMax = gate, defenseMultiplier = n.kind == StrategicNodeKind.Pass ? 1.45f : n.kind == StrategicNodeKind.County ? 1.25f : 1.15f };
                     BuildGateVisual(n, f);
                     forts[n.code] = f;
                 }
@@ -64,7 +64,7 @@ namespace RtsPrototype
         }
         private static bool NeedsFortification(StrategicNodeKind kind)
         {
-            return kind == StrategicNodeKind.Pass || kind == StrategicNodeKind.City || kind == StrategicNodeKind.Bridge;
+            return kind == StrategicNodeKind.Pass || kind == StrategicNodeKind.County || kind == StrategicNodeKind.Bridge;
         }
         private void BuildGateVisual(StrategicNodeSovereigntyController.Node n, Fortification f)
         {
@@ -186,7 +186,7 @@ namespace RtsPrototype
             {
                 RtsUnit unit = all[i];
                 // Villagers and dead units are left untouched by supply readiness.
-                if (unit == null || !unit.IsAlive || unit.Role == RtsUnitRole.Villager) continue;
+                if (unit == null || !unit.IsAlive || unit.Role == RtsUnitRole.Worker) continue;
 
                 float logistics = unit.Team == RtsTeam.Player ? PlayerSupplyEfficiency : EnemySupplyEfficiency;
                 float homeDistance = DistanceSupplyFactor(unit.Team, unit.transform.position);

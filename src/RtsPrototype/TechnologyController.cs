@@ -134,7 +134,7 @@ namespace RtsPrototype
             foreach (RtsUnit unit in Object.FindObjectsByType<RtsUnit>())
             {
                 // Only Blue units are topped up, matching the Blue-only Blacksmith check.
-                if (unit.Team != RtsTeam.Blue) continue;
+                if (unit.Team != RtsTeam.Player) continue;
                 // GetDataIndex assumes the data passed to Initialize follows its role order. An
                 // unlisted role falls back to index 1.
                 int index = GetDataIndex(unit.Role);
@@ -345,7 +345,7 @@ namespace RtsPrototype
         private static bool HasBlacksmith()
         {
             foreach (RtsBuilding building in Object.FindObjectsByType<RtsBuilding>())
-                if (building.Team == RtsTeam.Blue && building.Type == RtsBuildingType.Blacksmith && building.IsAlive && !building.IsUnderConstruction)
+                if (building.Team == RtsTeam.Player && building.Type == RtsBuildingType.Blacksmith && building.IsAlive && !building.IsUnderConstruction)
                     return true;
             return false;
         }

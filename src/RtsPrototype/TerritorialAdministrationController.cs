@@ -56,7 +56,7 @@ namespace RtsPrototype
             {
                 if (s == null || states.ContainsKey(s.SiteName)) continue;
                 // Starting population per kind. CollectTax divides by the same figures.
-                int baseP = s.Kind == StrategicSiteKind.Capital ? 5200 : s.Kind == StrategicSiteKind.Village ? 2300 : 900;
+                int baseP = s.Kind == StrategicSiteKind.County ? 5200 : s.Kind == StrategicSiteKind.Village ? 2300 : 900;
                 states[s.SiteName] = new State { population = baseP, loyalty = 68f, taxPolicy = TerritorialTaxPolicy.Normal };
             }
         }
@@ -72,13 +72,13 @@ namespace RtsPrototype
             if (site == null || site.Owner != RtsTeam.Player) return;
             if (economy == null) economy = UnityEngine.Object.FindAnyObjectByType<PlayerEconomy>();
             State st = Get(site); if (st == null || economy == null) return;
-            float policy = st.taxPolicy == TerritorialTaxPolicy.Gentle ? 0.72f : st.taxPolicy == TerritorialTaxPolicy.Heavy ? 1.36f : 1f;
+            float policy = st.taxPolicy == TerritorialTaxPolicy.Light ? 0.72f : st.taxPolicy == TerritorialTaxPolicy.Heavy ? 1.36f : 1f;
             // Loyalty 0..100 maps to 0.65..1.18. The starting 68 gives 0.65 + 0.53·0.68 ≈ 1.01.
             float loyalty = Mathf.Lerp(0.65f, 1.18f, Mathf.Clamp01(st.loyalty / 100f));
             float gov = GovernorEfficiency(st.governorCode);
             // Population relative to the starting size from EnsureStates, clamped to 0.45..1.65.
             // Keep these divisors in step with baseP there. A fresh village is 2300/2300 = 1.0.
-            float pop = Mathf.Clamp(st.population / (site.Kind == StrategicSiteKind.Capital ? 5200f : site.Kind == StrategicSiteKind.Village ? 2300f : 900f), 0.45f, 1.65f);
+            float pop = Mathf.Clamp(st.population / (site.Kind == StrategicSiteKind.County ? 5200f : site.Kind == StrategicSiteKind.Village ? 2300f : 900f), 0.45f, 1.65f);
             float mult = policy * loyalty * gov * pop;
             // Food is at least 1 per collection. Wood and gold may be 0.
             st.lastFood = Mathf.Max(1, Mathf.RoundToInt(site.FoodTax * mult));
@@ -95,12 +95,12 @@ namespace RtsPrototype
                 if (s == null || s.Owner != RtsTeam.Player) continue;
                 State st = Get(s); if (st == null) continue;
                 float gov = GovernorPolitics(st.governorCode);
-                float taxCare = st.taxPolicy == TerritorialTaxPolicy.Gentle ? 1.18f : st.taxPolicy == TerritorialTaxPolicy.Heavy ? 0.72f : 1f;
+                float taxCare = st.taxPolicy == TerritorialTaxPolicy.Light ? 1.18f : st.taxPolicy == TerritorialTaxPolicy.Heavy ? 0.72f : 1f;
                 // Village, Normal tax, no governor (politics 60): 26 · 1 · (0.8 + 60/250) = 27.04,
                 // rounded to +27.
-                float growth = (s.Kind == StrategicSiteKind.Capital ? 42f : s.Kind == StrategicSiteKind.Village ? 26f : 8f) * taxCare * (0.8f + gov / 250f);
+                float growth = (s.Kind == StrategicSiteKind.County ? 42f : s.Kind == StrategicSiteKind.Village ? 26f : 8f) * taxCare * (0.8f + gov / 250f);
                 st.population = Mathf.Clamp(st.population + Mathf.RoundToInt(growth), 200, 25000);
-                float taxEffect = st.taxPolicy == TerritorialTaxPolicy.Gentle ? 1.2f : st.taxPolicy == TerritorialTaxPolicy.Heavy ? -1.8f : 0.2f;
+                float taxEffect = st.taxPolicy == TerritorialTaxPolicy.Light ? 1.2f : st.taxPolicy == TerritorialTaxPolicy.Heavy ? -1.8f : 0.2f;
                 // Politics 60 gives (60−70)·0.018 = −0.18. Under Normal tax (+0.2), loyalty drifts
                 // only +0.02 per tick.
                 taxEffect += (gov - 70f) * 0.018f;
@@ -154,7 +154,7 @@ namespace RtsPrototype
         }
         private void SpawnRebels(StrategicSettlement site, State st)
         {
-            int count = site.Kind == StrategicSiteKind.Capital ? 4 : 2;
+            int count = site.Kind == StrategicSiteKind.County ? 4 : 2;
             for (int i = 0; i < count; i++)
             {
                 GameObject rebel = GameObject.CreatePrimitive(PrimitiveType.Capsule);
@@ -179,7 +179,7 @@ namespace RtsPrototype
             if (!economy.TrySpend(foodCost, 0, goldCost)) { GameEventLog.Instance?.Add($"Không đủ lương/vàng để Chiêu An {site.SiteName}."); return; }
             float gov = GovernorPolitics(st.governorCode);
             // Politics 60 gives 12 + 6 = 18. Gentle tax adds 5 for 23.
-            float gain = 12f + gov * 0.10f + (st.taxPolicy == TerritorialTaxPolicy.Gentle ? 5f : 0f);
+            float gain = 12f + gov * 0.10f + (st.taxPolicy == TerritorialTaxPolicy.Light ? 5f : 0f);
             st.loyalty = Mathf.Clamp(st.loyalty + gain, 10f, 100f);
             st.unrestTicks = Mathf.Max(0, st.unrestTicks - 2);
             st.pacifyCooldownUntil = Time.time + 45f;
@@ -229,8 +229,8 @@ namespace RtsPrototype
             State st = Get(site); if (st == null || economy == null) return;
             if (site.Kind == StrategicSiteKind.Pass) { GameEventLog.Instance?.Add("Quan Ải không có dân hộ đủ để trưng binh."); return; }
             if (st.levyCooldownTick > 0) { GameEventLog.Instance?.Add($"{site.SiteName} chưa hồi phục sau lần trưng binh trước."); return; }
-            int cost = site.Kind == StrategicSiteKind.Capital ? 500 : 300;
-            int cap = site.Kind == StrategicSiteKind.Capital ? 5 : 3;
+            int cost = site.Kind == StrategicSiteKind.County ? 500 : 300;
+            int cap = site.Kind == StrategicSiteKind.County ? 5 : 3;
             // Requires cost + 500 people (800 for a village), so a levy leaves at least 500.
             if (st.population < cost + 500) { GameEventLog.Instance?.Add($"{site.SiteName} dân số quá thấp để tiếp tục trưng binh."); return; }
             st.population -= cost;
@@ -293,9 +293,9 @@ namespace RtsPrototype
                 string u = st.rebellionActive ? "BẠO LOẠN" : st.unrestTicks >= 2 ? "BẤT ỔN" : "Yên";
                 GUI.Label(new Rect(8f, y + 83f, 235f, 18f), $"Trị an: {u} • Dân lưu tán: {st.refugeeLoss}");
                 Rect policyBtn = new(content.width - 112f, y + 5f, 104f, 22f); if (GUI.Button(policyBtn, RtsUiIconRegistry.ContentWithText(UiIconId.Commander, "ĐỔI THÁI THÚ", "Đổi người quản lý địa phương"))) CycleGovernor(s);
-                string pn = st.taxPolicy == TerritorialTaxPolicy.Gentle ? "Thuế Nhẹ" : st.taxPolicy == TerritorialTaxPolicy.Heavy ? "Thuế Nặng" : "Thuế Thường";
+                string pn = st.taxPolicy == TerritorialTaxPolicy.Light ? "Thuế Nhẹ" : st.taxPolicy == TerritorialTaxPolicy.Heavy ? "Thuế Nặng" : "Thuế Thường";
                 // The button cycles Gentle → Normal → Heavy → Gentle.
-                Rect polBtn = new(content.width - 112f, y + 31f, 104f, 22f); if (GUI.Button(polBtn, pn)) st.taxPolicy = st.taxPolicy == TerritorialTaxPolicy.Gentle ? TerritorialTaxPolicy.Normal : st.taxPolicy == TerritorialTaxPolicy.Normal ? TerritorialTaxPolicy.Heavy : TerritorialTaxPolicy.Gentle;
+                Rect polBtn = new(content.width - 112f, y + 31f, 104f, 22f); if (GUI.Button(polBtn, pn)) st.taxPolicy = st.taxPolicy == TerritorialTaxPolicy.Light ? TerritorialTaxPolicy.Normal : st.taxPolicy == TerritorialTaxPolicy.Normal ? TerritorialTaxPolicy.Heavy : TerritorialTaxPolicy.Light;
                 GUI.enabled = st.levyCooldownTick <= 0 && s.Kind != StrategicSiteKind.Pass;
                 Rect levyBtn = new(content.width - 112f, y + 57f, 104f, 22f); if (GUI.Button(levyBtn, RtsUiIconRegistry.ContentWithText(UiIconId.Army, "TRƯNG BINH", "Trưng binh tại địa phương"))) Levy(s);
                 // GUI.enabled is reset before each button so one disabled state does not carry

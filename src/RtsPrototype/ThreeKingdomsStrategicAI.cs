@@ -158,7 +158,7 @@ namespace RtsPrototype
                 // Kỵ địch cũng tránh thế rừng/núi: ưu tiên cạnh trung lộ hoặc đại lộ.
                 Vector3 plain = Vector3.Lerp(target, ThreeKingdomsMapController.WorldCenter, 0.22f);
                 var ptt = terrain.Detect(plain);
-                if (ptt == TacticalTerrainType.OpenField || ptt == TacticalTerrainType.ImperialRoad) return plain;
+                if (ptt == TacticalTerrainType.Plains || ptt == TacticalTerrainType.ImperialRoad) return plain;
             }
             bool archerLike = unit.Role == RtsUnitRole.Archer || unit.Role == RtsUnitRole.FemaleArcher || unit.Role == RtsUnitRole.Crossbowman || unit.Role == RtsUnitRole.LongbowRanger;
             if ((CurrentMode == StrategicAIMode.AssaultCapital || CurrentMode == StrategicAIMode.SecurePass) && archerLike)

@@ -142,7 +142,7 @@ namespace RtsPrototype
         private static bool HasOperationalExtensionCenter()
         {
             return Object.FindObjectsByType<RtsBuilding>().Any(building =>
-                building.Team == RtsTeam.Blue &&
+                building.Team == RtsTeam.Player &&
                 building.Type == RtsBuildingType.AgriculturalExtensionCenter &&
                 building.IsAlive &&
                 !building.IsUnderConstruction);

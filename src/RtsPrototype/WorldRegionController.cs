@@ -403,7 +403,7 @@ namespace RtsPrototype
             {
                 // Every third unit is a Pikeman. With a count of 5, indices 0 and 3 are Pikemen
                 // and the rest are Soldiers. Units are laid out in rows of three, 2m apart.
-                var role = i % 3 == 0 ? RtsUnitRole.Pikeman : RtsUnitRole.Soldier;
+                var role = i % 3 == 0 ? RtsUnitRole.Pikeman : RtsUnitRole.Swordsman;
                 var unit = bootstrap.SpawnEnemyUnit(origin + new Vector3((i % 3) * 2f, 0, (i / 3) * 2f), role);
                 if (unit != null) unit.transform.SetParent(region.root.transform, true);
             }

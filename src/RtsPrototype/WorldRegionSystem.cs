@@ -30,7 +30,7 @@ namespace RtsPrototype
             nextCheckTime = Time.time + 0.2f;
             // 9.61 is 3.1 squared, so units within 3.1 world units trigger travel; comparing
             // squared distances avoids a square root per unit.
-            if (UnityEngine.Object.FindObjectsByType<RtsUnit>().Any(unit => unit != null && unit.IsAlive && unit.Team == Team.Player && (unit.transform.position - transform.position).sqrMagnitude <= 9.61f))
+            if (UnityEngine.Object.FindObjectsByType<RtsUnit>().Any(unit => unit != null && unit.IsAlive && unit.Team == RtsTeam.Player && (unit.transform.position - transform.position).sqrMagnitude <= 9.61f))
                 controller.RequestTransition(this);
         }
 

@@ -2,8 +2,6 @@ using UnityEngine;
 
 namespace PRIRONOR.RTS.Landscape
 {
-    public enum MTLandscapeProtectedZoneKindV6 { None, HQ, CityCore, Passage, Vista, Custom }
-
     /// <summary>
     /// Visual-composition authority only. This component never writes RtsFactionBattlefieldLayout,
     /// battlefields.config, passage places, Real Multi-Map, water, navmesh, or gameplay state.

@@ -9,7 +9,7 @@ namespace PRIRONOR.RTS.Landscape.OptionalIntegration
     [DisallowMultipleComponent]
     public sealed class RtsLandscapeV8V165ReadOnlyLayoutBridge : MonoBehaviour
     {
-        public string AuthorityTypeName = "RtsFactionBattlefieldLayout";
+        public string AuthorityTypeName = "RtsPrototype.RtsFactionBattlefieldLayout";
         public bool ReadOnly = true;
         public bool NeverWriteAuthority = true;
         public string LastStatus = "Not queried";
