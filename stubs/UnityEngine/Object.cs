@@ -46,7 +46,11 @@ namespace UnityEngine
             Registry.QueueDestroy(obj, t);
         }
         public static void DestroyImmediate(Object obj) { if (!(obj is null) && !obj.destroyed) Registry.DestroyNow(obj, true); }
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.owner;
+            if (!(go is null)) { var t = go.transform; while (!(t.parentT is null)) t = t.parentT; t.gameObject.keptOnLoad = true; }
+        }
 
         public static T Instantiate<T>(T original) where T : Object => Registry.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Registry.Clone(original, parent, false, null, null);
@@ -103,6 +107,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfF = true, activeInHier = true;
+        internal bool keptOnLoad;
         internal string tagF = "Untagged";
         readonly Transform tr;
 

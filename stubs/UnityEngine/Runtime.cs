@@ -80,6 +80,7 @@ namespace UnityEngine
             RenderSettings.ResetForHost();
             QualitySettings.ResetForHost();
             UnityEngine.AI.NavMesh.ResetForHost();
+            SceneManagement.SceneManager.ResetForHost();
         }
     }
 
@@ -123,6 +124,7 @@ namespace UnityEngine
             inEndOfFrame = true;
             try { RunRoutines(true); } finally { inEndOfFrame = false; }
             Registry.FlushDestroys();
+            SceneManagement.SceneManager.FinishLoad();
             if (Application.quitRequested && !quitSent)
             {
                 quitSent = true;
@@ -452,9 +454,31 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => true;
     }
 
+    public enum LoadSceneMode { Single, Additive }
+
     public static class SceneManager
     {
+        static bool loadPending;
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+
         public static Scene GetActiveScene() => new Scene();
-        public static void LoadScene(string sceneName) => Debug.Log("[Headless] LoadScene(" + sceneName + ") ignored: the game keeps running in scene Main");
+        // There is one scene, Main, and it holds no authored objects: loading it destroys, at the end of the frame, every
+        // object outside DontDestroyOnLoad, then raises sceneLoaded.
+        public static void LoadScene(string sceneName)
+        {
+            if (sceneName == "Main") loadPending = true;
+            else Debug.LogError("Scene '" + sceneName + "' couldn't be loaded: only scene Main exists.");
+        }
+
+        internal static void FinishLoad()
+        {
+            if (!loadPending) return;
+            loadPending = false;
+            foreach (var go in Registry.gameObjects.ToArray())
+                if (!go.destroyed && go.transform.parent is null && !go.keptOnLoad) Registry.DestroyNow(go, true);
+            sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
+        }
+
+        internal static void ResetForHost() { loadPending = false; sceneLoaded = null; }
     }
 }
