@@ -1065,6 +1065,8 @@ namespace RtsPrototype
                 panel.width - 48f, 42f), victoryTitle, titleStyle);
             GUI.Label(new Rect(panel.x + 24f, panel.y + 62f,
                 panel.width - 48f, 30f), match.EndReason, actionTitleStyle);
+            // BuildWorld adds the summary controller after Initialize, so it is found here.
+            if (matchSummary == null) matchSummary = FindAnyObjectByType<MatchSummaryController>();
             MatchSummaryData summary = matchSummary != null ? matchSummary.Summary : null;
             // ElapsedSeconds 125.7 gives 2 and 5, shown as 02:05. A match over 99 minutes shows
             // three minute digits.

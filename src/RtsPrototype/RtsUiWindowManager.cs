@@ -224,10 +224,10 @@ namespace RtsPrototype
 
         public static void SetVisible(string key, bool value)
         {
-            // The requested value is passed as the default, so an unset key counts as already
-            // matching and nothing is written or animated. While a slide is running the call
-            // always proceeds and restarts the slide from the current time.
-            if (TargetVisible(key, value) == value && !slideStates.ContainsKey(key)) return;
+            // The opposite of the requested value is passed as the default, so an unset key is
+            // always written: the readers' defaults differ (help is hidden unless set). While a
+            // slide is running the call always proceeds and restarts the slide from the current time.
+            if (TargetVisible(key, !value) == value && !slideStates.ContainsKey(key)) return;
             PlayerPrefs.SetInt("RTS.UI.Visible." + key, value ? 1 : 0);
             slideStates[key] = new SlideState { startTime = Time.unscaledTime, opening = value };
             PlayerPrefs.Save();
