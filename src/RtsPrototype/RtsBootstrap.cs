@@ -51,7 +51,7 @@ namespace RtsPrototype
         /// which keeps a scene-authored copy instead of adding a duplicate.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
-        private static void CreateRuntime()
+        internal static void CreateRuntime()
         {
             // FindAnyObjectByType ignores inactive objects by default, so a disabled copy in the
             // scene does not block creation of a second one.

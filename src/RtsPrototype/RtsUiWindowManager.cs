@@ -78,25 +78,25 @@ namespace RtsPrototype
 
         bool surrenderConfirmV164;
 
-        GUIStyle titleStyle;
-        GUIStyle smallStyle;
+        internal GUIStyle titleStyle;
+        internal GUIStyle smallStyle;
         GUIStyle sectionStyle;
         GUIStyle goldWindowStyle;
-        GUIStyle goldButtonStyle;
+        internal GUIStyle goldButtonStyle;
         GUIStyle tabStyle;
-        GUIStyle selectedTabStyle;
+        internal GUIStyle selectedTabStyle;
         GUIStyle blackLabelStyle;
         GUIStyle parchmentLabelStyle;
-        GUIStyle parchmentToggleStyle;
+        internal GUIStyle parchmentToggleStyle;
         GUIStyle valueLabelStyle;
         Texture2D goldWindowTexture;
         Texture2D goldButtonTexture;
         Texture2D goldButtonHoverTexture;
         Texture2D tabTexture;
         Texture2D tabSelectedTexture;
-        Texture2D parchmentWindowTexture;
+        internal Texture2D parchmentWindowTexture;
         Texture2D parchmentBodyTexture;
-        Texture2D parchmentHeaderTexture;
+        internal Texture2D parchmentHeaderTexture;
         /// <summary>
         /// Also used as the side length of the bottom-right resize grip in HandleWindow.
         /// </summary>
@@ -1066,7 +1066,7 @@ namespace RtsPrototype
         /// <summary>
         /// Draws a section heading and moves y 30 px down past it.
         /// </summary>
-        void Section(string text, ref float y, float width)
+        internal void Section(string text, ref float y, float width)
         {
             DrawOutlinedLabel(new Rect(14f, y, width - 28f, 26f), text, sectionStyle, new Color(0.23f, 0.105f, 0.02f, 1f), new Color(1f, 0.93f, 0.72f, 1f));
             y += 30f;
@@ -1101,7 +1101,7 @@ namespace RtsPrototype
         }
 
 
-        void DrawBuddhistFrame(Rect r)
+        internal void DrawBuddhistFrame(Rect r)
         {
             // Layers are drawn from largest to smallest, so each smaller rect covers the middle of
             // the one before it and only a ring of each colour shows.
@@ -1137,7 +1137,7 @@ namespace RtsPrototype
         /// Draws four solid strips along the inside edge of rect; the previous GUI.color is
         /// restored afterwards.
         /// </summary>
-        static void DrawBorder(Rect rect, float thickness, Color color)
+        internal static void DrawBorder(Rect rect, float thickness, Color color)
         {
             Color oldColor = GUI.color;
             GUI.color = color;
@@ -1152,7 +1152,7 @@ namespace RtsPrototype
         /// Draws the text eight times at one-pixel offsets in the outline colour, then once on top
         /// in the text colour: nine labels per call. A new GUIStyle is built on every call.
         /// </summary>
-        static void DrawOutlinedLabel(Rect rect, string text, GUIStyle baseStyle, Color textColor, Color outlineColor)
+        internal static void DrawOutlinedLabel(Rect rect, string text, GUIStyle baseStyle, Color textColor, Color outlineColor)
         {
             GUIStyle outlineStyle = new GUIStyle(baseStyle);
             outlineStyle.normal.textColor = outlineColor;
@@ -1180,7 +1180,7 @@ namespace RtsPrototype
             return t;
         }
 
-        void EnsureStyles()
+        internal void EnsureStyles()
         {
             // Styles are built lazily on the first OnGUI because GUI.skin can only be read inside
             // OnGUI; titleStyle serves as the already-built flag.

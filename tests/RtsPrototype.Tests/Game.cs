@@ -58,6 +58,14 @@ namespace RtsPrototype.Tests
             Click(c.Rect.center.x, c.Rect.center.y);
         }
 
+        /// <summary>From the main menu: presses each choice, BẮT ĐẦU TRẬN, then KHỞI BINH on the faction picker.</summary>
+        public static void StartMatch(params string[] menuChoices)
+        {
+            foreach (var choice in menuChoices) Press(choice);
+            Press("BẮT ĐẦU TRẬN"); Wait(2);
+            Press("KHỞI BINH"); Wait(10);
+        }
+
         public static bool Logged(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
 
         public static IEnumerable<GameObject> Objects(string name) => Headless.Objects.Where(o => o != null && o.activeInHierarchy && o.name.Contains(name));
