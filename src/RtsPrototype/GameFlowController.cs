@@ -122,6 +122,8 @@ namespace RtsPrototype
             RtsUiWindowManager.PrepareForMainMenuTransition();
             IsStarted = false; IsPaused = false; GameSpeed = 1f; Time.timeScale = 1f;
             Debug.Log("[GameFlow] RETURN TO MAIN MENU • difficulty=" + Difficulty + " • scenario=" + SelectedScenario);
+            // The faction picked on CHỌN THẾ LỰC lives in slot 0; the rebuilt runtime loads the setup.
+            RtsMatchSetup.Save();
             Reload(false);
         }
 

@@ -48,7 +48,9 @@ namespace RtsPrototype.Tests
         public void J6_EscMainMenuReturnsToTheMenuAndTheNextStartKeepsTheSetup()
         {
             Game.Boot();
-            Game.StartMatch("Đánh Tập", "Three Banners", "Easy");
+            Game.Press("Đánh Tập"); Game.Press("Three Banners"); Game.Press("Easy");
+            Game.Press("BẮT ĐẦU TRẬN"); Game.Wait(2);
+            Game.Press("THỤC HÁN"); Game.Press("KHỞI BINH"); Game.Wait(10);
             Game.Key(KeyCode.Escape);
             Assert.True(Game.Shows("CÀI ĐẶT TRÒ CHƠI"));
             Assert.True(Flow.IsPaused);
@@ -62,6 +64,7 @@ namespace RtsPrototype.Tests
             Game.StartMatch();
             Assert.Single(Game.Objects("Player Town Center"));
             Assert.Equal(RtsDifficulty.Easy, Flow.Difficulty);
+            Assert.Equal(RtsFaction.Shu, FactionController.Instance.CurrentFaction);
         }
 
         [Fact]
