@@ -37,7 +37,8 @@ namespace RtsPrototype.Tests
             Assert.True(Game.Logged("[MatchLifecycle] KHỞI BINH confirmed"));
             Assert.Single(Game.Objects("Player Town Center"));
             Assert.Single(Game.Objects("Enemy Stronghold"));
-            Assert.Equal(RtsMatchSetup.StartingUnits, PlayerUnits);
+            Assert.NotNull(Object.FindAnyObjectByType<RtsHero>());
+            Assert.Equal(RtsMatchSetup.StartingUnits + 1, PlayerUnits);
             var economy = Object.FindAnyObjectByType<PlayerEconomy>();
             Assert.Contains(Headless.Controls, c => c.Rect.y < 70 && c.Text == FactionController.Instance.FactionName);
             Assert.Contains(Headless.Controls, c => c.Rect.y < 70 && c.Text == economy.Food.ToString());
