@@ -429,10 +429,14 @@ namespace UnityEngine
         public static string streamingAssetsPath { get; internal set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static bool isEditor => false;
         public static bool isPlaying => true;
+        public static string unityVersion => "headless";
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
         public static void Quit() { quitRequested = true; }
         public static bool CanStreamedLevelBeLoaded(string levelName) => false;
     }
+
+    public enum RuntimePlatform { OSXPlayer, WindowsPlayer, LinuxPlayer }
 
     public static class Screen
     {
