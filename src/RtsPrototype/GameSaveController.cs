@@ -26,6 +26,10 @@ namespace RtsPrototype
         int nextSlot = 1;
 
         public string Status { get; private set; } = "Sẵn sàng";
+        /// <summary>
+        /// The file of the last save or autosave that was written.
+        /// </summary>
+        public string LastSavePath { get; private set; }
 
         public void Initialize(RtsBootstrap worldBootstrap) { bootstrap = worldBootstrap; }
 
@@ -39,10 +43,12 @@ namespace RtsPrototype
             nextSlot = nextSlot % AutosaveSlots + 1;
         }
 
-        public void Save()
+        public bool Save()
         {
-            if (!MatchRunning()) { Status = "Chưa có trận đang chạy để lưu"; return; }
-            if (Write(SaveFileName)) Status = "Đã lưu game • " + System.DateTime.Now.ToString("HH:mm:ss");
+            if (!MatchRunning()) { Status = "Chưa có trận đang chạy để lưu"; return false; }
+            if (!Write(SaveFileName)) return false;
+            Status = "Đã lưu game • " + System.DateTime.Now.ToString("HH:mm:ss");
+            return true;
         }
 
         public void LoadLatestAutosave()
@@ -90,6 +96,7 @@ namespace RtsPrototype
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, JsonUtility.ToJson(bootstrap.CaptureSaveData()));
                 Debug.Log("[Save] wrote " + path);
+                LastSavePath = path;
                 return true;
             }
             catch (System.Exception exception)
