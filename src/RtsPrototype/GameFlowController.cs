@@ -182,7 +182,7 @@ namespace RtsPrototype
             GUI.DrawTexture(new Rect(0f, 0f, panel.width, panel.height), ui.parchmentWindowTexture, ScaleMode.StretchToFill);
             GUI.DrawTexture(new Rect(18f, 12f, panel.width - 36f, 64f), ui.parchmentHeaderTexture, ScaleMode.StretchToFill);
             RtsUiWindowManager.DrawOutlinedLabel(new Rect(30f, 18f, panel.width - 60f, 36f), "TAM QUỐC • THIẾT LẬP TRẬN ĐẤU", ui.titleStyle, Ink, Paper);
-            RtsUiWindowManager.DrawOutlinedLabel(new Rect(32f, 50f, panel.width - 64f, 20f), "JalreBex Game Three KingDoms  •  " + CampaignProgressionController.Instance?.Status, ui.smallStyle, Ink, Paper);
+            RtsUiWindowManager.DrawOutlinedLabel(new Rect(32f, 50f, panel.width - 64f, 20f), CampaignProgressionController.Instance?.Status, ui.smallStyle, Ink, Paper);
 
             float w = 500f, y = 0f;
             GUI.BeginGroup(new Rect(24f, 88f, w, panel.height - 100f));

@@ -61,7 +61,11 @@ static class Program
                 Click(hit.Rect.center.x, hit.Rect.center.y, 0);
                 break;
             case "screen":
+                // Text drawn several times a pixel apart (the game's outline and shadow passes) is printed once.
+                var shown = new System.Collections.Generic.List<GuiHost.Drawn>();
                 foreach (var c in Headless.Controls.OrderBy(c => c.Rect.y).ThenBy(c => c.Rect.x))
+                    if (!shown.Any(p => p.Kind == c.Kind && p.Text == c.Text && Math.Abs(p.Rect.x - c.Rect.x) <= 3 && Math.Abs(p.Rect.y - c.Rect.y) <= 3)) shown.Add(c);
+                foreach (var c in shown)
                     Console.WriteLine($"{c.Kind,-8} ({c.Rect.x:0},{c.Rect.y:0} {c.Rect.width:0}x{c.Rect.height:0}) {Flat(c.Text)}");
                 break;
             case "objects":
