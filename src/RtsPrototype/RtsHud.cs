@@ -1040,9 +1040,6 @@ namespace RtsPrototype
                     match.RestartCurrentMatch();
                 return;
             }
-
-            if (Input.GetKeyDown(KeyCode.F1))
-                RtsUiWindowManager.Toggle("help", false);
         }
 
         /// <summary>
