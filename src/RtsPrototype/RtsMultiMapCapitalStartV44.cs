@@ -31,7 +31,7 @@ namespace RtsPrototype
                 if (r.PlayerOwned != player || r.EnemyOwned == player) graph.SetRegionOwnership(r.Id, player, !player);
             }
             graph.SetActiveRegion(PlayerCapital, false);
-            if (graph.ViewedRegionId != PlayerCapital) graph.ViewRegionV469(PlayerCapital, true);
+            graph.ViewRegionV469(PlayerCapital, true);
             Debug.Log($"[CapitalStart V44] opening context • active={graph.ActiveRegionId} • viewed={graph.ViewedRegionId} • enemyCapitals={enemyCapitals}");
         }
 
