@@ -264,7 +264,7 @@ namespace RtsPrototype
                 if (building == null) continue;
                 if (building.Team == RtsTeam.Player && HorizontalSqr(building.transform.position - legacyPlayerCenter) <= 110.0f * 110.0f)
                     playerObjects += ShiftOnceV61(building.transform, playerOffset, moved);
-                else if (building.Team == RtsTeam.Enemy && HorizontalSqr(building.transform.position - legacyEnemyCenter) <= 110.0f * 110.0f)
+                else if (building.Team == RtsTeam.Enemy && HorizontalSqr(building.transform.position - legacyEnemyCenter) <= 110.0f * 110.0f && building.GetComponent<RtsXiangyangCastleMarkerV1>() == null)
                     enemyObjects += ShiftOnceV61(building.transform, enemyOffset, moved);
             }
 
