@@ -216,7 +216,6 @@ namespace RtsPrototype
             heroArmyController?.RestoreFormation(data.heroArmyFormationType);
             ageProgression.Restore(data.ageLevel);
             victoryConditions.Restore(data.wonderVictorySeconds, data.sacredVictorySeconds);
-            statistics.Restore(data.enemyKills, data.resourcesCollected, data.buildingsConstructed, data.unitsTrained);
             gameFlow.RestoreScenario(data.scenarioId);
             // StartGame runs before the multi-map systems restore and before objects are rebuilt,
             // so the difficulty and peaceful flag are already set when they run.
@@ -366,6 +365,9 @@ namespace RtsPrototype
             // An initial hero is spawned only when none was restored and no respawn timer is still
             // running. A positive timer leaves the respawn to the hero controller.
             if (heroController != null && heroController.ActiveHero == null && data.heroRespawnSeconds <= 0f) heroController.SpawnInitialHero();
+            // After the units are rebuilt, because AwardExperience in RestoreSavedUnit counts a kill
+            // for each Player unit with experience.
+            statistics.Restore(data.enemyKills, data.resourcesCollected, data.buildingsConstructed, data.unitsTrained);
             diplomacy?.Restore(data.diplomacyFreeblades, data.diplomacyCaravan, data.diplomacySteppe, data.diplomacySelectedFaction);
             neutralCamps?.Restore(data.neutralCamps);
             quests?.RestoreFrom(data);
