@@ -9,7 +9,6 @@ namespace RtsPrototype.Tests
     public class SaveTests
     {
         static PlayerEconomy Economy => Object.FindAnyObjectByType<PlayerEconomy>();
-        static EnemyAiController EnemyAi => Object.FindAnyObjectByType<EnemyAiController>();
         static int Units(RtsTeam team) => Object.FindObjectsByType<RtsUnit>().Count(u => u.Team == team && u.Exists);
         static int Buildings(RtsTeam team) => Object.FindObjectsByType<RtsBuilding>().Count(b => b.Team == team && b.IsAlive);
         static (int, int, int, int, int, int, int, int) State() =>
