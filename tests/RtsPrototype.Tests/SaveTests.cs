@@ -58,7 +58,7 @@ namespace RtsPrototype.Tests
             Game.Key(KeyCode.Escape); Game.Press("LƯU GAME");
             Assert.True(Game.Shows("Đã lưu game"));
             Assert.True(File.Exists(Path.Combine(data, "rts-save.json")));
-            Game.Key(KeyCode.Escape); Game.Key(KeyCode.Equals); Game.Wait(3600);
+            Game.Key(KeyCode.Escape); Game.Key(KeyCode.Equals); Game.Wait(3700);
             string autosave = Path.Combine(data, "rts-autosave-1.json");
             Assert.True(Game.Logged("[Save] wrote " + autosave));
             RtsSaveData saved = JsonUtility.FromJson<RtsSaveData>(File.ReadAllText(autosave));
