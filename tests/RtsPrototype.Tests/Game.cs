@@ -29,6 +29,13 @@ namespace RtsPrototype.Tests
 
         public static void Wait(int frames) => Headless.Step(frames);
 
+        /// <summary>Steps frames until the condition holds, at most maxFrames; tells whether it held.</summary>
+        public static bool WaitUntil(Func<bool> condition, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames && !condition(); i++) Headless.Step(1);
+            return condition();
+        }
+
         public static void Key(params KeyCode[] keys)
         {
             foreach (var k in keys) Headless.KeyDown(k);
@@ -65,6 +72,45 @@ namespace RtsPrototype.Tests
             Press("BẮT ĐẦU TRẬN"); Wait(2);
             Press("KHỞI BINH"); Wait(10);
         }
+
+        /// <summary>The GUI point (pixels from the top left) where the main camera shows a world point.</summary>
+        public static Vector2 ScreenOf(Vector3 world)
+        {
+            Vector3 s = Camera.main.WorldToScreenPoint(world);
+            return new Vector2(s.x, Screen.height - s.y);
+        }
+
+        /// <summary>Clicks where the main camera shows the world point.</summary>
+        public static void ClickAt(Vector3 world, int button = 0) { var p = ScreenOf(world); Click(p.x, p.y, button); }
+
+        /// <summary>Clicks with the modifier keys held down.</summary>
+        public static void ClickWith(KeyCode[] held, float x, float y, int button = 0)
+        {
+            foreach (var k in held) Headless.KeyDown(k);
+            Click(x, y, button);
+            foreach (var k in held) Headless.KeyUp(k);
+            Headless.Step(1);
+        }
+
+        /// <summary>Presses the button at (x1, y1), moves to (x2, y2) and lets go there.</summary>
+        public static void Drag(float x1, float y1, float x2, float y2, int button = 0)
+        {
+            Headless.MouseMove(x1, y1); Headless.Step(1);
+            Headless.MouseButton(button, true); Headless.Step(1);
+            Headless.MouseMove(x2, y2); Headless.Step(1);
+            Headless.MouseButton(button, false); Headless.Step(1);
+        }
+
+        /// <summary>Keeps the keys down for the frames.</summary>
+        public static void Hold(int frames, params KeyCode[] keys)
+        {
+            foreach (var k in keys) Headless.KeyDown(k);
+            Headless.Step(frames);
+            foreach (var k in keys) Headless.KeyUp(k);
+            Headless.Step(1);
+        }
+
+        public static void Scroll(float notches) { Headless.Scroll(notches); Headless.Step(1); }
 
         public static bool Logged(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
 

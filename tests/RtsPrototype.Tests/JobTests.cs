@@ -1,0 +1,264 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.AI;
+using Xunit;
+
+namespace RtsPrototype.Tests
+{
+    /// <summary>One test a player job: selection and commands (J11–J15), economy (J20–J22), HUD, panels and camera (J27, J29, J31–J33).</summary>
+    public class JobTests
+    {
+        static RtsSelectionController Selection => Object.FindAnyObjectByType<RtsSelectionController>();
+        static RtsUnit[] Mine(RtsUnitRole role) => Object.FindObjectsByType<RtsUnit>().Where(u => u.Team == RtsTeam.Player && u.IsAlive && u.Role == role).ToArray();
+        static RtsUnit[] Workers => Mine(RtsUnitRole.Worker);
+        static RtsBuilding TownCenter => Object.FindObjectsByType<RtsBuilding>().Single(b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.TownCenter);
+        static Vector3 Pivot => GameObject.Find("Camera Pivot").transform.position;
+
+        /// <summary>A point of open ground near the wanted one: the first thing under the cursor there is the ground, on the
+        /// NavMesh, with no HUD and no GUI button over it.</summary>
+        static Vector3 OpenGround(Vector3 near)
+        {
+            for (int ring = 0; ring < 8; ring++)
+                for (int i = 0; i < Mathf.Max(1, ring * 8); i++)
+                {
+                    float angle = i * Mathf.PI * 2f / Mathf.Max(1, ring * 8);
+                    Vector3 p = near + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ring * 2f;
+                    Vector2 gui = Game.ScreenOf(p);
+                    Vector3 screen = new Vector3(gui.x, Screen.height - gui.y, 0f);
+                    if (gui.x < 40f || gui.x > Screen.width - 40f || gui.y < 40f || gui.y > Screen.height - 40f) continue;
+                    if (RtsHud.IsScreenPointInside(screen) || RtsMinimap.IsScreenPointInside(screen)) continue;
+                    if (Headless.Controls.Any(c => c.Kind == "Button" && c.Rect.Contains(gui))) continue;
+                    var hits = Physics.RaycastAll(Camera.main.ScreenPointToRay(screen), 500f).OrderBy(h => h.distance).ToArray();
+                    if (hits.Length == 0 || hits[0].point.y > 0.05f) continue;
+                    var c0 = hits[0].collider;
+                    if (c0.GetComponentInParent<RtsBuilding>() != null || c0.GetComponentInParent<RtsUnit>() != null || c0.GetComponentInParent<ResourceNode>() != null) continue;
+                    if (!NavMesh.SamplePosition(hits[0].point, out NavMeshHit nav, 0.5f, NavMesh.AllAreas)) continue;
+                    return hits[0].point;
+                }
+            throw new Xunit.Sdk.XunitException("no open ground near " + near);
+        }
+
+        /// <summary>Drags a screen box around the workers of the opening view (the hero stands among them).</summary>
+        static void DragAroundWorkers(params KeyCode[] held)
+        {
+            var points = Workers.Select(w => Game.ScreenOf(w.transform.position)).ToArray();
+            foreach (var k in held) Headless.KeyDown(k);
+            Game.Drag(points.Min(p => p.x) - 8f, points.Min(p => p.y) - 8f, points.Max(p => p.x) + 8f, points.Max(p => p.y) + 8f);
+            foreach (var k in held) Headless.KeyUp(k);
+            Game.Wait(1);
+        }
+
+        static void ClickOn(RtsUnit unit, params KeyCode[] held)
+        {
+            Vector2 p = Game.ScreenOf(unit.transform.position);
+            Game.ClickWith(held, p.x, p.y);
+        }
+
+        [Fact]
+        public void J11_ClickBoxShiftDoubleAndCtrlClickSelect()
+        {
+            Game.Boot(); Game.StartMatch();
+            var selection = Selection;
+            var worker = Workers[0];
+            var hero = Object.FindAnyObjectByType<RtsHero>().GetComponent<RtsUnit>();
+            ClickOn(worker);
+            Assert.Equal(new[] { worker }, selection.SelectedUnits);
+
+            DragAroundWorkers();
+            Assert.Equal(Workers.Append(hero).OrderBy(u => u.GetInstanceID()), selection.SelectedUnits.OrderBy(u => u.GetInstanceID()));
+            Game.Wait(20);
+            ClickOn(hero, KeyCode.LeftShift);
+            Assert.Equal(12, selection.SelectedCount);
+            Assert.DoesNotContain(hero, selection.SelectedUnits);
+
+            Game.Wait(20);
+            ClickOn(hero);
+            Assert.Equal(new[] { hero }, selection.SelectedUnits);
+            ClickOn(worker); ClickOn(worker);
+            Assert.Equal(12, selection.SelectedCount);
+            Assert.DoesNotContain(hero, selection.SelectedUnits);
+
+            Game.Wait(20);
+            ClickOn(hero);
+            Game.Wait(20);
+            ClickOn(Workers[3], KeyCode.LeftControl);
+            Assert.Equal(12, selection.SelectedCount);
+            Assert.DoesNotContain(hero, selection.SelectedUnits);
+        }
+
+        [Fact]
+        public void J12_CtrlDigitAssignsAGroupAndTheDigitRecallsIt()
+        {
+            Game.Boot(); Game.StartMatch();
+            DragAroundWorkers(KeyCode.LeftControl);
+            Assert.Equal(12, Selection.SelectedCount);
+            Game.Key(KeyCode.LeftControl, KeyCode.Alpha1);
+            Assert.Contains(Headless.Controls, c => c.Kind == "Button" && c.Text == "1\n12");
+            ClickOn(Workers[0]);
+            Assert.Equal(1, Selection.SelectedCount);
+            Game.Key(KeyCode.Alpha1);
+            Assert.Equal(12, Selection.SelectedCount);
+        }
+
+        [Fact]
+        public void J13_RightClickOnGroundMovesTheSelection()
+        {
+            Game.Boot(); Game.StartMatch();
+            var hero = Object.FindAnyObjectByType<RtsHero>().GetComponent<RtsUnit>();
+            Game.ClickAt(hero.transform.position);
+            Vector3 target = OpenGround(hero.transform.position + new Vector3(-14f, 0f, -8f));
+            float before = Vector3.Distance(hero.transform.position, target);
+            Game.ClickAt(target, 1);
+            Game.Wait(60);
+            Assert.True(Vector3.Distance(hero.transform.position, target) < before - 2f, "hero at " + hero.transform.position + ", target " + target);
+        }
+
+        [Fact]
+        public void J14_YTrainsAnArcherThatAttackMovesWithAThenClick()
+        {
+            Game.Boot(); Game.StartMatch();
+            Game.Key(KeyCode.Y); Game.Key(KeyCode.Equals);
+            Assert.True(Game.WaitUntil(() => Mine(RtsUnitRole.Archer).Length == 1, 300), "no archer trained");
+            var archer = Mine(RtsUnitRole.Archer).Single();
+            Game.Hold(15, KeyCode.W);
+            Vector2 at = Game.ScreenOf(archer.transform.position);
+            Game.Drag(at.x - 14f, at.y - 30f, at.x + 14f, at.y + 6f);
+            Assert.True(Selection.SelectedUnits.Contains(archer), "archer at " + archer.transform.position + " screen " + at);
+            Vector3 target = OpenGround(archer.transform.position + new Vector3(-12f, 0f, -8f));
+            float before = Vector3.Distance(archer.transform.position, target);
+            Game.Key(KeyCode.A);
+            Game.ClickAt(target);
+            Assert.True(Game.Logged("Grid attack-move issued") || Selection.TacticalStatus.Contains("attack-move issued"), Selection.TacticalStatus);
+            Game.Wait(30);
+            Assert.True(Vector3.Distance(archer.transform.position, target) < before - 1f, "archer at " + archer.transform.position + ", target " + target);
+        }
+
+        [Fact]
+        public void J15_AWorkerSentToBerriesGathersFood()
+        {
+            Game.Boot(); Game.StartMatch();
+            var economy = Object.FindAnyObjectByType<PlayerEconomy>();
+            int food = economy.Food;
+            var worker = Workers[0];
+            ClickOn(worker);
+            Game.Hold(20, KeyCode.W);
+            Game.ClickAt(Game.Objects("Berry Grove West").Single().transform.position, 1);
+            Game.Key(KeyCode.Equals);
+            Assert.True(Game.WaitUntil(() => economy.Food > food, 600), "food " + economy.Food + ", worker " + worker.CurrentCommandName);
+        }
+
+        [Fact]
+        public void J20_BOpensTheBuildMenuAndAHouseIsPlacedOnTheGround()
+        {
+            Game.Boot(); Game.StartMatch();
+            Game.ClickAt(Workers[0].transform.position);
+            Game.Key(KeyCode.B);
+            Assert.True(WorkerBuildMenuOverlay.IsOpen);
+            Game.Press("NHÀ DÂN");
+            Game.ClickAt(OpenGround(TownCenter.transform.position + new Vector3(-14f, 0f, -10f)));
+            Game.Wait(2);
+            Assert.True(Game.Logged("House construction started") || Game.Shows("House construction started"));
+            Assert.Contains(Object.FindObjectsByType<RtsBuilding>(), b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.House && b.IsUnderConstruction);
+        }
+
+        [Fact]
+        public void J21_TrainingKeysQueueAtTheTownCenterAndTheUnitsAppear()
+        {
+            Game.Boot(); Game.StartMatch();
+            Game.ClickAt(TownCenter.transform.position);
+            Game.Key(KeyCode.N); Game.Key(KeyCode.Y); Game.Key(KeyCode.T); Game.Key(KeyCode.F2);
+            Game.Wait(1);
+            Assert.True(Game.Shows("HÀNG CHỜ 4"), string.Join(" | ", Headless.Controls.Where(c => c.Text != null && c.Text.Contains("HÀNG")).Select(c => c.Text)));
+            Game.Wait(250);
+            Assert.Equal(13, Workers.Length);
+        }
+
+        [Fact]
+        public void J22_RThenTheTownCenterThenGroundSetsTheRallyPoint()
+        {
+            Game.Boot(); Game.StartMatch();
+            var tc = TownCenter;
+            Game.Key(KeyCode.R);
+            Game.ClickAt(tc.transform.position);
+            Vector3 flag = OpenGround(tc.transform.position + new Vector3(12f, 0f, -10f));
+            Game.ClickAt(flag);
+            Assert.True(tc.HasRallyPoint);
+            Assert.True(Vector3.Distance(tc.RallyPoint, flag) < 1f, "rally " + tc.RallyPoint + ", clicked " + flag);
+            Assert.True(Game.Shows("CỜ ĐÃ ĐẶT"));
+        }
+
+        [Fact]
+        public void J27_BottomPanelTabsSwitchTheContent()
+        {
+            Game.Boot(); Game.StartMatch();
+            Game.Press("QUÂN ĐỘI");
+            Assert.True(Game.Shows("Tổng quân: "));
+            Game.Press("KINH TẾ");
+            Assert.True(Game.Shows("LƯƠNG 550"));
+            Assert.False(Game.Shows("Tổng quân: "));
+            Game.Press("NHIỆM VỤ");
+            Assert.True(Game.Shows("NHIỆM VỤ / CHIẾN DỊCH"));
+            Assert.False(Game.Shows("LƯƠNG 550"));
+        }
+
+        [Fact]
+        public void J29_AMinimapClickMovesTheCameraAndPhongThuResizeIt()
+        {
+            Game.Boot(); Game.StartMatch();
+            Rect map = RtsMinimap.GetGuiRectForHudV131();
+            Vector3 before = Pivot;
+            Game.Click(map.x + map.width * 0.8f, map.y + map.height * 0.2f);
+            Assert.True(Pivot.x > before.x + 20f && Pivot.z > before.z + 20f, "camera at " + Pivot + ", was " + before);
+            Game.Press("PHÓNG");
+            Assert.True(Game.Shows("MAP x2"));
+            Assert.True(RtsMinimap.GetGuiRectForHudV131().width > map.width);
+            map = RtsMinimap.GetGuiRectForHudV131();
+            var thu = Headless.Controls.Last(c => c.Kind == "Button" && c.Text == "THU" && c.Rect.x == map.x).Rect;
+            Game.Click(thu.center.x, thu.center.y);
+            Assert.True(Game.Shows("MAP x1"));
+        }
+
+        [Fact]
+        public void J31_KeysMoveTheCameraTheWheelZoomsAndHomeReturns()
+        {
+            Game.Boot(); Game.StartMatch();
+            Vector3 home = Pivot;
+            Game.Hold(20, KeyCode.W);
+            Assert.True(Pivot.z > home.z + 8f, "camera at " + Pivot);
+            Game.Hold(20, KeyCode.RightArrow);
+            Assert.True(Pivot.x > home.x + 8f, "camera at " + Pivot);
+            float height = Camera.main.transform.position.y;
+            Game.Scroll(3);
+            Assert.Equal(height - 7.5f, Camera.main.transform.position.y, 1);
+            Game.Key(KeyCode.Home);
+            Assert.True(Vector3.Distance(Pivot, home) < 0.5f, "camera at " + Pivot + ", home " + home);
+        }
+
+        [Fact]
+        public void J32_DockButtonsToggleTheirPanelsAndZHidesTheMinimap()
+        {
+            Game.Boot(); Game.StartMatch();
+            Assert.False(Game.Shows("Kế gần nhất: "));
+            var dockButton = Headless.Controls.Single(c => c.Kind == "Button" && c.Text == "strategy").Rect;
+            Game.Click(dockButton.center.x, dockButton.center.y);
+            Assert.True(RtsUiWindowManager.IsVisible("strategem"));
+            Assert.True(Game.Shows("Kế gần nhất: "));
+
+            Assert.True(Game.Shows("PHÓNG"));
+            Game.Key(KeyCode.Z);
+            Assert.True(RtsQPanelSettingsV1.Instance.MinimapHidden);
+            Assert.False(Game.Shows("PHÓNG"));
+        }
+
+        [Fact]
+        public void J33_AnTinHidesTheEventFeedAndHienThongBaoBringsItBack()
+        {
+            Game.Boot(); Game.StartMatch();
+            Assert.True(Game.Shows("› Chọn thế lực"));
+            Game.Press("ẨN TIN");
+            Assert.False(Game.Shows("› Chọn thế lực"));
+            Game.Press("HIỆN THÔNG BÁO");
+            Assert.True(Game.Shows("› Chọn thế lực"));
+        }
+    }
+}
