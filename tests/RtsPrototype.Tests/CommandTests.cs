@@ -1,0 +1,163 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace RtsPrototype.Tests
+{
+    /// <summary>One test a player job: commands (J16–J19), building actions and economy (J23–J25), panels (J28, J30),
+    /// settings, sound and day/night (J7, J34).</summary>
+    public class CommandTests
+    {
+        static RtsSelectionController Selection => Object.FindAnyObjectByType<RtsSelectionController>();
+        static RtsUnit[] Mine => Object.FindObjectsByType<RtsUnit>().Where(u => u.Team == RtsTeam.Player && u.IsAlive).ToArray();
+        static RtsBuilding TownCenter => Object.FindObjectsByType<RtsBuilding>().Single(b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.TownCenter);
+
+        /// <summary>Drags a screen box around the player's opening units (workers and hero).</summary>
+        static void SelectOpeningUnits() => SelectBox(Mine);
+
+        /// <summary>Drags a screen box around the units.</summary>
+        static void SelectBox(RtsUnit[] units)
+        {
+            var points = units.Select(u => Game.ScreenOf(u.transform.position)).ToArray();
+            Game.Drag(points.Min(p => p.x) - 8f, points.Min(p => p.y) - 8f, points.Max(p => p.x) + 8f, points.Max(p => p.y) + 8f);
+            Game.Wait(1);
+        }
+
+        /// <summary>Clicks the button of the left context panel that shows exactly the text.</summary>
+        static void PressLeft(string text) => PressWhere(text, r => r.x < 480f);
+
+        /// <summary>Clicks the first button drawn that shows the text (or starts with it) where the rect holds.</summary>
+        static void PressWhere(string text, System.Func<Rect, bool> where)
+        {
+            var c = Headless.Controls.First(d => d.Kind == "Button" && d.Text != null && (d.Text == text || d.Text.StartsWith(text + " ")) && where(d.Rect));
+            Game.Click(c.Rect.center.x, c.Rect.center.y);
+        }
+
+        [Fact]
+        public void J16_StopStancesPatrolAndGuardByKeysAndPanel()
+        {
+            Game.Boot(); Game.StartMatch();
+            SelectOpeningUnits();
+            Assert.Equal(Mine.Length, Selection.SelectedCount);
+            RtsCombatStance Stance() => Selection.SelectedUnits.Select(u => u.Stance).Distinct().Single();
+            Game.Key(KeyCode.V); Assert.Equal(RtsCombatStance.HoldGround, Stance());
+            Game.Key(KeyCode.X); Assert.Equal(RtsCombatStance.Defensive, Stance());
+            Game.Key(KeyCode.Z); Assert.Equal(RtsCombatStance.NoAttack, Stance());
+            Game.Key(KeyCode.G); Assert.Equal(RtsCombatStance.Aggressive, Stance());
+            PressLeft("GIỮ VỊ TRÍ"); Assert.Equal(RtsCombatStance.HoldGround, Stance());
+
+            Headless.MouseMove(1100f, 600f);
+            Game.Key(KeyCode.D); Game.ClickAt(TownCenter.transform.position + new Vector3(14f, 0f, 4f));
+            Assert.All(Selection.SelectedUnits, u => Assert.Equal("Patrol", u.CurrentCommandName));
+            Game.Key(KeyCode.S);
+            Assert.DoesNotContain(Selection.SelectedUnits, u => u.CurrentCommandName == "Patrol");
+            Game.Key(KeyCode.F3); Game.ClickAt(TownCenter.transform.position);
+            Assert.All(Selection.SelectedUnits, u => Assert.Equal("Guard", u.CurrentCommandName));
+            PressLeft("DỪNG");
+            Assert.DoesNotContain(Selection.SelectedUnits, u => u.CurrentCommandName == "Guard");
+        }
+
+        [Fact]
+        public void J17_DigitsAndPanelButtonsSetTheFormation()
+        {
+            Game.Boot(); Game.StartMatch();
+            SelectOpeningUnits();
+            Headless.MouseMove(1100f, 600f);
+            Game.Key(KeyCode.Alpha8); Assert.Equal("Wedge", Selection.FormationStatus);
+            Game.Key(KeyCode.Alpha7); Assert.Equal("Line", Selection.FormationStatus);
+            Game.Key(KeyCode.Alpha6); Assert.Equal("Grid", Selection.FormationStatus);
+            PressLeft("ĐỘI HÌNH HÀNG"); Assert.Equal("Line", Selection.FormationStatus);
+            PressLeft("ĐỘI HÌNH LƯỚI"); Assert.Equal("Grid", Selection.FormationStatus);
+        }
+
+        [Fact]
+        public void J18_VolleyBattleCryAndTownBell()
+        {
+            Game.Boot(); Game.StartMatch();
+            var abilities = Object.FindAnyObjectByType<UnitAbilityController>();
+            Game.Key(KeyCode.T); Game.Key(KeyCode.Y); Game.Key(KeyCode.Equals);
+            Assert.True(Game.WaitUntil(() => Mine.Any(u => u.Role == RtsUnitRole.Archer), 600), "no archer trained");
+            Game.Hold(20, KeyCode.W);
+            SelectBox(Mine.Where(u => u.Role == RtsUnitRole.Archer || u.Role == RtsUnitRole.Swordsman).ToArray());
+            Headless.MouseMove(1100f, 600f);
+            Game.Key(KeyCode.F6);
+            Assert.StartsWith("Arrow Volley hit", abilities.Status);
+            Assert.True(abilities.VolleyCooldown > 0);
+            Game.Key(KeyCode.F7);
+            Assert.Equal("Battle Cry boosts 1 units for 10s", abilities.Status);
+            Game.Key(KeyCode.LeftShift, KeyCode.B);
+            Assert.Equal("Town Bell: 12 workers gain armor and retreat for 15s", abilities.Status);
+            Assert.True(abilities.TownBellCooldown > 0);
+        }
+
+        [Fact]
+        public void J19_RightClickGarrisonsAndASelectedTownCenterTakesARallyByClick()
+        {
+            Game.Boot(); Game.StartMatch();
+            var tc = TownCenter;
+            var worker = Mine.First(u => u.Role == RtsUnitRole.Worker);
+            Game.ClickAt(worker.transform.position);
+            Assert.Equal(new[] { worker }, Selection.SelectedUnits);
+            Game.ClickAt(tc.transform.position, 1);
+            Assert.True(worker.IsGarrisoned);
+            Assert.Equal(1, tc.GarrisonedCount);
+            Assert.Same(tc, Selection.SelectedBuilding);
+
+            Game.ClickAt(tc.transform.position + new Vector3(14f, 0f, 4f), 1);
+            Assert.Equal("TownCenter rally: ground", Selection.TacticalStatus);
+            Assert.Equal("GROUND", tc.RallyStatus);
+        }
+
+        [Fact]
+        public void J23_HoverKeysUpgradeSellAndCycleATowerTarget()
+        {
+            Game.Boot(); Game.StartMatch();
+            var economy = Object.FindAnyObjectByType<PlayerEconomy>();
+            var buildings = Object.FindObjectsByType<RtsBuilding>().Where(b => b.Team == RtsTeam.Player).ToArray();
+            var tc = TownCenter;
+            var house = buildings.Single(b => b.name == "Player • Dân Cư Bắc");
+            var tower = buildings.Single(b => b.name == "Player • Hầu Đài Bắc");
+            void Hover(RtsBuilding b) { var p = Game.ScreenOf(b.transform.position); Headless.MouseMove(p.x, p.y); Game.Wait(1); }
+
+            Hover(tc); Game.Key(KeyCode.L);
+            Assert.Equal(1, tc.UpgradeLevel);
+            int wood = economy.Wood;
+            Hover(house); Game.Key(KeyCode.X);
+            Assert.False(house);
+            Assert.Equal(wood + 50, economy.Wood);
+            string mode = tower.TowerTargetingMode;
+            Hover(tower); Game.Key(KeyCode.F11);
+            Assert.NotEqual(mode, tower.TowerTargetingMode);
+        }
+
+        [Fact]
+        public void J24_MarketTradesResearchAndAgeAdvance()
+        {
+            Game.Boot(); Game.StartMatch("Lương / Gỗ / Vàng", "Lương / Gỗ / Vàng");
+            var economy = Object.FindAnyObjectByType<PlayerEconomy>();
+            var age = AgeProgressionController.Instance;
+            var tech = TechnologyController.Instance;
+            Headless.MouseMove(1100f, 600f);
+            var before = (economy.Food, economy.Wood, economy.Gold);
+            Game.Key(KeyCode.LeftControl, KeyCode.Z);
+            Game.Key(KeyCode.Comma);
+            Assert.Equal((before.Food - 100, before.Wood - 100, before.Gold + 50 + 60), (economy.Food, economy.Wood, economy.Gold));
+            Game.Key(KeyCode.PageUp);
+            Assert.Equal(2, age.AgeLevel);
+
+            SelectBox(Mine.Where(u => u.Role == RtsUnitRole.Worker).ToArray());
+            Game.Key(KeyCode.B); Game.Key(KeyCode.BackQuote);
+            Game.ClickAt(TownCenter.transform.position + new Vector3(-12f, 0f, -4f));
+            var smithy = Object.FindObjectsByType<RtsBuilding>().Single(b => b.Type == RtsBuildingType.Blacksmith);
+            Game.Key(KeyCode.Equals);
+            Assert.True(Game.WaitUntil(() => !smithy.IsUnderConstruction, 1200), "the Blacksmith is not built");
+            Game.Key(KeyCode.U); Game.Key(KeyCode.I); Game.Key(KeyCode.J);
+            Game.Key(KeyCode.LeftShift, KeyCode.U);
+            Assert.Equal((1, 1, 1, true), (tech.AttackLevel, tech.HealthLevel, tech.ArmorLevel, tech.MeleeDoctrine));
+
+            PressWhere("CÔNG NGHỆ", r => r.y > 800f);
+            PressWhere("LÊN ĐỜI", r => r.y > 800f);
+            Assert.Equal(3, age.AgeLevel);
+        }
+    }
+}
