@@ -750,7 +750,7 @@ namespace RtsPrototype
         {
             switch (settingsTab)
             {
-                case 0: return 610f;
+                case 0: return 660f;
                 case 1: return 330f;
                 case 2: return 430f;
                 default: return 1580f;

@@ -159,5 +159,42 @@ namespace RtsPrototype.Tests
             PressWhere("LÊN ĐỜI", r => r.y > 800f);
             Assert.Equal(3, age.AgeLevel);
         }
+
+        [Fact]
+        public void J25_TabSelectsAnIdleWorkerBackslashesToggleAutomationAndTheSettingsToggleAutoGather()
+        {
+            Game.Boot(); Game.StartMatch();
+            var map = Object.FindAnyObjectByType<StrategicMapController>();
+            Headless.MouseMove(1100f, 600f);
+            Game.Key(KeyCode.Tab);
+            Assert.Equal(RtsUnitRole.Worker, Assert.Single(Selection.SelectedUnits).Role);
+            Assert.Equal("Selected idle Worker", map.Status);
+            Game.Key(KeyCode.Backslash);
+            Assert.True(map.AutoBuildEnabled);
+            Game.Key(KeyCode.LeftShift, KeyCode.Backslash);
+            Assert.True(map.AutoProductionEnabled);
+            bool auto = RtsUnit.DefaultAutoResourceGatherEnabled;
+            PressWhere("SET", r => r.y < 60f);
+            Headless.MouseMove(900f, 600f); Game.Scroll(-10f);
+            Game.Press("Tự tìm node tài nguyên tiếp theo");
+            Assert.NotEqual(auto, RtsUnit.DefaultAutoResourceGatherEnabled);
+        }
+
+        [Fact]
+        public void J7_EscSettingsTabsAndTheDayNightOptionIsSavedAndApplied()
+        {
+            Game.Boot(); Game.StartMatch();
+            Game.Key(KeyCode.Escape);
+            Assert.True(Game.Shows("CÀI ĐẶT TRÒ CHƠI"));
+            Game.Press("ÂM THANH"); Assert.True(Game.Shows("NHẠC NỀN TAM QUỐC"));
+            Game.Press("HÌNH ẢNH"); Assert.True(Game.Shows("CHẤT LƯỢNG HÌNH ẢNH"));
+            Game.Press("NÂNG CAO"); Assert.True(Game.Shows("CẢNH BÁO THÔNG MINH"));
+            Game.Press("OPTION");
+            Assert.Equal(RtsDayNightMode.DayOnly, RtsUserSettings.DayNightMode);
+            Game.Press("Cho phép chuyển đổi Ngày / Đêm");
+            Assert.Equal(RtsDayNightMode.Cycle, RtsUserSettings.DayNightMode);
+            Assert.False(DayNightController.Instance.DayOnly);
+            Assert.Equal(1, PlayerPrefs.HasKey("RTS.User.DayNightMode") ? 1 : 0);
+        }
     }
 }
