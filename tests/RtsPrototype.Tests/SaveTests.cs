@@ -71,8 +71,10 @@ namespace RtsPrototype.Tests
             RtsSaveData loaded = RtsBootstrap.Instance.CaptureSaveData();
             Assert.Equal((saved.food, saved.wood, saved.gold, saved.population, saved.unitsTrained, saved.waveNumber, saved.enemyKills),
                 (loaded.food, loaded.wood, loaded.gold, loaded.population, loaded.unitsTrained, loaded.waveNumber, loaded.enemyKills));
-            Assert.Equal((saved.questActive, saved.questType, saved.questTarget, saved.scenarioStage, saved.neutralCamps.Count, saved.exploredFogCells.Count),
-                (loaded.questActive, loaded.questType, loaded.questTarget, loaded.scenarioStage, loaded.neutralCamps.Count, loaded.exploredFogCells.Count));
+            Assert.Equal((saved.questActive, saved.questType, saved.questTarget, saved.scenarioStage, saved.neutralCamps.Count),
+                (loaded.questActive, loaded.questType, loaded.questTarget, loaded.scenarioStage, loaded.neutralCamps.Count));
+            // The units go on exploring in the frames after the load, so the saved cells are a part of the explored ones.
+            Assert.Empty(saved.exploredFogCells.Except(loaded.exploredFogCells));
             SavedRegionState before = saved.regions[0], after = loaded.regions[0];
             Assert.Equal(before.units.Select(u => (u.team, u.role, u.isHero)).OrderBy(u => u), after.units.Select(u => (u.team, u.role, u.isHero)).OrderBy(u => u));
             Assert.Equal(before.buildings.Select(b => (b.team, b.type)).OrderBy(b => b), after.buildings.Select(b => (b.team, b.type)).OrderBy(b => b));
