@@ -237,45 +237,6 @@ namespace UnityEngine
             if (source == null) { Clear(); return; }
             verts = source.verts; norms = source.norms; uvs = source.uvs; subs = source.subs; bounds = source.bounds;
         }
-
-        static readonly Dictionary<PrimitiveType, Mesh> primitives = new Dictionary<PrimitiveType, Mesh>();
-        internal static Mesh Primitive(PrimitiveType type)
-        {
-            lock (primitives)
-            {
-                if (primitives.TryGetValue(type, out var cached)) return cached;
-                Vector3 size = type switch
-                {
-                    PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
-                    PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
-                    PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
-                    _ => Vector3.one,
-                };
-                var mesh = new Mesh { name = type.ToString() };
-                Vector3 h = size * 0.5f;
-                if (type == PrimitiveType.Plane)
-                {
-                    mesh.verts = new[] { new Vector3(-h.x, 0f, -h.z), new Vector3(h.x, 0f, -h.z), new Vector3(-h.x, 0f, h.z), new Vector3(h.x, 0f, h.z) };
-                    mesh.subs = new[] { new[] { 0, 2, 1, 2, 3, 1 } };
-                }
-                else if (type == PrimitiveType.Quad)
-                {
-                    mesh.verts = new[] { new Vector3(-h.x, -h.y, 0f), new Vector3(h.x, -h.y, 0f), new Vector3(-h.x, h.y, 0f), new Vector3(h.x, h.y, 0f) };
-                    mesh.subs = new[] { new[] { 0, 3, 1, 3, 0, 2 } };
-                }
-                else
-                {
-                    var v = new Vector3[8];
-                    for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) != 0 ? h.x : -h.x, (i & 2) != 0 ? h.y : -h.y, (i & 4) != 0 ? h.z : -h.z);
-                    mesh.verts = v;
-                    mesh.subs = new[] { new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
-                }
-                mesh.uvs = new Vector2[mesh.verts.Length];
-                mesh.RecalculateBounds(); mesh.RecalculateNormals();
-                primitives[type] = mesh;
-                return mesh;
-            }
-        }
     }
 
     public sealed class MeshFilter : Component
