@@ -18,7 +18,6 @@ namespace UnityEngine
         internal PCMSetPositionCallback setPosition;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
             if (name == null) throw new NullReferenceException();
@@ -50,7 +49,6 @@ namespace UnityEngine
         public int timeSamples { get; set; }
         public void Play() { isPlaying = clip != null; }
         public void Pause() { isPlaying = false; }
-        public void Stop() { isPlaying = false; timeSamples = 0; }
         public void PlayOneShot(AudioClip clip) { }
     }
 

@@ -105,7 +105,6 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static bool HasKey(string key) { lock (gate) return key != null && Prefs().ContainsKey(key); }
         public static void DeleteKey(string key) { lock (gate) { if (key != null && Prefs().Remove(key)) Write(); } }
-        public static void DeleteAll() { lock (gate) { Prefs().Clear(); Write(); } }
         public static void Save() { lock (gate) { Prefs(); Write(); } }
     }
 
@@ -386,7 +385,6 @@ namespace UnityEngine
         byte[] data;
         public TextAsset() : this("") { }
         public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text ?? ""); name = ""; }
-        public byte[] bytes => (byte[])data.Clone();
         public string text
         {
             get
@@ -404,7 +402,6 @@ namespace UnityEngine
         static readonly string[] textExtensions = { ".json", ".txt", ".csv", ".bytes", ".xml", ".yaml", ".html", ".htm", ".fnt" };
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
             if (path == null) throw new ArgumentNullException(nameof(path));
@@ -459,7 +456,6 @@ namespace UnityEngine.Networking
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
         public UnityWebRequest webRequest { get; }
         public bool isDone => webRequest.isDone;
-        public float progress => isDone ? 1f : 0f;
         public object Current => null;
         public bool MoveNext() => !isDone;
         public void Reset() { }
@@ -467,7 +463,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
         static readonly HttpClient client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         Task<(long code, string reason, byte[] body)> task;
@@ -480,8 +476,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Post(string uri, string postData, string contentType) =>
             new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-        public static UnityWebRequest Put(string uri, string bodyData) =>
-            new UnityWebRequest(uri, "PUT", new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(bodyData ?? "")));
 
         public string url { get; set; }
         public string method { get; set; }
@@ -492,7 +486,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone { get { Poll(); return done; } }
         public Result result { get { Poll(); return outcome; } }
-        public void SetRequestHeader(string name, string value) => headers[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {

@@ -172,7 +172,6 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => GuiHost.Show("Label", position, content, style);
 
         public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
@@ -294,10 +293,7 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), options);
         public static void Label(GUIContent content, params GUILayoutOption[] options) { var s = GUI.skin.label; GUI.Label(GuiLayout.ItemRect(content, s, options), content, s); }
-        public static void Box(string text, params GUILayoutOption[] options) { var c = new GUIContent(text); var s = GUI.skin.box; GUI.Box(GuiLayout.ItemRect(c, s, options), c, s); }
-        public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), options);
         public static bool Button(GUIContent content, params GUILayoutOption[] options) { var s = GUI.skin.button; return GUI.Button(GuiLayout.ItemRect(content, s, options), content, s); }
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { var s = GUI.skin.toggle; return GUI.Toggle(GuiLayout.ItemRect(new GUIContent(text), s, options), value, text, s); }
 
         public static void Space(float pixels) => GuiLayout.Space(pixels);
         public static void FlexibleSpace() => GuiLayout.FlexibleSpace();
@@ -305,7 +301,6 @@ namespace UnityEngine
         public static void BeginHorizontal(params GUILayoutOption[] options) => GuiLayout.Begin(true, null, options);
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GuiLayout.Begin(true, style, options);
         public static void EndHorizontal() => GuiLayout.End();
-        public static void BeginVertical(params GUILayoutOption[] options) => GuiLayout.Begin(false, null, options);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GuiLayout.Begin(false, style, options);
         public static void EndVertical() => GuiLayout.End();
 

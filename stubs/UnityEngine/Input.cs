@@ -42,7 +42,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => key >= KeyCode.Mouse0 ? GetMouseButton(key - KeyCode.Mouse0) : held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => key >= KeyCode.Mouse0 ? GetMouseButtonDown(key - KeyCode.Mouse0) : down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => key >= KeyCode.Mouse0 ? GetMouseButtonUp(key - KeyCode.Mouse0) : up.Contains(key);
         public static bool GetMouseButton(int button) => button >= 0 && button < 7 && mHeld[button];
         public static bool GetMouseButtonDown(int button) => button >= 0 && button < 7 && mDown[button];
         public static bool GetMouseButtonUp(int button) => button >= 0 && button < 7 && mUp[button];
@@ -52,9 +51,8 @@ namespace UnityEngine
         // y is +1 per wheel notch away from the user.
         public static Vector2 mouseScrollDelta => new Vector2(0f, scroll);
 
-        // No smoothing: GetAxis returns the same as GetAxisRaw. "Mouse ScrollWheel" is 0.1 per notch (Unity's
+        // "Mouse ScrollWheel" is 0.1 per notch (Unity's
         // default sensitivity); "Mouse X"/"Mouse Y" are the pointer's move this frame in pixels (y up).
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         public static float GetAxisRaw(string axisName)
         {
             switch (axisName)
@@ -150,8 +148,8 @@ namespace UnityEngine
 
     public enum EventType
     {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ContextClick = 16
+        MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6,
+        Repaint = 7, Layout = 8, Used = 12
     }
 
     // mousePosition is in the coordinates of the GUI code that reads it (after GUI.matrix, groups, scroll views
@@ -180,7 +178,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorMode { Auto }
 
     public static class Cursor
     {

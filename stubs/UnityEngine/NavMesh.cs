@@ -7,14 +7,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, Sphere = 3, Capsule = 4, ModifierBox = 5 }
-    public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
-    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, ModifierBox = 5 }
+    public enum NavMeshCollectGeometry { PhysicsColliders = 1 }
+    public enum NavMeshPathStatus { PathComplete = 0, PathInvalid = 2 }
     public enum NavMeshObstacleShape { Capsule = 0, Box = 1 }
     public enum ObstacleAvoidanceType
     {
-        NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2,
-        GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4
+        HighQualityObstacleAvoidance = 4
     }
 
     public struct NavMeshBuildMarkup { }
@@ -426,12 +425,6 @@ namespace UnityEngine.AI
                 if (!Require("GetRemainingDistance")) return float.PositiveInfinity;
                 return hasPath ? Vector3.Distance(navPos, dest) : lastRemaining;
             }
-        }
-
-        public Vector3 destination
-        {
-            get => hasPath ? dest : navPos;
-            set => SetDestination(value);
         }
 
         public bool SetDestination(Vector3 target)

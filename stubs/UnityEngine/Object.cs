@@ -98,8 +98,6 @@ namespace UnityEngine
         public bool Equals(EntityId other) => value == other.value;
         public override bool Equals(object obj) => obj is EntityId e && e.value == value;
         public override int GetHashCode() => value;
-        public static bool operator ==(EntityId a, EntityId b) => a.value == b.value;
-        public static bool operator !=(EntityId a, EntityId b) => a.value != b.value;
         public override string ToString() => value.ToString();
     }
 
@@ -127,7 +125,6 @@ namespace UnityEngine
         public bool activeInHierarchy => activeInHier && !destroyed;
         public int layer { get; set; }
         public string tag { get => tagF; set => tagF = value ?? "Untagged"; }
-        public bool CompareTag(string tag) => tagF == tag;
 
         public void SetActive(bool value)
         {
@@ -137,7 +134,6 @@ namespace UnityEngine
         }
 
         public T AddComponent<T>() where T : Component => (T)Registry.Add(this, typeof(T), false);
-        public Component AddComponent(Type componentType) => Registry.Add(this, componentType, false);
 
         public T GetComponent<T>()
         {
@@ -232,10 +228,8 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
         public string tag { get => owner.tag; set => owner.tag = value; }
-        public bool CompareTag(string tag) => owner.CompareTag(tag);
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
@@ -261,7 +255,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => Loop.StartRoutine(this, routine);
         public void StopCoroutine(Coroutine routine) => Loop.Stop(routine);
-        public void StopAllCoroutines() => Loop.StopAll(this);
         public void Invoke(string methodName, float time) => Loop.Invoke(this, methodName, time);
         public void CancelInvoke(string methodName) => Loop.CancelInvoke(this, methodName);
     }
@@ -434,17 +427,15 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        DontSave = 52, HideAndDontSave = 61
     }
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-    public enum Space { World = 0, Self = 1 }
+    public enum Space { Self = 1 }
     public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
         public RuntimeInitializeLoadType loadType { get; }
     }

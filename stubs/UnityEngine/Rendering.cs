@@ -7,22 +7,22 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
-    public enum LineAlignment { View, TransformZ }
-    public enum TextAlignment { Left, Center, Right }
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public enum LineAlignment { View }
+    public enum TextAlignment { Left, Center }
+    public enum LODFadeMode { None, CrossFade }
     public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
     public enum ShadowQuality { Disable, HardOnly, All }
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -44,11 +44,6 @@ namespace UnityEngine
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; else mats = (Material[])mats.Clone(); mats[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = value == null ? new Material[0] : (Material[])value.Clone(); }
         public Material material { get => Instance(0); set { sharedMaterial = value; if (value != null) value.owner = this; } }
-        public Material[] materials
-        {
-            get { var r = new Material[mats.Length]; for (int i = 0; i < r.Length; i++) r[i] = Instance(i); return r; }
-            set { sharedMaterials = value; if (value != null) foreach (var m in value) if (m != null) m.owner = this; }
-        }
         Material Instance(int i)
         {
             if (mats.Length == 0) mats = new Material[1];
@@ -162,7 +157,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : (name == "_Color" || name == "_BaseColor" ? Color.white : new Color(0f, 0f, 0f, 0f));
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
     }
@@ -172,7 +166,6 @@ namespace UnityEngine
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
     }
 
     public sealed class Mesh : Object
@@ -187,7 +180,6 @@ namespace UnityEngine
         public bool isReadable => true;
         public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
         public int[] triangles
         {
@@ -200,7 +192,6 @@ namespace UnityEngine
             set { if (value < 0) throw new ArgumentOutOfRangeException(nameof(value)); var n = new int[value][]; for (int i = 0; i < value; i++) n[i] = i < subs.Length ? subs[i] : new int[0]; subs = n; }
         }
         public int[] GetTriangles(int submesh) { if (submesh < 0 || submesh >= subs.Length) throw new IndexOutOfRangeException("submesh"); return (int[])subs[submesh].Clone(); }
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true) => SetTriangles((IEnumerable<int>)triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles((IEnumerable<int>)triangles, submesh, calculateBounds);
         void SetTriangles(IEnumerable<int> triangles, int submesh, bool calculateBounds)
         {
@@ -281,7 +272,6 @@ namespace UnityEngine
             return t;
         }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels: array size does not match the texture size.");
@@ -294,7 +284,6 @@ namespace UnityEngine
             for (int i = 0; i < p.Length; i++) p[i] = colors[i];
             pixels = p;
         }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
@@ -330,7 +319,6 @@ namespace UnityEngine
         Vector3[] points = new Vector3[0];
         public int positionCount { get => points.Length; set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(points, p, Math.Min(p.Length, points.Length)); points = p; } }
         public void SetPosition(int index, Vector3 position) { if (index < 0 || index >= points.Length) throw new IndexOutOfRangeException("LineRenderer.SetPosition index out of bounds"); points[index] = position; }
-        public Vector3 GetPosition(int index) => points[index];
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
@@ -425,7 +413,6 @@ namespace UnityEngine
 
     public static class Gizmos
     {
-        public static Color color { get; set; } = Color.white;
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
     }

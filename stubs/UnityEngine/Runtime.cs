@@ -410,7 +410,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Headless.Emit("[Warning] " + Text(message));
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Headless.Emit("[Error] " + Text(message));
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
@@ -428,7 +427,6 @@ namespace UnityEngine
         public static string dataPath { get; internal set; } = Path.Combine(Path.GetTempPath(), "unity-headless", "Assets");
         public static string streamingAssetsPath { get; internal set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static bool isEditor => false;
-        public static bool isPlaying => true;
         public static string unityVersion => "headless";
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
@@ -455,10 +453,9 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "Main";
-        public bool isLoaded => true;
     }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {
