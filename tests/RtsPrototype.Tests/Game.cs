@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -115,5 +116,29 @@ namespace RtsPrototype.Tests
         public static bool Logged(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
 
         public static IEnumerable<GameObject> Objects(string name) => Headless.Objects.Where(o => o != null && o.activeInHierarchy && o.name.Contains(name));
+
+        /// <summary>A point of open ground near the wanted one: the first thing under the cursor there is the ground, on the
+        /// NavMesh, with no HUD and no GUI button over it.</summary>
+        public static Vector3 OpenGround(Vector3 near)
+        {
+            for (int ring = 0; ring < 8; ring++)
+                for (int i = 0; i < Mathf.Max(1, ring * 8); i++)
+                {
+                    float angle = i * Mathf.PI * 2f / Mathf.Max(1, ring * 8);
+                    Vector3 p = near + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ring * 2f;
+                    Vector2 gui = Game.ScreenOf(p);
+                    Vector3 screen = new Vector3(gui.x, Screen.height - gui.y, 0f);
+                    if (gui.x < 40f || gui.x > Screen.width - 40f || gui.y < 40f || gui.y > Screen.height - 40f) continue;
+                    if (RtsHud.IsScreenPointInside(screen) || RtsMinimap.IsScreenPointInside(screen)) continue;
+                    if (Headless.Controls.Any(c => c.Kind == "Button" && c.Rect.Contains(gui))) continue;
+                    var hits = Physics.RaycastAll(Camera.main.ScreenPointToRay(screen), 500f).OrderBy(h => h.distance).ToArray();
+                    if (hits.Length == 0 || hits[0].point.y > 0.05f) continue;
+                    var c0 = hits[0].collider;
+                    if (c0.GetComponentInParent<RtsBuilding>() != null || c0.GetComponentInParent<RtsUnit>() != null || c0.GetComponentInParent<ResourceNode>() != null) continue;
+                    if (!NavMesh.SamplePosition(hits[0].point, out NavMeshHit nav, 0.5f, NavMesh.AllAreas)) continue;
+                    return hits[0].point;
+                }
+            throw new Xunit.Sdk.XunitException("no open ground near " + near);
+        }
     }
 }

@@ -14,30 +14,6 @@ namespace RtsPrototype.Tests
         static RtsBuilding TownCenter => Object.FindObjectsByType<RtsBuilding>().Single(b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.TownCenter);
         static Vector3 Pivot => GameObject.Find("Camera Pivot").transform.position;
 
-        /// <summary>A point of open ground near the wanted one: the first thing under the cursor there is the ground, on the
-        /// NavMesh, with no HUD and no GUI button over it.</summary>
-        static Vector3 OpenGround(Vector3 near)
-        {
-            for (int ring = 0; ring < 8; ring++)
-                for (int i = 0; i < Mathf.Max(1, ring * 8); i++)
-                {
-                    float angle = i * Mathf.PI * 2f / Mathf.Max(1, ring * 8);
-                    Vector3 p = near + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ring * 2f;
-                    Vector2 gui = Game.ScreenOf(p);
-                    Vector3 screen = new Vector3(gui.x, Screen.height - gui.y, 0f);
-                    if (gui.x < 40f || gui.x > Screen.width - 40f || gui.y < 40f || gui.y > Screen.height - 40f) continue;
-                    if (RtsHud.IsScreenPointInside(screen) || RtsMinimap.IsScreenPointInside(screen)) continue;
-                    if (Headless.Controls.Any(c => c.Kind == "Button" && c.Rect.Contains(gui))) continue;
-                    var hits = Physics.RaycastAll(Camera.main.ScreenPointToRay(screen), 500f).OrderBy(h => h.distance).ToArray();
-                    if (hits.Length == 0 || hits[0].point.y > 0.05f) continue;
-                    var c0 = hits[0].collider;
-                    if (c0.GetComponentInParent<RtsBuilding>() != null || c0.GetComponentInParent<RtsUnit>() != null || c0.GetComponentInParent<ResourceNode>() != null) continue;
-                    if (!NavMesh.SamplePosition(hits[0].point, out NavMeshHit nav, 0.5f, NavMesh.AllAreas)) continue;
-                    return hits[0].point;
-                }
-            throw new Xunit.Sdk.XunitException("no open ground near " + near);
-        }
-
         /// <summary>Drags a screen box around the workers of the opening view (the hero stands among them).</summary>
         static void DragAroundWorkers(params KeyCode[] held)
         {
@@ -106,7 +82,7 @@ namespace RtsPrototype.Tests
             Game.Boot(); Game.StartMatch();
             var hero = Object.FindAnyObjectByType<RtsHero>().GetComponent<RtsUnit>();
             Game.ClickAt(hero.transform.position);
-            Vector3 target = OpenGround(hero.transform.position + new Vector3(-14f, 0f, -8f));
+            Vector3 target = Game.OpenGround(hero.transform.position + new Vector3(-14f, 0f, -8f));
             float before = Vector3.Distance(hero.transform.position, target);
             Game.ClickAt(target, 1);
             Game.Wait(60);
@@ -124,7 +100,7 @@ namespace RtsPrototype.Tests
             Vector2 at = Game.ScreenOf(archer.transform.position);
             Game.Drag(at.x - 14f, at.y - 30f, at.x + 14f, at.y + 6f);
             Assert.True(Selection.SelectedUnits.Contains(archer), "archer at " + archer.transform.position + " screen " + at);
-            Vector3 target = OpenGround(archer.transform.position + new Vector3(-12f, 0f, -8f));
+            Vector3 target = Game.OpenGround(archer.transform.position + new Vector3(-12f, 0f, -8f));
             float before = Vector3.Distance(archer.transform.position, target);
             Game.Key(KeyCode.A);
             Game.ClickAt(target);
@@ -155,7 +131,7 @@ namespace RtsPrototype.Tests
             Game.Key(KeyCode.B);
             Assert.True(WorkerBuildMenuOverlay.IsOpen);
             Game.Press("NHÀ DÂN");
-            Game.ClickAt(OpenGround(TownCenter.transform.position + new Vector3(-14f, 0f, -10f)));
+            Game.ClickAt(Game.OpenGround(TownCenter.transform.position + new Vector3(-14f, 0f, -10f)));
             Game.Wait(2);
             Assert.True(Game.Logged("House construction started") || Game.Shows("House construction started"));
             Assert.Contains(Object.FindObjectsByType<RtsBuilding>(), b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.House && b.IsUnderConstruction);
@@ -180,7 +156,7 @@ namespace RtsPrototype.Tests
             var tc = TownCenter;
             Game.Key(KeyCode.R);
             Game.ClickAt(tc.transform.position);
-            Vector3 flag = OpenGround(tc.transform.position + new Vector3(12f, 0f, -10f));
+            Vector3 flag = Game.OpenGround(tc.transform.position + new Vector3(12f, 0f, -10f));
             Game.ClickAt(flag);
             Assert.True(tc.HasRallyPoint);
             Assert.True(Vector3.Distance(tc.RallyPoint, flag) < 1f, "rally " + tc.RallyPoint + ", clicked " + flag);

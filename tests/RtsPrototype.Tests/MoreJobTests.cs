@@ -22,30 +22,6 @@ namespace RtsPrototype.Tests
             Game.Wait(1);
         }
 
-        /// <summary>A point of open ground near the wanted one: the first thing under the cursor there is the ground, on the
-        /// NavMesh, with no HUD and no GUI button over it.</summary>
-        static Vector3 OpenGround(Vector3 near)
-        {
-            for (int ring = 0; ring < 8; ring++)
-                for (int i = 0; i < Mathf.Max(1, ring * 8); i++)
-                {
-                    float angle = i * Mathf.PI * 2f / Mathf.Max(1, ring * 8);
-                    Vector3 p = near + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ring * 2f;
-                    Vector2 gui = Game.ScreenOf(p);
-                    Vector3 screen = new Vector3(gui.x, Screen.height - gui.y, 0f);
-                    if (gui.x < 40f || gui.x > Screen.width - 40f || gui.y < 40f || gui.y > Screen.height - 40f) continue;
-                    if (RtsHud.IsScreenPointInside(screen) || RtsMinimap.IsScreenPointInside(screen)) continue;
-                    if (Headless.Controls.Any(c => c.Kind == "Button" && c.Rect.Contains(gui))) continue;
-                    var hits = Physics.RaycastAll(Camera.main.ScreenPointToRay(screen), 500f).OrderBy(h => h.distance).ToArray();
-                    if (hits.Length == 0 || hits[0].point.y > 0.05f) continue;
-                    var c0 = hits[0].collider;
-                    if (c0.GetComponentInParent<RtsBuilding>() != null || c0.GetComponentInParent<RtsUnit>() != null || c0.GetComponentInParent<ResourceNode>() != null) continue;
-                    if (!NavMesh.SamplePosition(hits[0].point, out NavMeshHit nav, 0.5f, NavMesh.AllAreas)) continue;
-                    return hits[0].point;
-                }
-            throw new Xunit.Sdk.XunitException("no open ground near " + near);
-        }
-
         [Fact]
         public void J28_SelectionCardsNarrowTheSelectionAndAltClickInspects()
         {
@@ -74,7 +50,7 @@ namespace RtsPrototype.Tests
             var hero = Hero;
             Game.ClickAt(hero.transform.position);
             Game.Hold(30, KeyCode.W);
-            Vector3 target = OpenGround(hero.transform.position + new Vector3(0f, 0f, 30f));
+            Vector3 target = Game.OpenGround(hero.transform.position + new Vector3(0f, 0f, 30f));
             Game.ClickAt(target, 1);
             Game.Key(KeyCode.Equals);
             Game.Wait(240);
@@ -128,7 +104,7 @@ namespace RtsPrototype.Tests
             Game.Key(KeyCode.LeftShift, KeyCode.P);
             var placement = Object.FindAnyObjectByType<BuildingPlacementController>();
             Assert.True(placement.IsPlacing);
-            Game.ClickAt(OpenGround(TownCenter.transform.position + new Vector3(-14f, 0f, -10f)));
+            Game.ClickAt(Game.OpenGround(TownCenter.transform.position + new Vector3(-14f, 0f, -10f)));
             Assert.True(placement.IsPlacing);
             Assert.DoesNotContain(Object.FindObjectsByType<RtsBuilding>(), b => b.Type == RtsBuildingType.Harbor);
         }
