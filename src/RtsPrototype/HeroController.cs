@@ -538,6 +538,7 @@ namespace RtsPrototype
             GUI.enabled = DeployedHeroCount < MaxDeployedHeroes;
             if (GUI.Button(new Rect(window.xMax - 218f, window.y + 7f, 168f, 25f), RtsUiIconRegistry.ContentWithText(UiIconId.Return, "TRIỆU HỒI TẤT CẢ", "Triệu hồi toàn bộ võ tướng đã tuyển"))) DeployAllRecruitedHeroes();
             GUI.enabled = true;
+            if (GUI.Button(new Rect(window.xMax - 346f, window.y + 7f, 120f, 25f), RtsUiIconRegistry.ContentWithText(UiIconId.Commander, "QUÂN LỆNH", "Mở trung tâm quân lệnh của Chiêu Hiền Quán"))) HeroCommandCenterController.Instance?.TogglePanel(true);
             if (GUI.Button(new Rect(window.xMax - 42f, window.y + 7f, 32f, 25f), RtsUiIconRegistry.Content(UiIconId.Close, "Đóng danh sách võ tướng", "X"))) { rosterOpen = false; RtsUiWindowManager.SetVisible("hero_roster", false); return; }
             Rect viewport = new Rect(window.x + 12f, window.y + 65f, window.width - 24f, window.height - 77f);
             heroes = heroes ?? System.Array.Empty<HeroDataRecord>();
