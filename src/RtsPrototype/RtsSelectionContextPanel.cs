@@ -1066,6 +1066,9 @@ namespace RtsPrototype
             // rally point for this building.
             if (placementV31 != null && placementV31.CanSetRallyForBuilding(building))
                 buttons.Add(new ActionButton("ĐẶT CỜ TẬP KẾT", () => { placementV31.BeginRallyPlacementForBuilding(building); Notify("Bấm lên mặt đất để đặt cờ tập kết"); }));
+            // Slot 3 of RtsHud's fallback building bar: garrisoned units are released first,
+            // otherwise the building's special action runs and its status is shown.
+            buttons.Add(new ActionButton(building.GarrisonedCount > 0 ? "THẢ QUÂN" : "ĐẶC BIỆT", () => { if (building.GarrisonedCount > 0) building.UngarrisonAll(); else if (placementV31 != null) { placementV31.UseBuildingSpecialFromHud(building); Notify(placementV31.Status); } }));
             buttons.Add(new ActionButton("ĐẾN VỊ TRÍ", () => FocusObjectV101(building.gameObject, building.transform.position)));
             buttons.Add(new ActionButton("THÔNG TIN", () => Notify(FriendlyBuildingName(building.Type) + " • " + FormatPosition(building.transform.position))));
             DrawButtonGrid(commandRect, buttons.ToArray());
