@@ -77,11 +77,11 @@ namespace RtsPrototype.Tests
             string published = File.ReadAllText(server.SnapshotPath);
             string version = JsonUtility.FromJson<ThreeKingdomsGameDataSnapshot>(published).contentVersion;
             Boot(server.Url);
-            Assert.DoesNotContain(ThreeKingdomsGameData.GetHeroes(RtsFaction.Wei), h => h.name == "Hạ Hầu Đôn");
+            Assert.DoesNotContain(ThreeKingdomsGameData.GetHeroes(RtsFaction.Wei), h => h.name == "Quách Gia");
             Assert.True(Until(() => ThreeKingdomsGameData.ContentVersion == version), string.Join("\n", Game.Log));
             Assert.Equal(published, File.ReadAllText(ThreeKingdomsGameData.CachePath));
             Assert.Equal("live-cache", ThreeKingdomsGameData.LoadedSource);
-            Assert.Contains(ThreeKingdomsGameData.GetHeroes(RtsFaction.Wei), h => h.name == "Hạ Hầu Đôn");
+            Assert.Contains(ThreeKingdomsGameData.GetHeroes(RtsFaction.Wei), h => h.name == "Quách Gia");
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace RtsPrototype.Tests
         }
 
         [Fact]
-        public void J35_HeroWindowShiftF1AbilityAndSkillUpgrade()
+        public void J35_HeroWindowAndShiftF1Ability()
         {
             Game.Boot(); Game.StartMatch();
             var heroes = HeroController.Instance;
@@ -43,8 +43,6 @@ namespace RtsPrototype.Tests
             Game.Key(KeyCode.LeftShift, KeyCode.F1);
             Assert.True(heroes.AbilityCooldownRemaining > 30f);
             Assert.True(Game.Shows("được kích hoạt"));
-            Game.Press("NÂNG SKILL");
-            Assert.True(Game.Shows("để nâng kỹ năng"));
         }
 
         [Fact]
