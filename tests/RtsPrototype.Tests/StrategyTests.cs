@@ -16,7 +16,7 @@ namespace RtsPrototype.Tests
         static GuiHost.Drawn Box(string title) => Headless.Controls.LastOrDefault(c => c.Kind == "Box" && c.Text != null && c.Text.Contains(title));
 
         /// <summary>Clicks the button showing the text inside the box with the title (several panels share button texts).</summary>
-        static void PressIn(string boxTitle, string text, int nth = 0)
+        internal static void PressIn(string boxTitle, string text, int nth = 0)
         {
             var box = Box(boxTitle);
             Assert.True(box != null, "no box " + boxTitle);
