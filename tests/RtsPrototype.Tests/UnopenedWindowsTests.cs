@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RtsPrototype.Tests
 {
-    /// <summary>Issue 8: the garrison release, the building special and the hero command centre are reached by the player.</summary>
+    /// <summary>Issue 8: the garrison release, the building special and the hero command centre (with an appointment, J37) are reached by the player.</summary>
     public class UnopenedWindowsTests
     {
         /// <summary>Clicks the first button showing the text that the window with the title draws.</summary>
@@ -52,11 +52,15 @@ namespace RtsPrototype.Tests
             Game.Press("QUÂN LỆNH");
             Assert.True(Game.Shows(centre));
             PressIn(centre, "QUÂN CHỨC");
-            Assert.True(Game.Shows("CHIÊU HIỀN QUÁN — BỔ NHIỆM CHỨC VỤ"));
+            Assert.True(Game.Shows("CHIÊU HIỀN QUÁN — BỔ NHIỆM CHỨC VỤ") && Game.Shows("Chủ Tướng"));
             PressIn(centre, "NỘI CHÍNH");
             Assert.True(Game.Shows("CHIÊU HIỀN QUÁN — NỘI CHÍNH"));
             PressIn(centre, "ĐÓNG");
             Assert.False(Game.Shows(centre));
+            PressIn("CHIÊU HIỀN QUÁN — NỘI CHÍNH", "ĐÓNG");
+            PressIn("CHIÊU HIỀN QUÁN — BỔ NHIỆM CHỨC VỤ", "BỔ NHIỆM");
+            Assert.NotNull(HeroOfficeAppointmentController.Instance.GetHero("commander_in_chief"));
+            Assert.True(Game.Shows("ĐANG GIỮ CHỨC"));
         }
     }
 }
