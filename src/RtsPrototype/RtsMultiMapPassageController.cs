@@ -385,7 +385,7 @@ namespace RtsPrototype
             CancelPassageOrdersForUnitsV475(units);
             var command = new PassageCommandV475 {
                 PassageId = route.Id,
-                ExpiresAt = Time.unscaledTime + 90f,
+                ExpiresAt = Time.unscaledTime + 300f,
                 SmartPlanIdV100 = smartPlanId
             };
             command.Units.AddRange(units);

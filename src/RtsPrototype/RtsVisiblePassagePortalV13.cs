@@ -77,6 +77,9 @@ namespace RtsPrototype
         }
         void DetectArrival()
         {
+            // Like the buttons, the gate check steps aside for the passage network, so an army
+            // placed on the return gate on arrival is not sent straight back.
+            if (RtsPassageNetworkV14.Instance != null) return;
             var controller = RtsMultiMapPassageController.Instance;
             var selection = FindAnyObjectByType<RtsSelectionController>();
             if (controller == null || selection == null || selection.SelectedUnits.Count == 0) return;

@@ -1,0 +1,32 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace RtsPrototype.Tests
+{
+    /// <summary>Issue 10: an army that arrives in CENTRAL stays there (J46).</summary>
+    public class ArrivalAndAtlasAuditTests
+    {
+        [Fact]
+        public void AnArmyArrivingOnTheReturnGateStaysInCentralWhileViewedAndIdle()
+        {
+            Game.Boot(); Game.StartMatch("MultiMapSiege"); Game.Wait(50);
+            Game.Press("TẬP HỢP");
+            var army = Object.FindAnyObjectByType<RtsSelectionController>().SelectedUnits.ToArray();
+            // View CENTRAL (M, then XEM under KINH CHÂU), so the army arrives there in view.
+            Game.Key(KeyCode.M);
+            var label = Headless.Controls.Last(c => c.Text == "KINH CHÂU").Rect;
+            var xem = Headless.Controls.Last(c => c.Kind == "Button" && c.Text == "XEM" && c.Rect.y > label.y && c.Rect.y < label.y + 60f && c.Rect.center.x > label.x && c.Rect.center.x < label.xMax).Rect;
+            Game.Click(xem.center.x, xem.center.y);
+            Game.Key(KeyCode.LeftControl, KeyCode.F7); Game.Key(KeyCode.F7);
+            Game.Press("HÀNH QUÂN 4.5s");
+            Assert.True(Game.WaitUntil(() => Game.Logged("[Streaming V5] ARRIVE • central"), 600));
+
+            Game.Wait(120);
+            Assert.Equal("central", RtsMultiMapPassageController.Instance.ActiveRegionId);
+            Assert.False(Game.Logged("central->capital_player"));
+            Assert.All(army, u => Assert.True(u.transform.position.magnitude < 2500f, u.name + " at " + u.transform.position));
+        }
+
+    }
+}
