@@ -167,6 +167,7 @@ static RtsUnitData CreateUnitData(RtsUnitRole role, float health, float speed, f
             return;
         }
         Debug.Log("[MatchMode] EnsureModeSpecificRuntime AFTER KHỞI BINH • mode="+RtsMatchSetup.GameMode+" • multi="+RtsMatchSetup.IsMultiMapMode);
+        if(FindAnyObjectByType<RtsDataDrivenVisualControllerV19>()==null)gameObject.AddComponent<RtsDataDrivenVisualControllerV19>();if(FindAnyObjectByType<RtsDirectionalSpriteAnimationV23>()==null)gameObject.AddComponent<RtsDirectionalSpriteAnimationV23>();if(FindAnyObjectByType<RtsCombatSpriteStateV24>()==null)gameObject.AddComponent<RtsCombatSpriteStateV24>();if(FindAnyObjectByType<RtsExistingAssetVisualPolicyV25>()==null)gameObject.AddComponent<RtsExistingAssetVisualPolicyV25>();if(FindAnyObjectByType<RtsExistingAssetPipelineV26>()==null)gameObject.AddComponent<RtsExistingAssetPipelineV26>();if(FindAnyObjectByType<RtsExistingAtlasMappingV27>()==null)gameObject.AddComponent<RtsExistingAtlasMappingV27>();if(FindAnyObjectByType<RtsExistingFrameBindingV27>()==null)gameObject.AddComponent<RtsExistingFrameBindingV27>();
         // Single-map mode needs none of these components and stops after the log.
         if(!RtsMatchSetup.IsMultiMapMode)return;
         if(FindAnyObjectByType<RtsMultiMapPassageController>()==null)gameObject.AddComponent<RtsMultiMapPassageController>();

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RtsPrototype.Tests
 {
-    /// <summary>Issue 10: an army that arrives in CENTRAL stays there (J46).</summary>
+    /// <summary>Issue 10: an army that arrives in CENTRAL stays there (J46); a new match has the atlas audit (J52).</summary>
     public class ArrivalAndAtlasAuditTests
     {
         [Fact]
@@ -28,5 +28,13 @@ namespace RtsPrototype.Tests
             Assert.All(army, u => Assert.True(u.transform.position.magnitude < 2500f, u.name + " at " + u.transform.position));
         }
 
+        [Fact]
+        public void CtrlShiftF11OpensTheAtlasAuditInANewMatch()
+        {
+            Game.Boot(); Game.StartMatch();
+            Game.Key(KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.F11);
+            Assert.Contains(Headless.Controls, c => c.Kind == "Window" && c.Text == "V27 • EXISTING ASSET MAPPING AUDIT");
+            Assert.True(Game.Logged("[V27 Atlas Audit]"));
+        }
     }
 }
