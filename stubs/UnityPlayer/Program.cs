@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 static class Program
@@ -78,6 +79,15 @@ static class Program
                     if (cam != null) { Vector3 sp = cam.WorldToScreenPoint(p); s = sp.z > 0 ? $" screen ({sp.x:0},{Screen.height - sp.y:0})" : " screen (behind camera)"; }
                     Console.WriteLine($"{go.name} world ({p.x:0.0},{p.y:0.0},{p.z:0.0}){s}");
                 }
+                break;
+            case "add":
+                // The editor's part: the game's component COMPONENT (the last word, found by name) on a new GameObject named OBJECT.
+                if (w.Length < 3) { Console.WriteLine("! add: add OBJECT COMPONENT"); break; }
+                var type = typeof(RtsPrototype.RtsBootstrap).Assembly.GetTypes()
+                    .FirstOrDefault(t => (t.Name == w[^1] || t.FullName == w[^1]) && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
+                if (type == null) { Console.WriteLine("! add: the game has no component \"" + w[^1] + "\""); break; }
+                var added = new GameObject(string.Join(' ', w[1..^1]));
+                typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(type).Invoke(added, BindingFlags.DoNotWrapExceptions, null, null, null);
                 break;
             case "quit": return false;
             default: Console.WriteLine("! unknown command: " + w[0]); break;
