@@ -96,7 +96,7 @@ namespace RtsPrototype
             Vector2 guiPoint = new Vector2(screenPoint.x, Screen.height - screenPoint.y);
 
             // Khu hiển thị tài nguyên phía trên.
-            float topWidth = Mathf.Min(1200f, Screen.width - 24f);
+            float topWidth = Mathf.Min(1400f, Screen.width - 24f);
             Rect topRect = new Rect((Screen.width - topWidth) * 0.5f, 8f,
                 topWidth, 68f);
             if (topRect.Contains(guiPoint))
