@@ -121,7 +121,8 @@ namespace RtsPrototype
 
         /// <summary>
         /// Items in the saved order string come first, skipping unknown ids and repeats. Any item
-        /// whose ItemSide pref (or defaultLeft) names this side and is not yet listed is appended.
+        /// whose ItemSide pref (or defaultLeft) names this side and that neither dock's order lists
+        /// is appended.
         /// </summary>
         List<Item> LoadSide(bool left)
         {
@@ -135,10 +136,11 @@ namespace RtsPrototype
                 if (item != null && !result.Contains(item)) result.Add(item);
             }
 
+            string[] other = PlayerPrefs.GetString("RTS.UI.FloatDock." + (left ? "Right" : "Left") + "Order", "").Split('|');
             foreach (var item in AllItems)
             {
                 string side = PlayerPrefs.GetString("RTS.UI.FloatDock.ItemSide." + item.id, item.defaultLeft ? "left" : "right");
-                if ((side == "left") == left && !result.Contains(item)) result.Add(item);
+                if ((side == "left") == left && !result.Contains(item) && !other.Contains(item.id)) result.Add(item);
             }
             return result;
         }
