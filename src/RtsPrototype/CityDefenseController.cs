@@ -302,10 +302,12 @@ namespace RtsPrototype
                 PlayerPrefs.Save();
             }
             // Position is taken from the window manager every frame. The clamped result is written
-            // back to the same keys below so a drag persists.
+            // back to the same keys below only when a drag moved the window, so the slide in and
+            // out is never stored.
             windowRect = savedRect;
             windowRect = GUI.Window(8238, windowRect, DrawWindow,
                 RtsBuilding.CityAlarmActive ? "⚠ BÁO ĐỘNG THÀNH" : "PHÒNG THỦ THÀNH");
+            if (windowRect.position == savedRect.position) return;
             // Max(0, …) keeps the clamp range valid when the window is larger than the screen.
             windowRect.x = Mathf.Clamp(windowRect.x, 0f, Mathf.Max(0f, Screen.width - windowRect.width));
             windowRect.y = Mathf.Clamp(windowRect.y, 0f, Mathf.Max(0f, Screen.height - windowRect.height));
