@@ -17,6 +17,12 @@ namespace UnityEngine
 
         internal bool Live => enabled && gameObject != null && gameObject.activeInHierarchy;
 
+        // Unity's physics scene takes a new collider in where it is made and follows its transform only at the next
+        // sync, so one made, moved and destroyed (Destroy, at the end of the frame) within a frame is never seen
+        // where it was moved to: queries leave it out.
+        readonly int madeInFrame = Time.frameCount;
+        internal bool Queryable => Live && !(madeInFrame == Time.frameCount && (destroyQueued || gameObject.destroyQueued));
+
         public Bounds bounds => Live ? WorldBounds() : new Bounds(Vector3.zero, Vector3.zero);
 
         // Shape in collider space (center, size) before the transform; overridden per shape.
@@ -134,7 +140,7 @@ namespace UnityEngine
             var list = new List<Collider>();
             foreach (var c in Object.FindObjectsByType<Collider>())
             {
-                if (c == null || !c.Live) continue;
+                if (c == null || !c.Queryable) continue;
                 if (c.isTrigger && !hitTriggers) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 list.Add(c);
