@@ -5,10 +5,10 @@ namespace RtsPrototype
 {
     /// <summary>
     /// Writes the match to JSON files under Application.persistentDataPath and reads it back, all
-    /// through RtsBootstrap.CaptureSaveData and RestoreSaveData. "LƯU GAME" writes rts-save.json;
-    /// every AutosaveSeconds of running match time an autosave goes to the next of
-    /// AutosaveSlots rotating files, and "TẢI AUTOSAVE MỚI NHẤT" loads the newest of them. Status
-    /// is the line the HUD and the settings window show.
+    /// through RtsBootstrap.CaptureSaveData and RestoreSaveData. "LƯU GAME" and F5 write
+    /// rts-save.json, F9 loads it; every AutosaveSeconds of running match time an autosave goes to
+    /// the next of AutosaveSlots rotating files, and "TẢI AUTOSAVE MỚI NHẤT" loads the newest of
+    /// them. Status is the line the HUD and the settings window show; F5 and F9 also show it on top.
     /// </summary>
     public sealed class GameSaveController : MonoBehaviour
     {
@@ -35,6 +35,8 @@ namespace RtsPrototype
 
         private void Update()
         {
+            if (RtsGameplayUiGate.InputAllowed && Input.GetKeyDown(KeyCode.F5)) { Save(); RtsTopNotification.Show(Status); }
+            if (RtsGameplayUiGate.InputAllowed && Input.GetKeyDown(KeyCode.F9)) { Load(); RtsTopNotification.Show(Status); }
             if (!MatchRunning()) { nextAutosave = -1f; return; }
             if (nextAutosave < 0f) { nextAutosave = Time.time + AutosaveSeconds; return; }
             if (Time.time < nextAutosave) return;
@@ -51,9 +53,18 @@ namespace RtsPrototype
             return true;
         }
 
+        /// <summary>
+        /// Loads rts-save.json, the file that Save writes.
+        /// </summary>
+        public void Load()
+        {
+            string path = PathFor(SaveFileName);
+            if (!File.Exists(path)) { Status = "Chưa có bản lưu " + SaveFileName; return; }
+            LoadFile(path);
+        }
+
         public void LoadLatestAutosave()
         {
-            if (bootstrap == null) { Status = "Chưa sẵn sàng để tải"; return; }
             string latest = null; System.DateTime latestTime = System.DateTime.MinValue;
             for (int slot = 1; slot <= AutosaveSlots; slot++)
             {
@@ -63,18 +74,24 @@ namespace RtsPrototype
                 if (latest == null || written > latestTime) { latest = path; latestTime = written; }
             }
             if (latest == null) { Status = "Chưa có autosave"; return; }
+            LoadFile(latest);
+        }
+
+        void LoadFile(string path)
+        {
+            if (bootstrap == null) { Status = "Chưa sẵn sàng để tải"; return; }
             try
             {
-                RtsSaveData data = JsonUtility.FromJson<RtsSaveData>(File.ReadAllText(latest));
-                if (data == null || data.version != 1) { Status = "Autosave không hợp lệ: " + Path.GetFileName(latest); return; }
+                RtsSaveData data = JsonUtility.FromJson<RtsSaveData>(File.ReadAllText(path));
+                if (data == null || data.version != 1) { Status = "Bản lưu không hợp lệ: " + Path.GetFileName(path); return; }
                 bootstrap.RestoreSaveData(data);
-                Status = "Đã tải " + Path.GetFileName(latest) + " • " + latestTime.ToLocalTime().ToString("HH:mm:ss");
-                Debug.Log("[Save] loaded " + latest);
+                Status = "Đã tải " + Path.GetFileName(path) + " • " + File.GetLastWriteTime(path).ToString("HH:mm:ss");
+                Debug.Log("[Save] loaded " + path);
             }
             catch (System.Exception exception)
             {
-                Status = "Tải autosave thất bại: " + exception.Message;
-                Debug.LogWarning("[Save] load failed • " + latest + " • " + exception.Message);
+                Status = "Tải thất bại: " + exception.Message;
+                Debug.LogWarning("[Save] load failed • " + path + " • " + exception.Message);
             }
         }
 
