@@ -55,8 +55,9 @@ namespace RtsPrototype
             else if (saved.isCommander) unit.ConfigureCommander();
             else if (saved.isElite) unit.ConfigureElite();
             // Experience is awarded before health is restored. The saved health is then applied
-            // last, so any health change from the experience award does not replace it.
-            unit.AwardExperience(saved.experience);
+            // last, so any health change from the experience award does not replace it. The hero
+            // progression was restored with the save, so it does not take the experience again.
+            unit.AwardExperience(saved.experience, false);
             unit.RestoreHealth(saved.health);
             unit.RestoreCargo(saved.carriedResource, saved.carriedAmount);
             unit.AssignToHeroArmy(saved.armyHeroCode);

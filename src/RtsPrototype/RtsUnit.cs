@@ -2724,12 +2724,12 @@ namespace RtsPrototype
             }
         }
 
-        public void AwardExperience(int amount)
+        public void AwardExperience(int amount, bool heroProgress = true)
         {
             if (amount <= 0 || !IsAlive) return;
             if (Team == RtsTeam.Player) GameStatistics.Instance?.RecordKill();
             Experience += amount;
-            if (GetComponent<RtsHero>() != null) HeroController.Instance?.AwardActiveHeroExperience(amount);
+            if (heroProgress && GetComponent<RtsHero>() != null) HeroController.Instance?.AwardActiveHeroExperience(amount);
             // One level per 100 experience, up to a cap of 5. For example, 250 experience gives
             // level 3. Each level gained adds 0.1 to the damage multiplier and heals 10% of
             // maximum health.
