@@ -49,7 +49,8 @@ namespace RtsPrototype
         public float GameSpeed { get; private set; } = 1f;
 
         /// <summary>
-        /// The menu's last choices come back from PlayerPrefs, and so do the saved user settings.
+        /// The menu's last choices come back from PlayerPrefs, and so do the saved user settings and
+        /// the master volume.
         /// </summary>
         private void Awake()
         {
@@ -59,6 +60,7 @@ namespace RtsPrototype
             IsPeacefulTest = PlayerPrefs.GetInt("RTS.Match.PeacefulTest", 0) != 0;
             RtsUserSettings.Load();
             RtsUserSettings.ApplyFrontEndRuntime();
+            AudioListener.volume = Mathf.Clamp01(PlayerPrefs.GetFloat("RTS.Audio.Master", AudioListener.volume));
             if (startAfterReload) { startAfterReload = false; StartGame(Difficulty, IsPeacefulTest); }
         }
         private void OnDestroy() { if (Instance == this) Instance = null; }
