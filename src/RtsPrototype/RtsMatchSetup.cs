@@ -6,7 +6,7 @@ namespace RtsPrototype
     public static class RtsMatchSetup
     {
         public static RtsGameMode GameMode = RtsGameMode.SingleMap;
-        public static RtsMapSizePreset MapPreset = RtsMapSizePreset.Standard;
+        public static RtsMapSizePreset MapPreset = RtsMapSizePreset.Large4x;
         public static int PlayerColorIndex;
         public static int PopulationLimit = 100;
         public static int StartingAge = 1;
@@ -276,7 +276,7 @@ namespace RtsPrototype
             // Stored enum values are clamped into the known range, so a corrupt int still gives a
             // valid mode.
             GameMode = (RtsGameMode)Mathf.Clamp(PlayerPrefs.GetInt("RTS.Match.GameMode", 0), 0, 2);
-            MapPreset = (RtsMapSizePreset)Mathf.Clamp(PlayerPrefs.GetInt("RTS.Match.Map", 1), 0, 2);
+            MapPreset = (RtsMapSizePreset)Mathf.Clamp(PlayerPrefs.GetInt("RTS.Match.Map", 2), 0, 2);
             // Out-of-range stored values are clamped here: population 20 to 1000, age 1 to 4,
             // units up to 40, and the resource multiplier 0.5 to 3.
             PlayerColorIndex = Mathf.Clamp(PlayerPrefs.GetInt("RTS.Match.Color", 0), 0, Colors.Length - 1);
@@ -452,6 +452,7 @@ namespace RtsPrototype
                 AiMilitaryEnabled = true;
                 AiEconomyEnabled = true;
                 AiFormationEnabled = true;
+                JingzhouVictoryEnabled = true;
                 // This only raises the limit to at least 100 and keeps a higher value the player
                 // set. SingleMap leaves every setting unchanged.
                 PopulationLimit = Mathf.Max(PopulationLimit, 100);

@@ -110,17 +110,18 @@ namespace RtsPrototype.Tests
         }
 
         [Fact]
-        public void J15_AWorkerSentToBerriesGathersFood()
+        public void J15_AWorkerSentToTheOuterFieldsGathersFood()
         {
             Game.Boot(); Game.StartMatch();
             var economy = Object.FindAnyObjectByType<PlayerEconomy>();
             int food = economy.Food;
             var worker = Workers[0];
             ClickOn(worker);
-            Game.Hold(20, KeyCode.W);
-            Game.ClickAt(Game.Objects("Berry Grove West").Single().transform.position, 1);
+            // On the x4 map the nearest food the Town Center does not cover is the capital's outer fields, east of it.
+            Game.Hold(65, KeyCode.D); Game.Hold(15, KeyCode.S);
+            Game.ClickAt(Game.Objects("Player • Ngoại Thành Điền Trang").Single().transform.position, 1);
             Game.Key(KeyCode.Equals);
-            Assert.True(Game.WaitUntil(() => economy.Food > food, 600), "food " + economy.Food + ", worker " + worker.CurrentCommandName);
+            Assert.True(Game.WaitUntil(() => economy.Food > food, 900), "food " + economy.Food + ", worker " + worker.CurrentCommandName);
         }
 
         [Fact]

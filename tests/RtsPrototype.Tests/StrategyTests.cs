@@ -143,6 +143,10 @@ namespace RtsPrototype.Tests
             float start = grain.PlayerArmyGrain;
             Assert.True(Box("VẬN LƯƠNG") != null && Box("QUÂN LƯƠNG") != null);
             Assert.True(Game.Shows("Lương quân ta: " + Mathf.RoundToInt(start)));
+            // On the x4 map the supply wagon beside the army feeds the hero more than he eats, so he marches out of its reach first.
+            Vector3 hero = Object.FindAnyObjectByType<RtsHero>().transform.position;
+            Game.ClickAt(hero); Game.ClickAt(Game.OpenGround(hero + new Vector3(-20f, 0f, 0f)), 1); Game.Wait(240);
+            start = grain.PlayerArmyGrain;
             Game.Wait(600);
             Assert.True(grain.PlayerArmyGrain < start);
         }
