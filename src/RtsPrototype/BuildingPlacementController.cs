@@ -614,16 +614,15 @@ namespace RtsPrototype
             GetCost(type, out int unitFood, out int unitWood, out int unitGold);
             List<RtsBuilding> constructed = new List<RtsBuilding>();
             int blocked = 0, resourceStopped = 0;
-            // Each segment is rechecked at release, before any is built, because units moved since
-            // the preview may now block it; as in the preview, the line's own segments, which
-            // touch each other, do not block one another.
-            List<RtsBuilding>[] replacements = new List<RtsBuilding>[linearPreviewPositions.Count];
-            for (int i = 0; i < linearPreviewPositions.Count; i++) if (linearPreviewValidity[i]) linearPreviewValidity[i] = type == RtsBuildingType.Gate ? IsGatePositionValid(linearPreviewPositions[i], scale, rotation, out replacements[i]) : IsPositionValid(linearPreviewPositions[i], scale, rotation);
             for (int i = 0; i < linearPreviewPositions.Count; i++)
             {
                 if (!linearPreviewValidity[i]) { blocked++; continue; }
                 Vector3 position = linearPreviewPositions[i];
-                List<RtsBuilding> gateReplacements = replacements[i];
+                List<RtsBuilding> gateReplacements = null;
+                // Each segment is rechecked at release because earlier segments in this loop, or
+                // units moved since the preview, may now block it.
+                bool stillValid = type == RtsBuildingType.Gate ? IsGatePositionValid(position, scale, rotation, out gateReplacements) : IsPositionValid(position, scale, rotation);
+                if (!stillValid) { blocked++; continue; }
                 // Once resources run out, every remaining segment, valid or not, is counted as
                 // stopped and the loop ends.
                 if (economy == null || !economy.TrySpend(unitFood, unitWood, unitGold)) { resourceStopped += linearPreviewPositions.Count - i; break; }

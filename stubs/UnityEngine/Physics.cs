@@ -18,10 +18,10 @@ namespace UnityEngine
         internal bool Live => enabled && gameObject != null && gameObject.activeInHierarchy;
 
         // Unity's physics scene takes a new collider in where it is made and follows its transform only at the next
-        // sync, so one made, moved and destroyed (Destroy, at the end of the frame) within a frame is never seen
-        // where it was moved to: queries leave it out.
+        // sync (the next physics step), so a collider made and then moved within a frame is not seen where it was
+        // moved to until the next frame: queries leave it out.
         readonly int madeInFrame = Time.frameCount;
-        internal bool Queryable => Live && !(madeInFrame == Time.frameCount && (destroyQueued || gameObject.destroyQueued));
+        internal bool Queryable => Live && madeInFrame != Time.frameCount;
 
         public Bounds bounds => Live ? WorldBounds() : new Bounds(Vector3.zero, Vector3.zero);
 

@@ -53,7 +53,7 @@ namespace RtsPrototype.Tests
         public void J10_LuuGameAndTheAutosaveWriteTheMatchAndAfterAProgramRestartTheNewestAutosaveLoadsIt()
         {
             string data = Game.Boot();
-            Game.StartMatch();
+            Game.StartMatch("Practice");
             Game.Press("WORKER"); Game.Wait(2);
             Game.Key(KeyCode.Escape); Game.Press("LƯU GAME");
             Assert.True(Game.Shows("Đã lưu game"));
@@ -64,7 +64,7 @@ namespace RtsPrototype.Tests
             RtsSaveData saved = JsonUtility.FromJson<RtsSaveData>(File.ReadAllText(autosave));
 
             Game.Boot(data);
-            Game.StartMatch();
+            Game.StartMatch("Practice");
             OpenAdvancedSettings();
             Game.Press("TẢI AUTOSAVE MỚI NHẤT"); Game.Wait(2);
             Assert.True(Game.Shows("Đã tải rts-autosave-1.json"));
