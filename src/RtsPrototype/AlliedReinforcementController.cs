@@ -250,7 +250,7 @@ namespace RtsPrototype
             Rect p=new Rect(18f,508f,355f,35f+active.Count*48f);
             GUI.Box(p,"LIÊN QUÂN • VIỆN BINH");
             float y=p.y+25f;
-            foreach(var d in active.Values)
+            foreach(var d in active.Values.ToArray())
             {
                 GUI.Label(new Rect(p.x+10,y,220,18),d.faction.ToUpperInvariant()+" • "+d.commanderName+" → "+d.targetFaction.ToUpperInvariant());
                 GUI.Label(new Rect(p.x+10,y+18,220,18),d.soldiers.Count+" quân • Lương "+Mathf.RoundToInt(d.supply)+" • Sĩ khí "+Mathf.RoundToInt(d.morale));
