@@ -178,7 +178,7 @@ namespace RtsPrototype
             // Only launched squads that still have a living unit count against the cap. Squads
             // that are still rallying never hold back a new wave.
             int activeSquadCount = tacticalSquads.Count(squad => squad.launched && squad.units.Any(unit => unit != null && unit.IsAlive));
-            int maximumConcurrentWaves = gameFlow.Difficulty == RtsDifficulty.Easy ? 1 : gameFlow.Difficulty == RtsDifficulty.Hard ? 3 : 2;
+            int maximumConcurrentWaves = gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? 1 : gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Hard ? 3 : 2;
 
             // When the cap is reached, the check is retried after 5 seconds and the wave number is
             // left unchanged, so nothing about the wave advances while it is held.
@@ -190,10 +190,10 @@ namespace RtsPrototype
             }
 
             LaunchWave();
-            float pressureAdjustment = gameFlow.Difficulty == RtsDifficulty.Easy ? 25f : gameFlow.Difficulty == RtsDifficulty.Hard ? -5f : 0f;
+            float pressureAdjustment = gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? 25f : gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Hard ? -5f : 0f;
             float dynamicIntervalAdjustment = GetPressureIntervalAdjustment();
             float phaseAdjustment = strategicPhase == "RECOVER" ? 8f : strategicPhase == "SCOUT" ? 5f : strategicPhase == "MAIN ASSAULT" ? -1f : strategicPhase == "BREACH" ? 0f : 2f;
-            float minimumInterval = gameFlow.Difficulty == RtsDifficulty.Easy ? 42f : 18f;
+            float minimumInterval = gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? 42f : 18f;
             // The wave gap is 40 seconds minus 1.2 per wave plus the difficulty, pressure and
             // phase terms, never below 42 on Easy or 18 otherwise. For example, wave 5 on Normal
             // in the RAID phase with no pressure term gives 40 - 6 + 0 + 0 + 2 = 36 seconds.
@@ -205,8 +205,8 @@ namespace RtsPrototype
         {
             WaveNumber++;
             awaitingWaveClear = true;
-            int commanderWaveInterval = gameFlow.Difficulty == RtsDifficulty.Easy ? 15 : 10;
-            int eliteWaveInterval = gameFlow.Difficulty == RtsDifficulty.Easy ? 8 : 5;
+            int commanderWaveInterval = gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? 15 : 10;
+            int eliteWaveInterval = gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? 8 : 5;
 
             if (GameEventLog.Instance != null)
             {
@@ -214,7 +214,7 @@ namespace RtsPrototype
                     " incoming" + (WaveNumber % commanderWaveInterval == 0 ? " - COMMANDER DETECTED" : WaveNumber % eliteWaveInterval == 0 ? " - ELITE DETECTED" : string.Empty));
             }
 
-            int scalingAdjustment = gameFlow.Difficulty == RtsDifficulty.Easy ? -1 : gameFlow.Difficulty == RtsDifficulty.Hard ? 1 : 0;
+            int scalingAdjustment = gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? -1 : gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Hard ? 1 : 0;
             // Order matters here. The phase must be set before the player analysis, because the
             // tactical plan is taken from the phase. The formation reads that plan, and the
             // production focus must be settled before the wave cost is estimated. The phase step
@@ -230,9 +230,9 @@ namespace RtsPrototype
             // or a larger army.
             AdaptiveBonus = Mathf.Clamp(playerArmySize / 12 + playerDefenseCount / 8, 0, 2);
             SelectProductionFocus();
-            int economicBonus = Mathf.Clamp(Mathf.FloorToInt(warBudget / 220f), 0, gameFlow.Difficulty == RtsDifficulty.Easy ? 1 : 2);
+            int economicBonus = Mathf.Clamp(Mathf.FloorToInt(warBudget / 220f), 0, gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? 1 : 2);
             int phaseBonus = strategicPhase == "MAIN ASSAULT" ? 2 : strategicPhase == "BREACH" ? 1 : strategicPhase == "PROBE" ? -1 : strategicPhase == "RECOVER" ? -2 : 0;
-            float scalingPerWave = gameFlow.Difficulty == RtsDifficulty.Easy ? 0.4f : 0.7f;
+            float scalingPerWave = gameFlow != null && gameFlow.Difficulty == RtsDifficulty.Easy ? 0.4f : 0.7f;
             // Squad size is 2 plus ceil(wave × per-wave scale) plus the difficulty, adaptive,
             // budget and phase bonuses, clamped to 2..12. For example, wave 3 on Normal in MAIN
             // ASSAULT with a 300 budget and no adaptive bonus gives 2 + 3 + 0 + 0 + 1 + 2 = 8
