@@ -80,7 +80,7 @@ namespace RtsPrototype
                 // walls sit on the ground.
                 w.transform.localPosition = dir * 7f + Vector3.up * 0.85f;
                 w.transform.localScale = new Vector3(4.4f, 1.7f, 1.1f);
-                w.transform.rotation = Quaternion.Euler(0f, -ang * Mathf.Rad2Deg, 0f);
+                w.transform.rotation = Quaternion.LookRotation(dir);
                 Renderer wr = w.GetComponent<Renderer>(); if (wr) wr.material.color = new Color(0.42f, 0.35f, 0.24f);
             }
 
