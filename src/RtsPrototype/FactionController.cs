@@ -66,17 +66,14 @@ namespace RtsPrototype
         }
         public float GetUnitHealthMultiplier(RtsUnitRole role)
         {
-            if(CurrentFaction==RtsFaction.Shu&&role==RtsUnitRole.Infantry)return 100f;
             return FactionDataCatalogV63.Get(CurrentFaction)?.health??1f;
         }
         public float GetUnitDamageMultiplier(RtsUnitRole role)
         {
-            if(CurrentFaction==RtsFaction.Shu&&role==RtsUnitRole.Infantry)return 100f;
             return FactionDataCatalogV63.Get(CurrentFaction)?.damage??1f;
         }
         public float GetMoveSpeedMultiplier(RtsUnitRole role)
         {
-            if(CurrentFaction==RtsFaction.Shu&&role==RtsUnitRole.Infantry)return 8f;
             return FactionDataCatalogV63.Get(CurrentFaction)?.move??1f;
         }
         public float GetBuildingHealthMultiplier()
