@@ -694,10 +694,11 @@ namespace RtsPrototype
 
             // The overlay sits slightly above ground at a fixed height, ignoring activeCenter.y.
             fogTransform.position = new Vector3(activeCenter.x, 0.16f, activeCenter.z);
-            // A Unity quad primitive is 1 unit wide, so a scale of halfSize/5 gives a side of
-            // halfSize/5 world units, not halfSize*2; for halfSize 80 the quad is 16 units across.
-            // The texture still maps cell 0 to one edge and cell 111 to the other.
-            fogTransform.localScale = new Vector3(activeHalfSize / 5f, 1f, activeHalfSize / 5f);
+            // A Unity quad primitive is 1 unit wide and stands upright, so it is laid flat facing up
+            // and scaled to halfSize*2; for halfSize 80 the quad is 160 units across.
+            // The texture maps cell 0 to one edge and cell 111 to the other.
+            fogTransform.rotation = Quaternion.Euler(90f, 0f, 0f);
+            fogTransform.localScale = new Vector3(activeHalfSize * 2f, activeHalfSize * 2f, 1f);
         }
 
         private void UpdateFogTexture()
