@@ -99,7 +99,7 @@ namespace RtsPrototype
                 // Raising the segment by half its height puts its base on the ground.
                 w.transform.localPosition = out2 * radius + Vector3.up * (height * 0.5f);
                 w.transform.localScale = new Vector3(4.5f, height, 1.1f);
-                w.transform.localRotation = Quaternion.Euler(0f, -a * Mathf.Rad2Deg, 0f);
+                w.transform.localRotation = Quaternion.Euler(0f, 90f - a * Mathf.Rad2Deg, 0f);
                 var r = w.GetComponent<Renderer>();
                 if (r != null) r.material.color = c;
                 var col = w.GetComponent<Collider>();
