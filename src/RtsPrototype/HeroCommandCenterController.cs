@@ -66,6 +66,7 @@ namespace RtsPrototype
             var troops=UnityEngine.Object.FindObjectsByType<RtsUnit>()
                 .Where(u=>u!=null&&u.Exists&&u.Team==RtsTeam.Player&&u.IsAlive&&!u.IsGarrisoned&&!u.IsCommander&&u.Role!=RtsUnitRole.Worker&&u.Role!=RtsUnitRole.Siege)
                 .OrderByDescending(u=>WingPriority(AppointedWing,u.Role)).ThenBy(u=>(u.transform.position-hero.transform.position).sqrMagnitude).Take(capacity).ToList();
+            foreach(var stale in UnityEngine.Object.FindObjectsByType<RtsUnit>().Where(u=>u!=null&&!troops.Contains(u)&&string.Equals(u.ArmyHeroCode,hero.HeroCode,StringComparison.OrdinalIgnoreCase))) stale.AssignToHeroArmy(string.Empty);
             foreach(var unit in troops) unit.AssignToHeroArmy(hero.HeroCode);
             AssignedTroopCount=troops.Count;
             LastCommandStatus=data.name+" quản "+AssignedTroopCount+" quân • "+WingLabel(AppointedWing);
