@@ -273,9 +273,11 @@ namespace RtsPrototype
                 GameEventLog.Instance?.Add("Quân đội đã đủ " + MaxDeployedHeroes + " tướng xuất trận.");
                 return false;
             }
+            selectedHeroCode = row.code; SpawnHeroNearTownCenter();
+            if (!deployedHeroes.TryGetValue(row.code, out RtsHero spawned) || spawned == null) return false;
             // Clearing respawnAt stops a pending respawn of the previous active hero from firing
             // after this manual deploy.
-            selectedHeroCode = row.code; activeHeroData = row; respawnAt = -1f; SpawnHeroNearTownCenter();
+            respawnAt = -1f;
             return true;
         }
         private bool FocusDeployedHero(string code)
@@ -377,7 +379,8 @@ namespace RtsPrototype
             if (unit == null) return;
             // This reuses an existing hero component so restoring the same unit twice does not
             // stack components.
-            RtsHero hero = unit.GetComponent<RtsHero>() ?? unit.gameObject.AddComponent<RtsHero>();
+            RtsHero hero = unit.GetComponent<RtsHero>();
+            if (hero == null) hero = unit.gameObject.AddComponent<RtsHero>();
             EnsureDefaultRecruit();
             ConfigureHero(hero, SelectedData());
             activeHero = hero;
