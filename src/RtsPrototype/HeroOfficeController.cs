@@ -133,7 +133,7 @@ namespace RtsPrototype
             {
                 if (row == null || !heroes.IsHeroRecruited(row.code)) continue;
                 Ensure(row.code);
-                total += GetRank(states[row.code].rankCode).stipend;
+                if (!states[row.code].departed) total += GetRank(states[row.code].rankCode).stipend;
             }
             // When nothing is owed, there is no payment, no loyalty change and no log entry.
             if (total <= 0) return;
