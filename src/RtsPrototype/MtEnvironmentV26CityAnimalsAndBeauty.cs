@@ -113,7 +113,7 @@ namespace RtsPrototype
             float height = kind == "Horse" ? .72f : kind == "Cattle" ? .65f : .48f;
             float scale = 0.85f + (float)rng.NextDouble() * 0.25f;
             GameObject body = GameObject.CreatePrimitive(PrimitiveType.Capsule);
-            Add(body, go.transform, new Vector3(0, height, 0), new Vector3(length * .48f, height * .48f, length * .65f) * scale, mat);
+            Add(body, go.transform, new Vector3(0, height, 0), new Vector3(length * .48f, length * .65f, height * .48f) * scale, mat);
             // The capsule's long axis is Y; rotating 90 degrees on X lays it along Z, the facing
             // direction.
             body.transform.localRotation = Quaternion.Euler(90f, 0, 0);
