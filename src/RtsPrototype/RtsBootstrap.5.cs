@@ -292,7 +292,8 @@ namespace RtsPrototype
             }
 
             // Named roots are shifted after the typed passes. Any building, node or convoy already
-            // moved above is skipped by the shared set even when it is itself a root.
+            // moved above is skipped by the shared set even when it is itself a root, and is kept
+            // in place when it sits under a shifted root.
             ShiftNamedCapitalRootsV61("Player Capital", legacyPlayerCenter, playerOffset, moved, ref playerObjects);
             ShiftNamedCapitalRootsV61("Player Quan Dao", legacyPlayerCenter, playerOffset, moved, ref playerObjects);
             ShiftNamedCapitalRootsV61("Enemy Capital", legacyEnemyCenter, enemyOffset, moved, ref enemyObjects);
@@ -403,7 +404,14 @@ namespace RtsPrototype
                 if (t == null || t.parent != null || string.IsNullOrEmpty(t.name)) continue;
                 if (t.name.IndexOf(token, System.StringComparison.OrdinalIgnoreCase) < 0) continue;
                 if (HorizontalSqr(t.position - legacyCenter) > 150.0f * 150.0f) continue;
-                count += ShiftOnceV61(t, offset, moved);
+                Transform[] children = t.GetComponentsInChildren<Transform>(true);
+                Vector3[] before = children.Select(c => c.position).ToArray();
+                int shifted = ShiftOnceV61(t, offset, moved);
+                for (int i = 0; shifted > 0 && i < children.Length; i++)
+                {
+                    if (children[i] != t && moved.Contains(children[i].gameObject.GetEntityId().GetHashCode())) children[i].position = before[i];
+                }
+                count += shifted;
             }
         }
 
