@@ -873,7 +873,7 @@ namespace RtsPrototype
             if (Team == newTeam) { if (refill) health = MaxHealth; if (healthBar != null) healthBar.SetNormalized(Mathf.Clamp01(health / Mathf.Max(1f, MaxHealth))); return; }
             // The old owner's population bonus is removed before Team changes;
             // RemoveEconomyEffects only acts while Team is still the player.
-            if (economyEffectsApplied) RemoveEconomyEffects();
+            RemoveEconomyEffects();
             Team = newTeam;
             if (newTeam == RtsTeam.Player && economy != null && (Type == RtsBuildingType.House || Type == RtsBuildingType.TownCenter))
             { economy.AddPopulationCapacity(10); economyEffectsApplied = true; }
@@ -938,7 +938,7 @@ namespace RtsPrototype
             if (data != null) baseDamage += damageFromData;
             float damage = baseDamage + garrisonPower * (Type == RtsBuildingType.TownCenter ? 2.8f : 2.2f);
             CityDefenseRuleRecord cityDefense = ThreeKingdomsGameData.GetCityDefenseRule(FactionController.Instance != null ? FactionController.Instance.CurrentFaction : RtsFaction.Wei);
-            if (cityDefense != null && cityDefense.defensiveDamageMultiplier > 0f) damage *= cityDefense.defensiveDamageMultiplier;
+            if (Team == RtsTeam.Player && cityDefense != null && cityDefense.defensiveDamageMultiplier > 0f) damage *= cityDefense.defensiveDamageMultiplier;
             float interval = Type == RtsBuildingType.TownCenter
                 ? Mathf.Max(1.15f, 1.65f - UpgradeLevel * 0.12f)
                 : Mathf.Max(0.72f, 1.4f - UpgradeLevel * 0.17f);
@@ -1301,6 +1301,7 @@ namespace RtsPrototype
                        Type == RtsBuildingType.Blacksmith ? 50 : 0;
             economy.Refund(ResourceType.Wood, wood);
             if (gold > 0) economy.Refund(ResourceType.Gold, gold);
+            if (GarrisonedCount > 0) UngarrisonAll();
             NotifyWallNeighborsBeforeRemoval();
 
             RemoveEconomyEffects();
