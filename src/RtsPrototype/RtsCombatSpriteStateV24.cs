@@ -120,15 +120,15 @@ namespace RtsPrototype
             if (entry.unit == null || entry.sr == null) return;
             Vector3 p = entry.unit.transform.position;
             Vector3 d = p - entry.last;
-            // 0.0004 is 0.02 squared, so the unit must move more than 0.02 units this frame to
-            // count as moving.
-            bool moving = d.sqrMagnitude > 0.0004f;
+            // 1.44 is 1.2 squared, so the unit must move faster than 1.2 units per second (0.02 a
+            // frame at the default 60 fps) to count as moving, whatever the frame rate.
+            bool moving = d.sqrMagnitude > 1.44f * Time.deltaTime * Time.deltaTime;
             if (moving)
             {
                 // Facing is taken on the ground plane, so "up" means +Z. Purely vertical movement
                 // keeps the previous facing.
                 Vector2 nf = new Vector2(d.x, d.z);
-                if (nf.sqrMagnitude > 0.001f) entry.face = nf.normalized;
+                if (nf.sqrMagnitude > 3.6f * Time.deltaTime * Time.deltaTime) entry.face = nf.normalized;
             }
             entry.last = p;
             // The larger axis wins, and ties go to up/down: a facing of (0.5, 0.5) gives "up".
