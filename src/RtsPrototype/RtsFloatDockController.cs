@@ -217,6 +217,19 @@ namespace RtsPrototype
                     GUI.color = prev;
                 }
 
+                var notif = RtsDockNotificationController.Instance;
+                string badge = notif != null ? notif.Badge(it.id) : "";
+                Rect badgeRect = new Rect(r.xMax - 20f, r.y - 5f, 25f, 22f);
+                var e = Event.current;
+                // The badge click is checked before the item drag and button so they cannot take it.
+                if (!string.IsNullOrEmpty(badge) && e != null && e.type == EventType.MouseDown && e.button == 0 && badgeRect.Contains(e.mousePosition))
+                {
+                    notif.HandleBadgeClick(it.id);
+                    if (it.key != null)
+                        RtsUiWindowManager.SetVisible(it.key, true);
+                    e.Use();
+                }
+
                 Texture2D tex = LoadIcon(it.icon);
                 GUIContent content = tex != null ? new GUIContent(tex, it.tip) : new GUIContent(it.icon, it.tip);
                 // HandleItemDrag goes first so it can claim mouse events before GUI.Button sees
@@ -235,24 +248,13 @@ namespace RtsPrototype
                     }
                 }
 
-                var notif = RtsDockNotificationController.Instance;
-                string badge = notif != null ? notif.Badge(it.id) : "";
                 if (!string.IsNullOrEmpty(badge))
                 {
                     var severity = notif.Severity(it.id);
                     var prev = GUI.color;
                     GUI.color = severity == DockAlertSeverity.Critical ? new Color(.95f, .16f, .08f, 1f) : severity == DockAlertSeverity.Warning ? new Color(1f, .58f, .08f, 1f) : new Color(.12f, .68f, 1f, 1f);
-                    Rect badgeRect = new Rect(r.xMax - 20f, r.y - 5f, 25f, 22f);
                     GUI.Box(badgeRect, badge, badgeStyle);
                     GUI.color = prev;
-                    var e = Event.current;
-                    if (e != null && e.type == EventType.MouseDown && e.button == 0 && badgeRect.Contains(e.mousePosition))
-                    {
-                        notif.HandleBadgeClick(it.id);
-                        if (it.key != null)
-                            RtsUiWindowManager.SetVisible(it.key, true);
-                        e.Use();
-                    }
                 }
 
                 if (hover)
