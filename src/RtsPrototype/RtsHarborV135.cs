@@ -30,7 +30,8 @@ namespace RtsPrototype
             if (b == null) return;
             // An existing component is reused, so calling this again never adds a second harbour
             // component.
-            var h = b.GetComponent<RtsHarborV135>() ?? b.gameObject.AddComponent<RtsHarborV135>();
+            var h = b.GetComponent<RtsHarborV135>();
+            if (h == null) h = b.gameObject.AddComponent<RtsHarborV135>();
             h.building = b;
             h.BuildArt();
         }
