@@ -572,17 +572,19 @@ namespace RtsPrototype
                 if (GUI.Button(new Rect(card.x, card.y, card.width, Mathf.Max(20f, card.height - 25f)),
                     new GUIContent("", "Click để xem / chuyển tới khu vực này"), GUIStyle.none))
                 {
-                    if (mm != null && mm.ViewRegionV469(target.destinationId, true))
+                    if (!target.isMultiMap) FocusAt(target.position, target.label);
+                    else if (mm != null && mm.ViewRegionV469(target.destinationId, true))
                         RtsTopNotification.Show("ĐANG XEM • " + target.label, RtsNotificationType.Info, 1.5f);
                 }
                 // ĐI is enabled only for a reachable region the army is not already in, and only
                 // when no transfer is pending. This keeps a second order from being queued on top
                 // of one still in progress.
-                GUI.enabled = target.available && !target.current && mm != null && !mm.HasPendingTransferV465;
+                GUI.enabled = target.available && !target.current && (!target.isMultiMap || (mm != null && !mm.HasPendingTransferV465));
                 if (GUI.Button(new Rect(card.x + 5f, card.yMax - 25f, card.width - 10f, 21f),
                     target.current ? RtsUiIconRegistry.ContentWithText(UiIconId.CenterCamera, "ĐANG Ở", "Quân đang ở khu vực này") : RtsUiIconRegistry.ContentWithText(UiIconId.Move, "ĐI", "Hành quân tới " + target.label), buttonStyle))
                 {
-                    if (mm != null && mm.QueueFastTravelSelectedArmyV464(target.destinationId))
+                    if (!target.isMultiMap) FocusAt(target.position, target.label);
+                    else if (mm != null && mm.QueueFastTravelSelectedArmyV464(target.destinationId))
                         RtsTopNotification.Show("HÀNH QUÂN • " + target.label, RtsNotificationType.Info, 2f);
                 }
                 GUI.enabled = true;
@@ -1280,8 +1282,8 @@ namespace RtsPrototype
             }
             RtsBuilding town = FindPlayerTownCenter();
             // Single-map cards use the short constructor, so destinationId is empty, available is
-            // true and current is false. The go button still needs a passage controller before it
-            // is enabled.
+            // true and current is false. Their card and go button move the camera to the stored
+            // position.
             if (town != null) targets.Add(new TravelTarget("THÀNH CHÍNH", town.transform.position));
             StrategicCaptureSite[] captureSites = FindObjectsByType<StrategicCaptureSite>();
             // The numbering counter starts at 1 and goes up only for sites that are added.
