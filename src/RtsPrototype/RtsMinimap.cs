@@ -519,6 +519,9 @@ namespace RtsPrototype
 
         public static bool IsScreenPointInside(Vector2 screenPoint)
         {
+            // Nothing is drawn while the settings panel hides the map or the UI gate hides it, so
+            // nothing is over the map then.
+            if ((RtsQPanelSettingsV1.Instance != null && RtsQPanelSettingsV1.Instance.MinimapHidden) || !RtsGameplayUiGate.Visible) return false;
             Rect minimapRect = GetGuiRect();
             // While the map is open, the reserved area also takes in the 30 px button row above
             // it, so clicks on the resize and world-map buttons count as over the map. While it is
