@@ -123,8 +123,8 @@ namespace RtsPrototype
                 // Progress rises 0.05 per second, so an uncontested capture takes 20 seconds of
                 // 0.5-second ticks. On completion, ownership flips and the garrison is raised to
                 // at least 3.
-                if (playerCapture){ f.CapturingTeam=RtsTeam.Player; f.CaptureProgress=Mathf.Clamp01(f.CaptureProgress+dt*0.05f); if(f.CaptureProgress>=1f){ passage.SetRegionOwnership(r.Id,true,false); r.PlayerGarrison=Mathf.Max(r.PlayerGarrison,3); f.Intel=1f; f.GateOpen=true; } }
-                else if (enemyCapture){ f.CapturingTeam=RtsTeam.Enemy; f.CaptureProgress=Mathf.Clamp01(f.CaptureProgress+dt*0.05f); if(f.CaptureProgress>=1f){ passage.SetRegionOwnership(r.Id,false,true); r.EnemyGarrison=Mathf.Max(r.EnemyGarrison,3); f.Intel=0.25f; f.GateOpen=false; } }
+                if (playerCapture){ if(f.CapturingTeam!=RtsTeam.Player) f.CaptureProgress=0f; f.CapturingTeam=RtsTeam.Player; float before=f.CaptureProgress; f.CaptureProgress=Mathf.Clamp01(f.CaptureProgress+dt*0.05f); if(f.CaptureProgress>=1f && before<1f){ passage.SetRegionOwnership(r.Id,true,false); r.PlayerGarrison=Mathf.Max(r.PlayerGarrison,3); f.Intel=1f; f.GateOpen=true; } }
+                else if (enemyCapture){ if(f.CapturingTeam!=RtsTeam.Enemy) f.CaptureProgress=0f; f.CapturingTeam=RtsTeam.Enemy; float before=f.CaptureProgress; f.CaptureProgress=Mathf.Clamp01(f.CaptureProgress+dt*0.05f); if(f.CaptureProgress>=1f && before<1f){ passage.SetRegionOwnership(r.Id,false,true); r.EnemyGarrison=Mathf.Max(r.EnemyGarrison,3); f.Intel=0.25f; f.GateOpen=false; } }
                 else f.CaptureProgress=Mathf.Max(0f,f.CaptureProgress-dt*0.02f);
                 // Intel rises 0.08 per second while scouted and falls 0.005 per second otherwise.
                 // Example: from 1.0 it drops below the 0.35 display threshold after 130 seconds.
