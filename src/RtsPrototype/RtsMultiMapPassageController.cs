@@ -1009,9 +1009,10 @@ namespace RtsPrototype
             }
             var target = FindRegion(t.DestinationRegion);
             var route = passages.FirstOrDefault(p => p.Id == t.PassageId);
-            // City↔central transfers must match an enabled passage with exactly these endpoints;
-            // anything else is stopped here.
-            if (IsCityCentralPairV14(t.SourceRegion, t.DestinationRegion) && !IsCanonicalTransferRouteV14(t, route))
+            // City↔central transfers must match an enabled passage with exactly these endpoints,
+            // unless they are trusted fast travel; anything else is stopped here.
+            if (IsCityCentralPairV14(t.SourceRegion, t.DestinationRegion) && !IsCanonicalTransferRouteV14(t, route) &&
+                !(t.PassageId != null && t.PassageId.StartsWith("fast-v464:", StringComparison.Ordinal)))
             {
                 Debug.LogError("[Passage V14] INVALID/UNPAIRED TRANSFER BLOCKED • " + t.SourceRegion + " -> " + t.DestinationRegion + " • requested=" + t.PassageId + " • route=" + (route != null ? route.Id : "NULL"));
                 message = "Lối thông không hợp lệ: chuyển vùng đã bị chặn để bảo toàn cặp cổng 1–1.";
@@ -1105,11 +1106,13 @@ namespace RtsPrototype
                 navReady = NavMesh.SamplePosition(basePos, out anchor, 32f, NavMesh.AllAreas);
                 if (navReady) basePos = anchor.position;
             }
-            // Without a mesh the arrival stops here; the units have already left the transfer list
-            // and are still inactive.
+            // Without a mesh the arrival stops here; the order goes back on the transfer list so it
+            // is retried 2 s later, and the units stay inactive.
             if (!navReady)
             {
                 Debug.LogWarning($"[CapitalNav V62] transfer deferred • destination NavMesh unavailable • region={t.DestinationRegion} • units={t.Units.Count(u => u != null)}");
+                t.ArriveAt = Time.unscaledTime + 2f;
+                transfers.Add(t);
                 message = "Battlefield đích chưa có NavMesh; đội quân vẫn được giữ an toàn ngoài map.";
                 messageUntil = Time.unscaledTime + 3f;
                 ArrivalPlacementInProgressV476 = false;
@@ -1265,7 +1268,8 @@ namespace RtsPrototype
                 DestinationRegion = destinationId,
                 LegIndex = 0,
                 FinalPoint = destinationPoint,
-                HasFinalPoint = true
+                HasFinalPoint = true,
+                ExpiresAt = Time.unscaledTime + 300f
             };
             plan.Units.AddRange(units);
             plan.PassageIds.AddRange(route.Select(r => r.Id));
@@ -1545,7 +1549,7 @@ namespace RtsPrototype
                     RtsMultiMapSceneStreamingV5.Instance.NotifyArmyDeparted(activeRegion, "capital_player", remote.Count, .35f);
                 TravelStarted?.Invoke(activeRegion, "capital_player", .35f);
             }
-            else ViewRegionV469("capital_player", true);
+            ViewRegionV469("capital_player", true);
             Debug.Log($"[Capital Recall V48.6] CALL • total={all.Count} • local={direct.Count} • remote={remote.Count} • rally={rallyPoint}");
             message = $"TRIỆU HỒI QUÂN LỰC • {all.Count} đơn vị đang về Thành Chính.";
             messageUntil = Time.unscaledTime + 4f;
