@@ -10,6 +10,7 @@ namespace RtsPrototype
         public static RtsMultiMapSiegeRoutesV31 Instance { get; private set; }
         public event Action<string,bool> RouteBlockadeChanged;
         readonly Dictionary<string,float> blockade = new Dictionary<string,float>(StringComparer.OrdinalIgnoreCase);
+        readonly HashSet<string> blockedRoutes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Once a passage is recorded here it stays open whatever its blockade, and nothing shown
         /// removes the entry.
@@ -39,9 +40,10 @@ namespace RtsPrototype
                 float next=Mathf.Clamp(enemyPressure-friendlyPressure,0,12);
                 // This is read before the write below, so the event compares the old state with
                 // the new one.
-                bool wasBlocked=IsBlocked(p.Id);
+                bool wasBlocked=blockedRoutes.Contains(p.Id);
                 blockade[p.Id]=next;
                 bool blocked=next>=2.5f&&enemyOwnsOutside;
+                if(blocked)blockedRoutes.Add(p.Id); else blockedRoutes.Remove(p.Id);
                 if(blocked!=wasBlocked)RouteBlockadeChanged?.Invoke(p.Id,blocked);
                 // A passage is forced open when the region is player-owned or was captured through
                 // it.
