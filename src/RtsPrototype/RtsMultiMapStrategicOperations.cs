@@ -99,7 +99,9 @@ namespace RtsPrototype
         {
             for (int i = armies.Count - 1; i >= 0; i--)
             {
-                var army = armies[i]; if (!army.Travelling || Time.unscaledTime < army.ArriveAt) continue;
+                var army = armies[i];
+                if (army.Sieging && !army.Travelling) { var held = Region(army.RegionId); if (held == null || !(army.Team == RtsTeam.Player ? held.EnemyOwned : held.PlayerOwned)) army.Sieging = false; }
+                if (!army.Travelling || Time.unscaledTime < army.ArriveAt) continue;
                 army.RegionId = army.DestinationId; army.DestinationId = ""; army.Travelling = false;
                 var r = Region(army.RegionId); if (r != null && (army.Team == RtsTeam.Player ? r.EnemyOwned : r.PlayerOwned)) { army.Sieging = true; AddAlert((army.Team == RtsTeam.Player ? "Ta" : "Địch") + " bắt đầu công thành tại " + r.DisplayName + "!"); }
             }
@@ -140,10 +142,10 @@ namespace RtsPrototype
                 var s = Stock(r.Id); if (s == null) continue;
                 bool playerPresent = armies.Any(a => !a.Travelling && a.Team == RtsTeam.Player && a.RegionId == r.Id && a.Strength > 0), enemyPresent = armies.Any(a => !a.Travelling && a.Team == RtsTeam.Enemy && a.RegionId == r.Id && a.Strength > 0);
                 // One meter serves both sides. It fills at 0.035 per second (0.07 per tick, about
-                // 15 ticks from empty to full) and drains at 0.02 per second when neither side
-                // holds sole presence.
-                if (playerPresent && r.EnemyGarrison <= 0 && !enemyPresent) { s.Occupation = Mathf.Clamp01(s.Occupation + dt * .035f); if (s.Occupation >= 1f && !r.PlayerOwned) { passages.SetRegionOwnership(r.Id, true, false); AddAlert("CHIẾM THÀNH: " + r.DisplayName + " đã thuộc quyền kiểm soát của ta."); } }
-                else if (enemyPresent && r.PlayerGarrison <= 0 && !playerPresent) { s.Occupation = Mathf.Clamp01(s.Occupation + dt * .035f); if (s.Occupation >= 1f && !r.EnemyOwned) { passages.SetRegionOwnership(r.Id, false, true); AddAlert("MẤT THÀNH: " + r.DisplayName + " đã rơi vào tay địch!"); } }
+                // 15 ticks from empty to full) for a side holding sole presence in a region it does
+                // not own, resets on capture, and drains at 0.02 per second otherwise.
+                if (playerPresent && r.EnemyGarrison <= 0 && !enemyPresent) { s.Occupation = r.PlayerOwned ? Mathf.Max(0f, s.Occupation - dt * .02f) : Mathf.Clamp01(s.Occupation + dt * .035f); if (s.Occupation >= 1f && !r.PlayerOwned) { passages.SetRegionOwnership(r.Id, true, false); s.Occupation = 0f; AddAlert("CHIẾM THÀNH: " + r.DisplayName + " đã thuộc quyền kiểm soát của ta."); } }
+                else if (enemyPresent && r.PlayerGarrison <= 0 && !playerPresent) { s.Occupation = r.EnemyOwned ? Mathf.Max(0f, s.Occupation - dt * .02f) : Mathf.Clamp01(s.Occupation + dt * .035f); if (s.Occupation >= 1f && !r.EnemyOwned) { passages.SetRegionOwnership(r.Id, false, true); s.Occupation = 0f; AddAlert("MẤT THÀNH: " + r.DisplayName + " đã rơi vào tay địch!"); } }
                 else s.Occupation = Mathf.Max(0f, s.Occupation - dt * .02f);
             }
         }
@@ -194,8 +196,9 @@ namespace RtsPrototype
             // The team is clamped to 0–1, and the arrival time is rebuilt relative to the current
             // clock.
             if (data.armies != null) foreach (var a in data.armies) armies.Add(new StrategicArmy { Id = a.id, Team = (RtsTeam)Mathf.Clamp(a.team, 0, 1), RegionId = a.regionId, DestinationId = a.destinationId, Strength = a.strength, Morale = a.morale, Travelling = a.travelling, Sieging = a.sieging, ArriveAt = Time.unscaledTime + Mathf.Max(0f, a.remainingSeconds) });
-            // New army ids continue numbering from the restored army count.
+            // New army ids continue numbering above the highest restored id.
             armySerial = armies.Count;
+            foreach (var a in armies) if (a.Id != null && a.Id.StartsWith("ARMY-") && int.TryParse(a.Id.Substring(5), out int n) && n > armySerial) armySerial = n;
         }
         private void OnGUI()
         {
