@@ -248,8 +248,8 @@ namespace RtsPrototype {
 
         private void Update()
         {
-            // Camera.main is looked up only until one is found, then cached.
-            cam = cam ?? Camera.main;
+            // Camera.main is looked up whenever no live camera is cached, then cached.
+            if (cam == null) cam = Camera.main;
             if (cam == null || !RtsGameplayUiGate.InputAllowed) return;
 
             // Right-click while placing a rally cancels it and returns at once. The same click
