@@ -218,9 +218,9 @@ namespace RtsPrototype
                     ? ((role == RtsUnitRole.Archer || role == RtsUnitRole.FemaleArcher) ? "Attack_B" : "Attack_A")
                     : (unit.IsMoving ? "Run" : "Idle");
             }
-            // A quarantined state falls back to Idle. If Idle itself is quarantined, PlayBest
-            // still plays it when its clip exists.
-            if (quarantinedStates.Contains(wanted)) wanted = "Idle";
+            // A quarantined or missing state falls back to Idle. If Idle itself is quarantined,
+            // PlayBest does not play it.
+            if (quarantinedStates.Contains(wanted) || !clips.ContainsKey(wanted)) wanted = "Idle";
             if (!string.Equals(wanted, current, StringComparison.OrdinalIgnoreCase)) PlayBest(wanted);
             // Locomotion clips are looped by wrapping the playable time.
             if (playable.IsValid() && current != null && (current.Equals("Idle", StringComparison.OrdinalIgnoreCase) || current.Equals("Run", StringComparison.OrdinalIgnoreCase) || current.Equals("Walk", StringComparison.OrdinalIgnoreCase)))
@@ -238,6 +238,7 @@ namespace RtsPrototype
             // An unknown state is played as Idle and recorded as Idle. With no Idle clip the call
             // does nothing and current stays unchanged.
             if (!clips.TryGetValue(wanted, out clip)) { if (!clips.TryGetValue("Idle", out clip)) return; wanted = "Idle"; }
+            if (quarantinedStates.Contains(wanted)) return;
             // The old graph is destroyed and the pose reset before Rebind, so that leftover curves
             // from the previous clip do not carry into the new one.
             if (graph.IsValid()) graph.Destroy(); RestoreRestPose();
