@@ -411,7 +411,10 @@ namespace RtsPrototype
                 SetOffscreenSimulationV28(false, regionId);
             }
             if (!RecoverAgentToNavMesh()) return false;
-            switch (persistentOrderKindV30)
+            PersistentOrderKindV30 kind = persistentOrderKindV30;
+            MonoBehaviour snapshotTarget = persistentOrderTargetV30;
+            ClearPersistentCommandV30("resumed");
+            switch (kind)
             {
                 case PersistentOrderKindV30.Move:
                     hasCommandDestination = true;
@@ -424,21 +427,21 @@ namespace RtsPrototype
                     hasCommandDestination = true; lastCommandDestination = persistentOrderDestinationV30;
                     return TrySetSafeDestination(persistentOrderDestinationV30, 8f);
                 case PersistentOrderKindV30.Attack:
-                    if (persistentOrderTargetV30 is ICombatTarget attack && attack.IsAlive) { AssignAttack(attack); return true; }
+                    if (snapshotTarget is ICombatTarget attack && attack.IsAlive) { AssignAttack(attack); return true; }
                     break;
                 case PersistentOrderKindV30.Gather:
                     // Resuming a gather needs the economy that was live when the snapshot was
                     // taken. If it has been cleared since, the gather cannot resume.
-                    if (persistentOrderTargetV30 is ResourceNode node && gatherEconomy != null) { AssignGather(node, gatherEconomy); return true; }
+                    if (snapshotTarget is ResourceNode node && gatherEconomy != null) { AssignGather(node, gatherEconomy); return true; }
                     break;
                 case PersistentOrderKindV30.Repair:
-                    if (persistentOrderTargetV30 is RtsBuilding building) { AssignRepair(building); return true; }
+                    if (snapshotTarget is RtsBuilding building) { AssignRepair(building); return true; }
                     break;
                 case PersistentOrderKindV30.Farm:
-                    if (persistentOrderTargetV30 is RtsBuilding farm) { AssignFarmWork(farm); return true; }
+                    if (snapshotTarget is RtsBuilding farm) { AssignFarmWork(farm); return true; }
                     break;
                 case PersistentOrderKindV30.Guard:
-                    if (persistentOrderTargetV30 is RtsBuilding guard) { AssignGuard(guard); return true; }
+                    if (snapshotTarget is RtsBuilding guard) { AssignGuard(guard); return true; }
                     break;
                 case PersistentOrderKindV30.Patrol:
                     // The stored destination is the patrol leg the unit was heading for, and it
@@ -1401,6 +1404,8 @@ namespace RtsPrototype
             if (!RecoverAgentToNavMesh()) return;
             agent.isStopped = false;
             farmTarget = null;
+            guardTarget = null;
+            guardAutoAssigned = false;
             gatherTarget = node;
             gatherEconomy = economy;
             resourceRetargetPendingV104 = false;
