@@ -180,9 +180,9 @@ namespace RtsPrototype
             // The facade picture replaces the plaque's solid color only when the file loads; the
             // scale is reset to 1 so it is not tiled by the later material pass.
             if(!string.IsNullOrEmpty(pictorialFacade)){Texture2D tex=Resources.Load<Texture2D>("BuildingFacades/"+pictorialFacade);Renderer rr=plaque.GetComponent<Renderer>();if(tex!=null&&rr!=null){rr.material.mainTexture=tex;rr.material.mainTextureScale=Vector2.one;}}
-            // Placed slightly in front of the plaque (-0.668 vs -0.605·size.z) and turned 180° so
-            // that TextMesh, which faces +z, reads from the front.
-            GameObject ch=new GameObject("V5 Plaque Han Character");ch.transform.SetParent(group,false);ch.transform.localPosition=new Vector3(0,size.y*.455f,-size.z*.668f);ch.transform.localRotation=Quaternion.Euler(0,180,0);
+            // Placed slightly in front of the plaque (-0.668 vs -0.605·size.z) and left unrotated,
+            // since TextMesh already reads correctly when viewed from the front (-z side).
+            GameObject ch=new GameObject("V5 Plaque Han Character");ch.transform.SetParent(group,false);ch.transform.localPosition=new Vector3(0,size.y*.455f,-size.z*.668f);ch.transform.localRotation=Quaternion.identity;
             TextMesh tm=ch.AddComponent<TextMesh>();tm.text=han;tm.anchor=TextAnchor.MiddleCenter;tm.alignment=TextAlignment.Center;tm.fontSize=56;tm.characterSize=.055f;tm.color=new Color(.93f,.76f,.34f);
             // A higher sorting order draws the text over the plaque.
             MeshRenderer mr=ch.GetComponent<MeshRenderer>();if(mr!=null)mr.sortingOrder=3;
