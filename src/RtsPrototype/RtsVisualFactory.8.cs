@@ -317,8 +317,8 @@ namespace RtsPrototype
             float y = size.y * 0.58f;
             // The two halves sit ±0.22 of the width from centre and tilt ±24° to meet as a ridge.
             // They are 0.6 longer than the body in depth to form eaves.
-            CreatePart(group, PrimitiveType.Cube, "Roof Left", new Vector3(-size.x * 0.22f, y, 0f), new Vector3(size.x * 0.58f, 0.28f, size.z + 0.6f), color).transform.localRotation = Quaternion.Euler(0f, 0f, -24f);
-            CreatePart(group, PrimitiveType.Cube, "Roof Right", new Vector3(size.x * 0.22f, y, 0f), new Vector3(size.x * 0.58f, 0.28f, size.z + 0.6f), color).transform.localRotation = Quaternion.Euler(0f, 0f, 24f);
+            CreatePart(group, PrimitiveType.Cube, "Roof Left", new Vector3(-size.x * 0.22f, y, 0f), new Vector3(size.x * 0.58f, 0.28f, size.z + 0.6f), color).transform.localRotation = Quaternion.Euler(0f, 0f, 24f);
+            CreatePart(group, PrimitiveType.Cube, "Roof Right", new Vector3(size.x * 0.22f, y, 0f), new Vector3(size.x * 0.58f, 0.28f, size.z + 0.6f), color).transform.localRotation = Quaternion.Euler(0f, 0f, -24f);
         }
 
         private static void CreateDoor(Transform group, Vector3 position, float width, float height)
