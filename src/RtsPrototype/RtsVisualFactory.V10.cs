@@ -42,8 +42,8 @@ namespace RtsPrototype
                             tent.localPosition = new Vector3(side * size.x * 0.52f, -size.y * 0.42f, -size.z * 1.12f);
                             // The two roof slabs lean ±28° about z and are offset ±0.2 so their
                             // upper edges meet over the pole, forming a ridge.
-                            CreatePart(tent, PrimitiveType.Cube, "Tent Roof L", new Vector3(-0.2f, 0.34f, 0f), new Vector3(0.55f, 0.07f, 0.9f), canvas).transform.localRotation = Quaternion.Euler(0f, 0f, -28f);
-                            CreatePart(tent, PrimitiveType.Cube, "Tent Roof R", new Vector3(0.2f, 0.34f, 0f), new Vector3(0.55f, 0.07f, 0.9f), canvas).transform.localRotation = Quaternion.Euler(0f, 0f, 28f);
+                            CreatePart(tent, PrimitiveType.Cube, "Tent Roof L", new Vector3(-0.2f, 0.34f, 0f), new Vector3(0.55f, 0.07f, 0.9f), canvas).transform.localRotation = Quaternion.Euler(0f, 0f, 28f);
+                            CreatePart(tent, PrimitiveType.Cube, "Tent Roof R", new Vector3(0.2f, 0.34f, 0f), new Vector3(0.55f, 0.07f, 0.9f), canvas).transform.localRotation = Quaternion.Euler(0f, 0f, -28f);
                             CreatePart(tent, PrimitiveType.Cylinder, "Tent Pole", new Vector3(0f, 0.18f, 0f), new Vector3(0.035f, 0.36f, 0.035f), wood);
                             // Banners attach to the group rather than the tent, so their position
                             // is computed in building space and sits slightly outside and behind
@@ -264,8 +264,8 @@ namespace RtsPrototype
         {
             // Each slab is 0.58 of the span and offset 0.17 from the centre, so the pair overlaps
             // at the ridge and a tilted slab reaches to about the edge of the span.
-            CreatePart(group, PrimitiveType.Cube, name + " L", position + new Vector3(-scale.x * 0.17f, 0f, 0f), new Vector3(scale.x * 0.58f, scale.y, scale.z), color).transform.localRotation = Quaternion.Euler(0f, 0f, -24f);
-            CreatePart(group, PrimitiveType.Cube, name + " R", position + new Vector3(scale.x * 0.17f, 0f, 0f), new Vector3(scale.x * 0.58f, scale.y, scale.z), color).transform.localRotation = Quaternion.Euler(0f, 0f, 24f);
+            CreatePart(group, PrimitiveType.Cube, name + " L", position + new Vector3(-scale.x * 0.17f, 0f, 0f), new Vector3(scale.x * 0.58f, scale.y, scale.z), color).transform.localRotation = Quaternion.Euler(0f, 0f, 24f);
+            CreatePart(group, PrimitiveType.Cube, name + " R", position + new Vector3(scale.x * 0.17f, 0f, 0f), new Vector3(scale.x * 0.58f, scale.y, scale.z), color).transform.localRotation = Quaternion.Euler(0f, 0f, -24f);
             for (int side = -1; side <= 1; side += 2)
             {
                 // The tips sit at ±0.51 × span, just past the slab ends, 0.42 × depth toward the
