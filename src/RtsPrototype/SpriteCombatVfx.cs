@@ -10,14 +10,14 @@ namespace RtsPrototype
         {
             EnsureAtlas(); if (atlas == null) return;
             // The primitive's collider is removed so effect quads never block raycasts or physics.
-            GameObject quad=GameObject.CreatePrimitive(PrimitiveType.Quad); quad.name="Sprite VFX - "+effect; quad.transform.position=position; quad.transform.localScale=Vector3.one*size; Object.Destroy(quad.GetComponent<Collider>()); ConfigureRenderer(quad.GetComponent<Renderer>(),effect); quad.AddComponent<BillboardSpriteEffect>().Initialize(duration,effect==CombatSpriteEffect.BattleCry);
+            GameObject quad=GameObject.CreatePrimitive(PrimitiveType.Quad); quad.name="Sprite VFX - "+effect; quad.transform.position=position; quad.transform.localScale=Vector3.one*size; Object.Destroy(quad.GetComponent<Collider>()); ConfigureRenderer(quad.GetComponent<Renderer>(),effect); BillboardSpriteEffect fx=quad.AddComponent<BillboardSpriteEffect>(); fx.Initialize(duration,effect==CombatSpriteEffect.BattleCry); fx.ownedMaterial=quad.GetComponent<Renderer>().sharedMaterial;
         }
         public static void AttachProjectile(GameObject projectile, CombatSpriteEffect effect)
         {
             // The projectile's own mesh is hidden so only the sprite shows; the sprite is parented
             // and dies with the projectile.
             EnsureAtlas(); if (atlas == null || projectile == null) return; Renderer old=projectile.GetComponent<Renderer>(); if(old!=null) old.enabled=false;
-            GameObject quad=GameObject.CreatePrimitive(PrimitiveType.Quad); quad.name="Projectile Sprite"; quad.transform.SetParent(projectile.transform,false); quad.transform.localScale=new Vector3(1.35f,.72f,1f); Object.Destroy(quad.GetComponent<Collider>()); ConfigureRenderer(quad.GetComponent<Renderer>(),effect); quad.AddComponent<BillboardSpriteEffect>().Initialize(0,false);
+            GameObject quad=GameObject.CreatePrimitive(PrimitiveType.Quad); quad.name="Projectile Sprite"; quad.transform.SetParent(projectile.transform,false); quad.transform.localScale=new Vector3(1.35f,.72f,1f); Object.Destroy(quad.GetComponent<Collider>()); ConfigureRenderer(quad.GetComponent<Renderer>(),effect); BillboardSpriteEffect fx=quad.AddComponent<BillboardSpriteEffect>(); fx.Initialize(0,false); fx.ownedMaterial=quad.GetComponent<Renderer>().sharedMaterial;
         }
         public static Rect GetPortraitUv(RtsUnitRole role)
         {
@@ -56,7 +56,7 @@ namespace RtsPrototype
         {
             // A fresh material per quad so each effect can carry its own texture offset; when the
             // sprite shader is missing, the primitive's current material is copied instead.
-            Shader shader=Shader.Find("Sprites/Default"); Material material=shader!=null?new Material(shader):new Material(renderer.material);
+            Shader shader=Shader.Find("Sprites/Default"); Material material=shader!=null?new Material(shader):new Material(renderer.sharedMaterial);
             material.mainTexture=atlas; int index=(int)effect; int col=index%3; int row=index/3;
             material.mainTextureScale=new Vector2(1f/3f,.5f); material.mainTextureOffset=new Vector2(col/3f,row==0?.5f:0f); material.color=Color.white;
             renderer.material=material; renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows=false;
@@ -66,6 +66,8 @@ namespace RtsPrototype
     public sealed class BillboardSpriteEffect : MonoBehaviour
     {
         private float destroyAt; private bool expand; private bool keepUpright; private Vector3 startingScale;
+        internal Material ownedMaterial;
+        private void OnDestroy() { if(ownedMaterial!=null) Destroy(ownedMaterial); }
         public void Initialize(float duration, bool expandOverTime)
         {
             Initialize(duration, expandOverTime, false);
