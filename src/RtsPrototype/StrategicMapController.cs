@@ -139,7 +139,7 @@ namespace RtsPrototype
         {
             if (RtsMatchController.Instance != null && RtsMatchController.Instance.IsFinished) return;
             if (Input.GetKeyDown(KeyCode.Tab)) SelectNextIdleWorker();
-            if (RtsMatchSetup.WorkersMayAutoEvacuate && Time.time >= nextEmergencyReview)
+            if (Time.time >= nextEmergencyReview)
             {
                 nextEmergencyReview = Time.time + 1f;
                 ReviewEmergencyEconomy();
