@@ -258,7 +258,7 @@ namespace RtsPrototype
             // Current per-node worker counts (in-flight targets count as
             // arrived so re-issuing mid-trip doesn't double-stack the node).
             var load = cluster.ToDictionary(node => node, node =>
-                Object.FindObjectsByType<RtsUnit>().Count(unit => unit != null && unit.IsAlive && unit.CanGather && unit.GatherTarget == node));
+                Object.FindObjectsByType<RtsUnit>().Count(unit => unit != null && unit.IsAlive && unit.CanGather && unit.GatherTarget == node && !workers.Contains(unit)));
             var ids = new List<int>(workers.Count);
             foreach (var worker in workers)
             {
