@@ -25,6 +25,8 @@ namespace RtsPrototype
         float groundOffset, phaseOffset, facing = 1f, attackStarted, attackUntil, hitStarted, hitUntil, healStarted, healUntil, deathStarted;
         bool selected, holdGround, defensiveStance, noAttackStance;
         bool fogVisible = true;
+        // The atlas cell bound together with the quad's texture, so the audit re-stamps that cell.
+        Rect? boundCellUv;
         float nextDuplicateVisualAudit;
         float nextGroundSample;
         float sampledGroundWorldY;
@@ -237,7 +239,7 @@ namespace RtsPrototype
             var mesh=sprite.GetComponent<MeshRenderer>(); if(mesh==null)mesh=sprite.gameObject.AddComponent<MeshRenderer>();
             // The renderer starts in the current fog state, so a rebuilt quad does not flash
             // visible inside fog.
-            mesh.enabled=fogVisible; ConfigureMaterial(mesh,texture,uv,unit.Role,unit.Team); spriteRenderer=mesh;
+            mesh.enabled=fogVisible; ConfigureMaterial(mesh,texture,uv,unit.Role,unit.Team); spriteRenderer=mesh; boundCellUv=uv;
             if(primitiveVisual!=null)Destroy(primitiveVisual); return mesh;
         }
         public void SetFogVisibility(bool visible)
@@ -353,7 +355,7 @@ namespace RtsPrototype
             for(int index=0;index<allVisuals.Length;index++){var other=allVisuals[index];if(other==null||other==this)continue;other.enabled=false;if(other.sprite!=null&&other.sprite.gameObject!=sprite.gameObject)other.sprite.gameObject.SetActive(false);Destroy(other);}
             if(activeGroup!=null)
             {
-                if(unit!=null&&sprite!=null){var normalizedSpec=ThreeKingdomsWorldSpriteCatalog.GetUnit(unit.Role);var normalizedTexture=Resources.Load<Texture2D>(normalizedSpec.ResourcePath);ApplyAtlasCellUv(sprite.gameObject,normalizedTexture!=null?normalizedSpec.Uv:SpriteCombatVfx.GetWorldUnitUv(unit.Role));}
+                if(unit!=null&&sprite!=null){var normalizedSpec=ThreeKingdomsWorldSpriteCatalog.GetUnit(unit.Role);var normalizedTexture=Resources.Load<Texture2D>(normalizedSpec.ResourcePath);ApplyAtlasCellUv(sprite.gameObject,boundCellUv??(normalizedTexture!=null?normalizedSpec.Uv:SpriteCombatVfx.GetWorldUnitUv(unit.Role)));}
                 var renderers = activeGroup.GetComponentsInChildren<Renderer>(true);
                 for (int index=0;index<renderers.Length;index++)
                 {
