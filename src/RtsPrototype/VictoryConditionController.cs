@@ -29,6 +29,7 @@ namespace RtsPrototype
                 return;
             }
 
+            Status = "Mục tiêu: " + RtsMatchSetup.VictoryLabel;
             // Recomputed every frame in every objective mode, so WonderActive stays current even
             // when only Sacred Sites can win; only a finished, living player Wonder counts.
             WonderActive = Object.FindObjectsByType<RtsBuilding>().Any(building => building.Team == RtsTeam.Player && building.Type == RtsBuildingType.Wonder && building.IsAlive && !building.IsUnderConstruction);
