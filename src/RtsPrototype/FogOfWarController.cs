@@ -568,6 +568,9 @@ namespace RtsPrototype
             }
         }
 
+        // Drops a root's cached renderer list, so renderers added to it later are toggled too.
+        public void ForgetRenderers(GameObject root) { if (root != null) rendererCache.Remove(root.GetEntityId()); }
+
         private void SetObjectRenderersVisible(GameObject root, bool shouldBeVisible)
         {
             if (root == null)
@@ -576,8 +579,8 @@ namespace RtsPrototype
             }
 
             EntityId rootId = root.GetEntityId();
-            // Renderer lists are cached per entity, so renderers added to an object after its
-            // first lookup are never toggled.
+            // Renderer lists are cached per entity; renderers added to an object after its first
+            // lookup are toggled only once ForgetRenderers drops the list.
             if (!rendererCache.TryGetValue(rootId, out Renderer[] renderers))
             {
                 renderers = root.GetComponentsInChildren<Renderer>(true);

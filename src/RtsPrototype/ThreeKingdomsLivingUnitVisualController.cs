@@ -30,7 +30,7 @@ namespace RtsPrototype
                 GameObject shadow = GameObject.CreatePrimitive(PrimitiveType.Cylinder); shadow.name = "Soft Shadow"; shadow.transform.SetParent(wrap.transform, false); shadow.transform.localPosition = new Vector3(0,0.025f,0); shadow.transform.localScale = new Vector3(u.Role == RtsUnitRole.Cavalry || u.Role == RtsUnitRole.SteppeLancer ? 0.75f : 0.48f, 0.012f, u.Role == RtsUnitRole.Cavalry || u.Role == RtsUnitRole.SteppeLancer ? 1.05f : 0.62f); var r = shadow.GetComponent<Renderer>(); if (r != null) { r.material.color = new Color(0.08f,0.07f,0.05f,0.32f); r.shadowCastingMode = ShadowCastingMode.Off; }
                 // Removing the collider keeps the flat disc from blocking clicks and physics under
                 // the unit.
-                var col = shadow.GetComponent<Collider>(); if (col != null) Object.Destroy(col);
+                var col = shadow.GetComponent<Collider>(); if (col != null) Object.Destroy(col); FogOfWarController.Instance?.ForgetRenderers(u.gameObject);
             }
         }
     }
