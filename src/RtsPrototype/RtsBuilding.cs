@@ -1591,8 +1591,8 @@ namespace RtsPrototype
             CreateConstructionPart("Stage 3 Timber Frame L", PrimitiveType.Cube, new Vector3(-0.30f, 0.10f, 0f), new Vector3(0.08f, 0.72f, 0.08f), new Color(0.28f, 0.12f, 0.045f));
             CreateConstructionPart("Stage 3 Timber Frame R", PrimitiveType.Cube, new Vector3(0.30f, 0.10f, 0f), new Vector3(0.08f, 0.72f, 0.08f), new Color(0.28f, 0.12f, 0.045f));
             CreateConstructionPart("Stage 3 Timber Crossbeam", PrimitiveType.Cube, new Vector3(0f, 0.43f, 0f), new Vector3(0.72f, 0.08f, 0.08f), new Color(0.28f, 0.12f, 0.045f));
-            CreateConstructionPart("Stage 4 Roof Frame L", PrimitiveType.Cube, new Vector3(-0.18f, 0.52f, 0f), new Vector3(0.52f, 0.07f, 0.82f), new Color(0.43f, 0.18f, 0.075f)).transform.localRotation = Quaternion.Euler(0f, 0f, -23f);
-            CreateConstructionPart("Stage 4 Roof Frame R", PrimitiveType.Cube, new Vector3(0.18f, 0.52f, 0f), new Vector3(0.52f, 0.07f, 0.82f), new Color(0.43f, 0.18f, 0.075f)).transform.localRotation = Quaternion.Euler(0f, 0f, 23f);
+            CreateConstructionPart("Stage 4 Roof Frame L", PrimitiveType.Cube, new Vector3(-0.18f, 0.52f, 0f), new Vector3(0.52f, 0.07f, 0.82f), new Color(0.43f, 0.18f, 0.075f)).transform.localRotation = Quaternion.Euler(0f, 0f, 23f);
+            CreateConstructionPart("Stage 4 Roof Frame R", PrimitiveType.Cube, new Vector3(0.18f, 0.52f, 0f), new Vector3(0.52f, 0.07f, 0.82f), new Color(0.43f, 0.18f, 0.075f)).transform.localRotation = Quaternion.Euler(0f, 0f, -23f);
             UpdateConstructionVisual();
             BuildingWorldSpriteVisual.EnforceCanonicalRendererStateV96(this);
         }
