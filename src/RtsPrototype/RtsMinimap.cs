@@ -40,7 +40,7 @@ namespace RtsPrototype
 
         private void Update()
         {
-            // VÒNG 55: Alt đã dùng cho zoom camera. Phím nóng của minimap phải tách riêng.
+            // Alt đã dùng cho zoom camera. Phím nóng của minimap phải tách riêng.
             PointerOverMap = IsScreenPointInside(Input.mousePosition);
 
             // Shift+F4/F5/F6 tránh trùng F1/F2, trong đó F2 là hộp lệnh AI.
@@ -69,10 +69,10 @@ namespace RtsPrototype
                 }
             }
         }
-        // VÒNG 56: F2 không còn bật hiển thị tài nguyên để tránh trùng phím với ô nhập lệnh AI.
+        // F2 không còn bật hiển thị tài nguyên để tránh trùng phím với ô nhập lệnh AI.
 
 
-        // VÒNG 84: khi chơi nhiều map, minimap chỉ hiển thị đối tượng thuộc chiến trường đang xem.
+        // Khi chơi nhiều map, minimap chỉ hiển thị đối tượng thuộc chiến trường đang xem.
         private static bool BelongsToViewedBattlefield(GameObject go)
         {
             // Null objects, and every object in single-map mode, always count as belonging.
@@ -81,7 +81,7 @@ namespace RtsPrototype
                 return true;
             }
 
-            // VÒNG 106: dùng RegionId của vùng tài nguyên để minimap luôn đổi cùng lúc
+            // Dùng RegionId của vùng tài nguyên để minimap luôn đổi cùng lúc
             // với camera, pointer và HUD.
             RtsBattlefieldResourceRegionV113 v113 = go.GetComponentInParent<RtsBattlefieldResourceRegionV113>();
             // A resource-region parent takes precedence over the other filters, so the minimap
@@ -113,13 +113,13 @@ namespace RtsPrototype
             // The settings-panel hide returns before the frame is drawn, so even the reopen button
             // is gone while it is set.
             if (RtsQPanelSettingsV1.Instance != null && RtsQPanelSettingsV1.Instance.MinimapHidden) return;
-            // VÒNG 56: minimap bị ẩn trên mọi màn chờ/lobby và chỉ hiện lại khi vào trận.
+            // Minimap bị ẩn trên mọi màn chờ/lobby và chỉ hiện lại khi vào trận.
             if (!RtsGameplayUiGate.Visible)
             {
                 return;
             }
 
-            // VÒNG 46: luôn có thanh điều khiển minimap để có thể bật/tắt ngay cả khi đang ẩn.
+            // Luôn có thanh điều khiển minimap để có thể bật/tắt ngay cả khi đang ẩn.
             Rect r = GetGuiRect();
             Color prev = GUI.color;
 
@@ -151,12 +151,12 @@ namespace RtsPrototype
             Rect mapButtonRect = new Rect(r.x + 68f, r.y - 30f, 34f, 26f);
             Color previousBackground = GUI.backgroundColor;
             GUI.backgroundColor = new Color(0.30f, 0.19f, 0.07f, 1f);
-            // VÒNG 120: đổi icon visual kích thước minimap; tooltip mô tả chức năng.
+            // Đổi icon visual kích thước minimap; tooltip mô tả chức năng.
             if (GUI.Button(zoomOutRect, RtsUiIconRegistry.Content(UiIconId.ZoomOut, "Thu nhỏ minimap", "THU")))
                 minimapUiScale = minimapUiScale > 2f ? 2f : 1f;
             if (GUI.Button(zoomInRect, RtsUiIconRegistry.Content(UiIconId.ZoomIn, "Phóng to minimap", "PHÓNG")))
                 minimapUiScale = minimapUiScale < 2f ? 2f : 4f;
-            // VÒNG 106: nút mở bản đồ thế giới khi chơi nhiều map.
+            // Nút mở bản đồ thế giới khi chơi nhiều map.
             if (RtsMatchSetup.IsMultiMapMode && GUI.Button(mapButtonRect, RtsUiIconRegistry.Content(UiIconId.WorldMap, "Mở bản đồ thế giới", "M")))
                 RtsMapMoveV65.Instance?.ToggleFromUi();
             GUI.backgroundColor = previousBackground;
@@ -165,10 +165,10 @@ namespace RtsPrototype
                 labelStyle = new GUIStyle(GUI.skin.label) { fontSize = 10, fontStyle = FontStyle.Bold, alignment = TextAnchor.UpperLeft };
                 labelStyle.normal.textColor = new Color(0.96f, 0.80f, 0.36f);
             }
-            // VÒNG 120: ghi rõ chức năng kích thước để người chơi biết hai nút này
+            // Ghi rõ chức năng kích thước để người chơi biết hai nút này
             // KHÔNG phải camera heading/tiến/lùi.
             GUI.Label(new Rect(r.x + 108f, r.y - 28f, 110f, 24f), string.Format("MAP x{0:0}", minimapUiScale), labelStyle);
-            // VÒNG 42: nền minimap đậm như bàn cát/tactical overlay, vẫn đủ để đọc vị trí quân và viewport.
+            // Nền minimap đậm như bàn cát/tactical overlay, vẫn đủ để đọc vị trí quân và viewport.
             GUI.color = new Color(0.18f, 0.28f, 0.12f, 0.96f);
             GUI.DrawTexture(r, Texture2D.whiteTexture);
             GUI.color = Color.white;
@@ -181,7 +181,7 @@ namespace RtsPrototype
             if (Event.current.type == EventType.Repaint)
             {
                 FogOfWarController fog = FogOfWarController.Instance;
-                // VÒNG 155: sông/nước phải xuất hiện ngay trên tiểu bản đồ để người
+                // Sông/nước phải xuất hiện ngay trên tiểu bản đồ để người
                 // chơi thấy vùng bị chặn.
                 DrawWaterRegionsV155(r);
                 // Draw order sets the layering. Water goes first, then the fog darkening over it,
@@ -189,7 +189,7 @@ namespace RtsPrototype
                 DrawFogOverlay(r, fog);
 
                 // Tài nguyên: chỉ hiển thị nếu còn trữ lượng.
-                // VÒNG 34: ký hiệu tài nguyên rõ hình dạng, không chỉ là chấm tròn.
+                // Ký hiệu tài nguyên rõ hình dạng, không chỉ là chấm tròn.
                 if (showResources)
                 {
                     int visibleResourceMarkerCount = 0;
@@ -273,7 +273,7 @@ namespace RtsPrototype
                     }
                 }
 
-                // VÒNG 84: trại trung lập là trục chiến lược của tiểu bản đồ giữa.
+                // Trại trung lập là trục chiến lược của tiểu bản đồ giữa.
                 // Hiển thị trực tiếp trên minimap để người chơi thấy mục tiêu
                 // và tiến độ chiếm trại.
                 if (RtsMatchSetup.IsMultiMapMode && RtsMultiMapPassageController.Instance != null && string.Equals(RtsMultiMapPassageController.Instance.ViewedRegionId, "central", StringComparison.OrdinalIgnoreCase))
@@ -302,9 +302,9 @@ namespace RtsPrototype
                     if (portal != null) DrawDot(r, portal.transform.position, new Color(1f, 0.74f, 0.12f), 11f);
                 }
 
-                // VÒNG 97: đánh dấu các cổng đi ra từ map đang xem.
+                // Đánh dấu các cổng đi ra từ map đang xem.
                 RtsMultiMapPassageController mm = RtsMultiMapPassageController.Instance;
-                // VÒNG 106: mọi marker minimap chỉ hiện khi thuộc iso map đang nhìn.
+                // Mọi marker minimap chỉ hiện khi thuộc iso map đang nhìn.
                 if (RtsMatchSetup.IsMultiMapMode && mm != null)
                 {
                     // The gate size pulses between 22 and 27 px. Incoming markers are drawn 6 px
@@ -318,7 +318,7 @@ namespace RtsPrototype
                     Vector3 markerPosition = mm.GetPresentationGate(gate);
                     DrawPassageMarker(r, markerPosition, gatePulse);
                 }
-                // VÒNG 35: người chơi đứng ở cổng xuất phát vẫn phải nhìn thấy cổng NHẬN và
+                // Người chơi đứng ở cổng xuất phát vẫn phải nhìn thấy cổng NHẬN và
                 // đội quân đang chuyển ngay trên bản đồ; trước đây chỉ trạm xuất phát được vẽ.
                 foreach (RtsMultiMapPassageController.TransferSnapshot transfer in mm.GetPlayerTransfers())
                 {
@@ -409,11 +409,11 @@ namespace RtsPrototype
                     }
                 }
 
-                // VÒNG 35: tầm nhìn camera thường được vẽ trên toàn minimap giúp người chơi
+                // Tầm nhìn camera thường được vẽ trên toàn minimap giúp người chơi
                 // đối sánh vị trí quân với màn hình 3D bằng khung vàng giống bản đồ chiến thuật.
                 DrawCameraViewport(r);
 
-                // VÒNG 106: hiển thị cố định tên thành/map đang xem ngay dưới minimap.
+                // Hiển thị cố định tên thành/map đang xem ngay dưới minimap.
                 RtsMultiMapPassageController mmNameV41 = RtsMultiMapPassageController.Instance;
                 if (RtsMatchSetup.IsMultiMapMode && mmNameV41 != null)
                 {
@@ -436,7 +436,7 @@ namespace RtsPrototype
                 string fogText = fog != null ? $" • KP {fog.ExploredPercent():0}%" : string.Empty;
                 GUI.Label(new Rect(r.x + 6f, r.y + 4f, 200f, 22f), label + fogText, labelStyle);
 
-                // VÒNG 75: HUD tối giản chỉ hiển thị số trại đang sở hữu,
+                // HUD tối giản chỉ hiển thị số trại đang sở hữu,
                 // thời gian thu tức thời và tiến độ khi có TRANH CHẤP.
                 if (RtsMatchSetup.IsMultiMapMode && RtsMultiMapPassageController.Instance != null && string.Equals(RtsMultiMapPassageController.Instance.ViewedRegionId, "central", StringComparison.OrdinalIgnoreCase))
                 {
@@ -480,7 +480,7 @@ namespace RtsPrototype
                 }
             }
 
-            // VÒNG 37: click minimap chuyển camera tới vị trí tương ứng. Không dùng DragPan
+            // Click minimap chuyển camera tới vị trí tương ứng. Không dùng DragPan
             // để tránh nhầm lẫn sự kiện đặt trụ/neo với thao tác điều hướng.
             Event cameraEvent = Event.current;
             if (cameraEvent.type == EventType.MouseDown && cameraEvent.button == 0 && r.Contains(cameraEvent.mousePosition))
@@ -490,7 +490,7 @@ namespace RtsPrototype
                 // fraction is inverted. A click on the top edge gives nz = 1, the far z edge of
                 // the viewed battlefield.
                 float nz = 1f - Mathf.InverseLerp(r.y, r.yMax, cameraEvent.mousePosition.y);
-                // VÒNG 106: click minimap in map phải navigate trong viewedRegionId.
+                // Click minimap in map phải navigate trong viewedRegionId.
                 Vector3 maproadCameraTargetV106 = NormalizedToViewedWorldV106(nx, nz);
                 // The target is clamped to the viewed battlefield bounds, so a click always lands
                 // inside the region being viewed.
@@ -513,7 +513,7 @@ namespace RtsPrototype
             return new Rect(Screen.width - guiMapSize - 18f, 88f, guiMapSize, guiMapSize);
         }
 
-        // VÒNG 131: API đọc vùng minimap GUI để layout chung không che tile;
+        // API đọc vùng minimap GUI để layout chung không che tile;
         // tọa độ giống hệt phép hit-test trong OnGUI.
         public static Rect GetGuiRectForHudV131() => GetGuiRect();
 
@@ -536,7 +536,7 @@ namespace RtsPrototype
             return unityScreenRect.Contains(screenPoint);
         }
 
-        // VÒNG 155: sông/thủy trạch bị cây phủ hoặc xám do fog có thể làm người chơi
+        // Sông/thủy trạch bị cây phủ hoặc xám do fog có thể làm người chơi
         // nghĩ map thiếu nước; minimap phải dùng màu nước để nhận diện lãnh thổ.
         private void DrawWaterRegionsV155(Rect mapRect)
         {
@@ -607,7 +607,7 @@ namespace RtsPrototype
                     }
 
                     // Nền tối mức khám phá; vùng chưa biết sẫm hơn.
-                    // VÒNG 53: marker tài nguyên được vẽ sau overlay nên vẫn nổi trên vùng tối.
+                    // Marker tài nguyên được vẽ sau overlay nên vẫn nổi trên vùng tối.
                     Vector2 worldPoint = new Vector2(nx, nz);
                     // Explored but unseen cells are darkened lightly, at alpha 0.14, and
                     // never-explored cells more heavily, at 0.30.
@@ -635,14 +635,14 @@ namespace RtsPrototype
         }
 
         // ============================================================
-        // VÒNG 28/50: TẤT CẢ MARKER TRÊN MINIMAP PHẢI DÙNG CÙNG HÀM TỌA ĐỘ.
+        // TẤT CẢ MARKER TRÊN MINIMAP PHẢI DÙNG CÙNG HÀM TỌA ĐỘ.
         // Mặc định dùng [-80..80] khi chưa xác định được vùng đang xem.
         // ============================================================
         private static string ViewedRegionIdV111() => RtsMatchSetup.IsMultiMapMode && RtsMultiMapPassageController.Instance != null ? RtsMultiMapPassageController.Instance.ViewedRegionId : string.Empty;
 
         private static void GetViewedBattlefieldBoundsV111(out Vector3 center, out Vector2 halfExtents)
         {
-            // VÒNG 111: mặc định là vùng quanh gốc tọa độ.
+            // Mặc định là vùng quanh gốc tọa độ.
             center = Vector3.zero;
             halfExtents = new Vector2(WorldHalfSize, WorldHalfSize);
 
@@ -691,7 +691,7 @@ namespace RtsPrototype
             // A dark backing square 1.24 times the icon size outlines every resource icon.
             GUI.DrawTexture(new Rect(guiX - size * 0.62f, guiY - size * 0.62f, size * 1.24f, size * 1.24f), Texture2D.whiteTexture);
             GUI.color = color;
-            // VÒNG 34: cùng bộ shape schema với HUD 3D: lumber = lá, ore = kim cương,
+            // Cùng bộ shape schema với HUD 3D: lumber = lá, ore = kim cương,
             // gold = tròn.
             if (string.Equals(shape, "diamond", StringComparison.OrdinalIgnoreCase) || string.Equals(shape, "ore", StringComparison.OrdinalIgnoreCase))
             {
@@ -718,7 +718,7 @@ namespace RtsPrototype
             GUI.color = Color.white;
         }
 
-        // VÒNG 35: marker cổng nhận của người chơi, nơi quân đang chuyển sẽ xuất hiện.
+        // Marker cổng nhận của người chơi, nơi quân đang chuyển sẽ xuất hiện.
         private static void DrawIncomingPassageMarkerV35(Rect mapRect, Vector3 worldPosition, float size)
         {
             Vector2 normalized = WorldToViewedNormalizedV106(worldPosition);
@@ -787,7 +787,7 @@ namespace RtsPrototype
                 // Each corner draws two short ticks, toward its previous and next corner in order.
                 Vector2 b = guiCorners[(i + 3) % 4];
                 Vector2 c = guiCorners[(i + 1) % 4];
-                // VÒNG 35: mỗi góc có hai mút gạch, tạo cảm giác khung camera chiến thuật,
+                // Mỗi góc có hai mút gạch, tạo cảm giác khung camera chiến thuật,
                 // không bị rối khi góc phối cảnh bóp méo thành tứ giác lồi/lõm.
                 Vector2 shortB = (b - a).normalized * 8f;
                 Vector2 shortC = (c - a).normalized * 8f;
