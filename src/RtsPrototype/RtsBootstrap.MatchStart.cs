@@ -95,7 +95,7 @@ static RtsUnitData CreateUnitData(RtsUnitRole role, float health, float speed, f
         peacefulTest.Initialize(economy,gameFlow,ageProgression);
         technology=gameObject.AddComponent<TechnologyController>();technology.Initialize(economy,new[]{workerData,swordsmanData,archerData,cavalryData,scoutData,healerData,pikemanData,crossbowData,playerSiegeData,royalGuardData,ironJuggernautData,longbowRangerData,steppeLancerData,femaleSwordsmanData,femalePikemanData,femaleArcherData});gameObject.AddComponent<WorkerAgriculturalTechnologyController>().Initialize(economy);
         RtsSelectionController selection = gameObject.AddComponent<RtsSelectionController>();selection.Initialize(camera,economy);gameObject.AddComponent<StrategicMapController>().Initialize(selection,economy,camera.GetComponent<RtsCameraController>());
-                // V147 CENTRAL INHERITANCE HOTFIX1:
+                // Central inheritance:
         // Real MultiMap is one physical route/settlement/ownership simulation.
         // No second activation/settlement/resource/route/siege/window system is allowed.
         if(RtsMatchSetup.IsMultiMapMode)

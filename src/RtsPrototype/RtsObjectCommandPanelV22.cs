@@ -109,7 +109,7 @@ void OnGUI()
         if(age!=null)Cmd(ref x,"★\nLÊN ĐỜI","A",age.NextAgeName+" • "+age.NextAgeCostLabel+"\n"+age.RequirementProgressLabel,age.CanAdvance,()=>age.TryAdvanceAge());
       }
       if(b.Type==RtsBuildingType.Barracks){Train(ref x,"KIẾM BINH","Q",RtsUnitRole.Swordsman);Train(ref x,"THƯƠNG","W",RtsUnitRole.Pikeman);
-      // V114b-HOTFIX-7: female fantasy roster is reachable from the shared Barracks.
+      // The female fantasy roster is reachable from the shared Barracks.
       Train(ref x,"NỮ KIẾM BINH","",RtsUnitRole.FemaleSwordsman);Train(ref x,"NỮ THƯƠNG BINH","",RtsUnitRole.FemalePikeman);Train(ref x,"NỮ CUNG BINH","",RtsUnitRole.FemaleArcher);}
       if(b.Type==RtsBuildingType.Stable){Train(ref x,"KỴ BINH","Q",RtsUnitRole.Cavalry);Train(ref x,"KỴ THƯƠNG","W",RtsUnitRole.SteppeLancer);}
       if(b.Type==RtsBuildingType.SiegeWorkshop)Train(ref x,"CÔNG THÀNH","Q",RtsUnitRole.Siege);

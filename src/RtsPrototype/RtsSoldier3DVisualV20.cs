@@ -557,7 +557,7 @@ namespace RtsPrototype
         {
             if (!mountedPresentation || modelInstance == null) return;
 
-            // HOTFIX20.7 cavalry posture: the OBJ base is a compact 1.1m
+            // Cavalry posture: the OBJ base is a compact 1.1m
             // mannequin, so the mount must support it from the ground.  The
             // horse therefore sits just below the rider, with slightly bent
             // hips/knees rather than a stiff standing pose or floating body.
@@ -598,7 +598,7 @@ namespace RtsPrototype
             visualAxisRoot.localScale = Vector3.one;
         }
 
-        // Visual-only axis normalization.  Some HOTFIX21 FBX exports carry
+        // Visual-only axis normalization.  Some FBX exports carry
         // Blender/DCC axes at the asset root; Unity sees the humanoid lying on
         // its side.  Apply that correction to a child visual axis root only so
         // mounted attachments, rider sockets, weapons, and gameplay remain live.
@@ -749,7 +749,7 @@ namespace RtsPrototype
             // Axis normalization applies to the visual/armor parent, but the
             // shared skeleton root must still lock its original export
             // orientation.  Rotating the rig root itself scatters the armor
-            // rig as one assembly, which is precisely the HOTFIX21.8 defect.
+            // rig as one assembly.
             if (visualAxisNormalized)
                 lockedRigRoot.localRotation = Quaternion.identity;
             else
@@ -910,7 +910,7 @@ namespace RtsPrototype
                 // counter is held at zero and the check is skipped.
                 if (visualAxisNormalized)
                 {
-                    // HOTFIX21.12 ARC: after the canonical axis decision is made,
+                    // After the canonical axis decision is made,
                     // Soldier3D never return-locks back to V21.11 legacy visuals.
                     // Deformed bounds may transiently sample incorrectly; the
                     // asset is already normalized once and gameplay remains safe.
@@ -1049,9 +1049,9 @@ namespace RtsPrototype
                 size.y >= minHeight && size.y <= maxHeight &&
                 maxHorizontal >= minWidth && maxHorizontal <= maxWidth &&
                 size.x <= 2.20f && size.z <= maxDepth;
-            // HOTFIX20.6 received a legitimate source mesh shaped as (1.116,
-            // 1.800, 0.329).  HOTFIX20.5 accidentally required largest
-            // horizontal width > height, which rejected every imported OBJ.
+            // A legitimate source mesh is shaped as (1.116, 1.800, 0.329).
+            // Requiring the largest horizontal width > height would reject
+            // every imported OBJ.
             if (!plausibleHumanoid)
             {
                 UnityEngine.Debug.LogWarning("[Soldier3D HOTFIX20.5] STATIC_OBJ_BOUNDS_REJECT • bounds=" + size.ToString("F3") + " • expected source≈(1.116,1.800,0.329) • keeping legacy visual");
@@ -1353,7 +1353,7 @@ namespace RtsPrototype
             GameObject rootObject = new GameObject("MT RTS Mounted Horse");
             Transform horse = rootObject.transform;
             horse.SetParent(riderRoot, false);
-            // HOTFIX20.9: the old posture sat the horse belly on the boots,
+            // Without this offset the horse belly sat on the boots,
             // while the active bones also leaned forward and the rider remained
             // grounded.  This brings the shoulders under the saddle, lowers the
             // torso, and returns the horse to a normal riding height.
@@ -1367,7 +1367,7 @@ namespace RtsPrototype
             // it ends about 0.02 below the rider's pre-lift origin for the 0.72 lift.
             horse.localScale = Vector3.one * 1.08f;
 
-            // HOTFIX20.10: a tidier heavy-cavalry palette (chestnut barrel,
+            // A tidier heavy-cavalry palette (chestnut barrel,
             // darker legs/tail, colored caparison) so it reads as one
             // intentional charger rather than a patchwork placeholder.
             Color hide = new Color(0.25f, 0.13f, 0.07f);       // bay coat
@@ -1409,7 +1409,7 @@ namespace RtsPrototype
             if (prefab == null) { CreateMountedHorse(riderRoot, factionColor); return; }
             GameObject elephant = UnityEngine.Object.Instantiate(prefab, riderRoot, false);
             elephant.name = "MT RTS Mounted Elephant";
-            // HOTFIX20.10: the elephant is much larger than the humanoid and
+            // The elephant is much larger than the humanoid and
             // is parented to the rider root.  Nudge it down so the rider sits
             // on its back rather than the elephant floating overhead.
             elephant.transform.localPosition = new Vector3(0f, -0.85f, 0f);
