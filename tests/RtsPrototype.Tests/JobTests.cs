@@ -139,6 +139,35 @@ namespace RtsPrototype.Tests
         }
 
         [Fact]
+        public void J20_ShiftPlacingACooperativeDoesNotStartASecondOne()
+        {
+            Game.Boot(); Game.StartMatch();
+            var placement = Object.FindAnyObjectByType<BuildingPlacementController>();
+            Game.ClickAt(Workers[0].transform.position);
+            Game.Key(KeyCode.B);
+            Game.Press("HỢP TÁC XÃ");
+            Game.Hold(40, KeyCode.LeftArrow); // west of the town, where there is room for two
+            Vector2 first = Game.ScreenOf(FreeSite(Pivot + new Vector3(-6f, 0f, 0f)));
+            Game.ClickWith(new[] { KeyCode.LeftShift }, first.x, first.y);
+            Assert.Single(Object.FindObjectsByType<RtsBuilding>(), b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.Cooperative);
+            Assert.False(placement.IsPlacing, "placement restarted: " + placement.Status);
+            Assert.True(Game.Shows("Mỗi người chơi chỉ được có 1 Hợp Tác Xã"));
+            Game.ClickAt(FreeSite(Pivot + new Vector3(6f, 0f, 0f)));
+            Assert.Single(Object.FindObjectsByType<RtsBuilding>(), b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.Cooperative);
+        }
+
+        /// <summary>Open ground near the point with nothing solid within a Cooperative's footprint (9 x 9) around it.</summary>
+        static Vector3 FreeSite(Vector3 near)
+        {
+            for (int i = 0; i < 16; i++)
+            {
+                Vector3 p = Game.OpenGround(near + new Vector3(-2f * (i % 4), 0f, 2f * (i / 4)));
+                if (Physics.OverlapBox(p + Vector3.up * 1.4f, new Vector3(5f, 1.4f, 5f), Quaternion.identity, ~0, QueryTriggerInteraction.Collide).All(c => c.name == "Grassland" || c.isTrigger)) return p;
+            }
+            throw new Xunit.Sdk.XunitException("no free site near " + near);
+        }
+
+        [Fact]
         public void J21_TrainingKeysQueueAtTheTownCenterAndTheUnitsAppear()
         {
             Game.Boot(); Game.StartMatch();
@@ -179,6 +208,20 @@ namespace RtsPrototype.Tests
         }
 
         [Fact]
+        public void J27_TheThanhChinhTravelCardsDiMovesTheCameraHome()
+        {
+            Game.Boot(); Game.StartMatch();
+            Vector3 home = TownCenter.transform.position;
+            Game.Hold(40, KeyCode.D);
+            Assert.True(Vector3.Distance(Pivot, home) > 20f, "camera at " + Pivot);
+            var di = Headless.Controls.Last(c => c.Kind == "Button" && c.Text == "ĐI").Rect;
+            Game.Click(di.center.x, di.center.y);
+            Game.Wait(30);
+            Assert.True(Vector3.Distance(Pivot, home) < 5f, "camera at " + Pivot + ", Thành Chính at " + home);
+            Assert.True(Game.Shows("DỊCH CHUYỂN NHANH • THÀNH CHÍNH"));
+        }
+
+        [Fact]
         public void J29_AMinimapClickMovesTheCameraAndPhongThuResizeIt()
         {
             Game.Boot(); Game.StartMatch();
@@ -193,6 +236,41 @@ namespace RtsPrototype.Tests
             var thu = Headless.Controls.Last(c => c.Kind == "Button" && c.Text == "THU" && c.Rect.x == map.x).Rect;
             Game.Click(thu.center.x, thu.center.y);
             Assert.True(Game.Shows("MAP x1"));
+        }
+
+        [Fact]
+        public void J29_WithTheMinimapHiddenARightClickInItsCornerMovesTheHero()
+        {
+            Game.Boot(); Game.StartMatch();
+            Rect map = RtsMinimap.GetGuiRectForHudV131();
+            var dockButton = Headless.Controls.Single(c => c.Kind == "Button" && c.Text == "build").Rect;
+            Game.Click(dockButton.center.x, dockButton.center.y);
+            Game.Wait(30);
+            Assert.False(RtsUiWindowManager.IsVisible("recruitment"));
+            Game.Key(KeyCode.Z);
+            Assert.True(RtsQPanelSettingsV1.Instance.MinimapHidden);
+            var hero = Object.FindAnyObjectByType<RtsHero>().GetComponent<RtsUnit>();
+            Game.ClickAt(hero.transform.position);
+            Vector3 target = GroundUnder(map);
+            float before = Vector3.Distance(hero.transform.position, target);
+            Game.ClickAt(target, 1);
+            Game.Wait(60);
+            Assert.True(Vector3.Distance(hero.transform.position, target) < before - 2f, "hero at " + hero.transform.position + ", target " + target);
+        }
+
+        /// <summary>A point of open ground that the camera shows inside the GUI rect, with no HUD and no button over it.</summary>
+        static Vector3 GroundUnder(Rect rect)
+        {
+            for (float y = rect.y + 10f; y < rect.yMax; y += 20f)
+                for (float x = rect.x + 10f; x < rect.xMax; x += 20f)
+                {
+                    var screen = new Vector3(x, Screen.height - y, 0f);
+                    if (RtsHud.IsScreenPointInside(screen) || Headless.Controls.Any(c => c.Kind == "Button" && c.Rect.Contains(new Vector2(x, y)))) continue;
+                    var hits = Physics.RaycastAll(Camera.main.ScreenPointToRay(screen), 500f).OrderBy(h => h.distance).ToArray();
+                    if (hits.Length == 0 || hits[0].point.y > 0.05f || hits[0].collider.GetComponentInParent<RtsBuilding>() != null) continue;
+                    if (NavMesh.SamplePosition(hits[0].point, out NavMeshHit nav, 0.5f, NavMesh.AllAreas)) return hits[0].point;
+                }
+            throw new Xunit.Sdk.XunitException("no open ground under " + rect);
         }
 
         [Fact]
