@@ -33,6 +33,25 @@ namespace RtsPrototype.Tests
             Game.Click(c.Rect.center.x, c.Rect.center.y);
         }
 
+        /// <summary>Holds the arrow keys until the middle of the screen shows the world point.</summary>
+        static void PanTo(Vector3 world)
+        {
+            Vector3 Off() { var r = Camera.main.ScreenPointToRay(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f)); return world - (r.origin + r.direction * (-r.origin.y / r.direction.y)); }
+            var held = new System.Collections.Generic.HashSet<KeyCode>();
+            for (int i = 0; i < 1800 && Off().magnitude > 2.5f; i++)
+            {
+                Vector3 off = Off(), fwd = Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up).normalized;
+                float ahead = Vector3.Dot(off, fwd), side = Vector3.Dot(off, Vector3.Cross(Vector3.up, fwd));
+                var want = new[] { ahead < -1f ? KeyCode.DownArrow : ahead > 1f ? KeyCode.UpArrow : KeyCode.None, side < -1f ? KeyCode.LeftArrow : side > 1f ? KeyCode.RightArrow : KeyCode.None };
+                foreach (var k in held.Where(k => !want.Contains(k)).ToArray()) { Headless.KeyUp(k); held.Remove(k); }
+                foreach (var k in want.Where(k => k != KeyCode.None && held.Add(k))) Headless.KeyDown(k);
+                Headless.Step(1);
+            }
+            foreach (var k in held) Headless.KeyUp(k);
+            Game.Wait(2);
+            Assert.True(Off().magnitude < 4f, "the camera does not show " + world + ": off by " + Off());
+        }
+
         [Fact]
         public void J16_StopStancesPatrolAndGuardByKeysAndPanel()
         {
@@ -55,6 +74,26 @@ namespace RtsPrototype.Tests
             Assert.All(Selection.SelectedUnits, u => Assert.Equal("Guard", u.CurrentCommandName));
             PressLeft("DỪNG");
             Assert.DoesNotContain(Selection.SelectedUnits, u => u.CurrentCommandName == "Guard");
+        }
+
+        [Fact]
+        public void J16_AGuardingWorkerSentToANodeGathersThere()
+        {
+            Game.Boot(); Game.StartMatch();
+            var tc = TownCenter;
+            var worker = Mine.First(u => u.Role == RtsUnitRole.Worker);
+            Game.ClickAt(worker.transform.position);
+            Headless.MouseMove(1100f, 600f);
+            Game.Key(KeyCode.F3); Game.ClickAt(tc.transform.position);
+            Assert.Equal("Guard", worker.CurrentCommandName);
+            var node = Object.FindObjectsByType<ResourceNode>()
+                .Where(n => !n.IsDepleted && (n.transform.position - tc.transform.position).magnitude > 10f)
+                .OrderBy(n => (n.transform.position - tc.transform.position).sqrMagnitude).First();
+            Game.ClickAt(node.transform.position, 1);
+            Assert.Same(node, worker.GatherTarget);
+            float Off() => (worker.transform.position - node.transform.position).magnitude;
+            Assert.True(Game.WaitUntil(() => Off() < 5f && worker.CarriedAmount > 0, 1200),
+                "the worker is " + Off() + " m from the node and " + (worker.transform.position - tc.transform.position).magnitude + " m from the guarded Town Center");
         }
 
         [Fact]
@@ -131,6 +170,23 @@ namespace RtsPrototype.Tests
         }
 
         [Fact]
+        public void J23_SellingAGarrisonedTowerSendsItsUnitsOutAlive()
+        {
+            Game.Boot(); Game.StartMatch();
+            var tower = Object.FindObjectsByType<RtsBuilding>().Single(b => b.name == "Player • Hầu Đài Bắc");
+            var worker = Mine.First(u => u.Role == RtsUnitRole.Worker);
+            Game.ClickAt(worker.transform.position);
+            Game.ClickAt(tower.transform.position, 1);
+            Assert.True(worker.IsGarrisoned);
+            var p = Game.ScreenOf(tower.transform.position); Headless.MouseMove(p.x, p.y); Game.Wait(1);
+            Game.Key(KeyCode.X);
+            Assert.False(tower);
+            Game.Wait(30);
+            Assert.False(worker.IsGarrisoned, "the worker stayed inside the sold tower");
+            Assert.True(worker.IsAlive && worker.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
         public void J24_MarketTradesResearchAndAgeAdvance()
         {
             Game.Boot(); Game.StartMatch("Lương / Gỗ / Vàng", "Lương / Gỗ / Vàng");
@@ -178,6 +234,27 @@ namespace RtsPrototype.Tests
             Headless.MouseMove(900f, 600f); Game.Scroll(-10f);
             Game.Press("Tự tìm node tài nguyên tiếp theo");
             Assert.NotEqual(auto, RtsUnit.DefaultAutoResourceGatherEnabled);
+        }
+
+        [Fact]
+        public void J25_ReorderingOneTreesWorkersSpreadsThemOverTheGroveAndOneStays()
+        {
+            Game.Boot(); Game.StartMatch("Multi-Map", "Lộ toàn bản đồ"); Game.Wait(30);
+            var workers = Mine.Where(u => u.Role == RtsUnitRole.Worker).OrderBy(u => u.transform.position.z).ThenBy(u => u.transform.position.x).Take(4).ToArray();
+            var tree = Object.FindObjectsByType<ResourceNode>().Where(n => n.name == "Rừng 27.4").OrderBy(n => (n.transform.position - workers[0].transform.position).sqrMagnitude).First();
+            PanTo(workers[0].transform.position);
+            for (int i = 0; i < 4; i++) { Game.Wait(30); Game.ClickAt(workers[i].transform.position); Game.Key(KeyCode.LeftControl, KeyCode.Alpha1 + i); }
+            for (int i = 0; i < 3; i++) { Game.Wait(30); var p = Game.ScreenOf(workers[i].transform.position); Game.ClickWith(new[] { KeyCode.LeftShift }, p.x, p.y); }
+            Assert.Equal(4, Selection.SelectedCount);
+            Game.Key(KeyCode.LeftControl, KeyCode.Alpha5);
+
+            PanTo(tree.transform.position);
+            for (int i = 0; i < 4; i++) { Game.Key(KeyCode.Alpha1 + i); Game.ClickAt(tree.transform.position, 1); }
+            Assert.All(workers, w => Assert.Same(tree, w.GatherTarget));
+            Game.Key(KeyCode.Alpha5); Game.ClickAt(tree.transform.position, 1);
+            string targets = string.Join(", ", workers.Select(w => w.GatherTarget ? w.GatherTarget.name : "-"));
+            Assert.True(workers.Any(w => w.GatherTarget == tree), "no worker stays on " + tree.name + ": " + targets);
+            Assert.Equal(4, workers.Select(w => w.GatherTarget).Distinct().Count());
         }
 
         [Fact]

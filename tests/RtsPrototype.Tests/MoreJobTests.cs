@@ -66,6 +66,18 @@ namespace RtsPrototype.Tests
         }
 
         [Fact]
+        public void J30_TheFogOverlayLiesFlatOverBothBases()
+        {
+            Game.Boot(); Game.StartMatch();
+            var fog = Game.Objects("Fog Of War Overlay V47.2").Single().GetComponent<Renderer>().bounds;
+            Vector3 home = TownCenter.transform.position, enemy = Game.Objects("Enemy Stronghold").Single().transform.position;
+            string seen = "overlay spans " + fog.min + " to " + fog.max + "; Town Center at " + home + ", enemy at " + enemy;
+            Assert.True(fog.size.y < 0.01f, seen);
+            Assert.True(fog.min.x <= Mathf.Min(home.x, enemy.x) && fog.max.x >= Mathf.Max(home.x, enemy.x), seen);
+            Assert.True(fog.min.z <= Mathf.Min(home.z, enemy.z) && fog.max.z >= Mathf.Max(home.z, enemy.z), seen);
+        }
+
+        [Fact]
         public void J34_TheProceduralMusicPlaysAndTheSoundTabTurnsItOffAndOn()
         {
             Game.Boot(); Game.StartMatch();
