@@ -4,11 +4,11 @@ using Xunit;
 
 namespace RtsPrototype.Tests
 {
-    /// <summary>Issue 10: an army that arrives in CENTRAL stays there (J46); a new match has the atlas audit (J52).</summary>
+    /// <summary>Issue 10: an army that arrives in CENTRAL stays there and TRIỆU HỒI brings it home (J46); a new match has the atlas audit (J52).</summary>
     public class ArrivalAndAtlasAuditTests
     {
-        [Fact]
-        public void AnArmyArrivingOnTheReturnGateStaysInCentralWhileViewedAndIdle()
+        /// <summary>A MultiMapSiege match whose army (TẬP HỢP) marches into CENTRAL while CENTRAL is viewed; returns the army.</summary>
+        static RtsUnit[] MarchTheArmyIntoViewedCentral()
         {
             Game.Boot(); Game.StartMatch("MultiMapSiege"); Game.Wait(50);
             Game.Press("TẬP HỢP");
@@ -21,11 +21,28 @@ namespace RtsPrototype.Tests
             Game.Key(KeyCode.LeftControl, KeyCode.F7); Game.Key(KeyCode.F7);
             Game.Press("HÀNH QUÂN 4.5s");
             Assert.True(Game.WaitUntil(() => Game.Logged("[Streaming V5] ARRIVE • central"), 600));
-
             Game.Wait(120);
+            return army;
+        }
+
+        [Fact]
+        public void AnArmyArrivingOnTheReturnGateStaysInCentralWhileViewedAndIdle()
+        {
+            var army = MarchTheArmyIntoViewedCentral();
             Assert.Equal("central", RtsMultiMapPassageController.Instance.ActiveRegionId);
             Assert.False(Game.Logged("central->capital_player"));
             Assert.All(army, u => Assert.True(u.transform.position.magnitude < 2500f, u.name + " at " + u.transform.position));
+        }
+
+        [Fact]
+        public void TrieuHoiWhileViewingCentralBringsTheArmyHomeIntoView()
+        {
+            var army = MarchTheArmyIntoViewedCentral();
+            Assert.Equal("central", RtsMultiMapPassageController.Instance.ViewedRegionId);
+            Game.Press("TRIỆU HỒI");
+            Assert.True(Game.WaitUntil(() => Game.Logged("[Capital Recall V48.6] ARRIVE"), 120), "no recall arrival; offscreen: " + Game.Logged("OFFSCREEN ARRIVE • multi-region-recall->capital_player"));
+            Assert.Equal("capital_player", RtsMultiMapPassageController.Instance.ViewedRegionId);
+            Assert.All(army, u => Assert.True(u.gameObject.activeInHierarchy && Vector3.Distance(u.transform.position, new Vector3(7071f, 0f, 7071f)) < 1000f, u.name + " at " + u.transform.position));
         }
 
         [Fact]

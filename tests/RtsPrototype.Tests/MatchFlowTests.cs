@@ -201,5 +201,49 @@ namespace RtsPrototype.Tests
             Assert.NotEqual(banner, RtsMatchSetup.GetBannerColorSlot(1));
             Assert.NotEqual(RtsMatchSetup.GetBannerColorSlot(0), RtsMatchSetup.GetBannerColorSlot(1));
         }
+
+        [Fact]
+        public void WithWorkerEvacuationOffABadlyDamagedTownCenterStillPutsTheEconomyInEmergency()
+        {
+            Game.Boot();
+            Game.Press("Dân phu sơ tán khẩn cấp");
+            Game.StartMatch();
+            Assert.False(RtsMatchSetup.WorkerEmergencyEvacuation);
+            var tc = Object.FindObjectsByType<RtsBuilding>().Single(b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.TownCenter);
+            tc.TakeDamage(tc.MaxHealth * 0.6f); // the enemy's part: a raid that leaves the Town Center at 40%
+            Game.Wait(90);
+            var strategy = StrategicMapController.Instance;
+            Assert.True(strategy.EmergencyEconomyMode, "economy " + strategy.EmergencyStatus);
+            Assert.StartsWith("BASE CRITICAL", strategy.EmergencyStatus);
+        }
+
+        [Fact]
+        public void InWonderModeTheObjectiveReturnsOnceTheWonderIsGone()
+        {
+            Game.Boot();
+            Game.Press("Thắng: "); Game.Press("Thắng: ");
+            Game.Press("Thời đại đầu"); Game.Press("Thời đại đầu"); Game.Press("Thời đại đầu");
+            Game.StartMatch("Lương / Gỗ / Vàng", "Lương / Gỗ / Vàng");
+            Assert.Equal(RtsVictoryMode.Wonder, RtsMatchSetup.VictoryMode);
+            var victory = Object.FindAnyObjectByType<VictoryConditionController>();
+            var tc = Object.FindObjectsByType<RtsBuilding>().Single(b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.TownCenter);
+            var workers = Object.FindObjectsByType<RtsUnit>().Where(u => u.Team == RtsTeam.Player && u.Role == RtsUnitRole.Worker).Select(u => Game.ScreenOf(u.transform.position)).ToArray();
+            Game.Drag(workers.Min(p => p.x) - 8f, workers.Min(p => p.y) - 8f, workers.Max(p => p.x) + 8f, workers.Max(p => p.y) + 8f);
+            // B, Shift+W, then a click on the open ground east of the city.
+            Game.Key(KeyCode.B); Game.Key(KeyCode.LeftShift, KeyCode.W);
+            Game.Hold(200, KeyCode.D);
+            Game.ClickAt(new Vector3(tc.transform.position.x + 100f, 0f, tc.transform.position.z));
+            var wonder = Object.FindObjectsByType<RtsBuilding>().Single(b => b.Type == RtsBuildingType.Wonder);
+            Game.Key(KeyCode.Equals);
+            Assert.True(Game.WaitUntil(() => !wonder.IsUnderConstruction, 3000), "the Wonder is not built: " + wonder.ConstructionProgress);
+            Game.Wait(2);
+            Assert.StartsWith("Protect the Wonder for ", victory.Status);
+
+            var at = Game.ScreenOf(wonder.transform.position); Headless.MouseMove(at.x, at.y); Game.Wait(1);
+            Game.Key(KeyCode.X);
+            Assert.False(wonder);
+            Game.Wait(2);
+            Assert.Equal("Mục tiêu: " + RtsMatchSetup.VictoryLabel, victory.Status);
+        }
     }
 }

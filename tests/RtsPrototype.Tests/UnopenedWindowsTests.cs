@@ -62,5 +62,34 @@ namespace RtsPrototype.Tests
             Assert.NotNull(HeroOfficeAppointmentController.Instance.GetHero("commander_in_chief"));
             Assert.True(Game.Shows("ĐANG GIỮ CHỨC"));
         }
+
+        [Fact]
+        public void AUnitLeftOutOfTheNextArmyAssignmentNoLongerFollowsTheCommander()
+        {
+            Game.Boot(); Game.StartMatch();
+            Game.Key(KeyCode.T); Game.Key(KeyCode.Y); Game.Key(KeyCode.Equals);
+            RtsUnit[] Soldiers() => Object.FindObjectsByType<RtsUnit>().Where(u => u.Team == RtsTeam.Player && u.Role != RtsUnitRole.Worker && !u.IsCommander).ToArray();
+            Assert.True(Game.WaitUntil(() => Soldiers().Length == 2, 600), "no soldiers trained");
+            const string centre = "CHIÊU HIỀN QUÁN — QUÂN LỆNH", offices = "CHIÊU HIỀN QUÁN — BỔ NHIỆM CHỨC VỤ";
+            Game.Press("CHIÊU HIỀN QUÁN"); Game.Wait(15);
+            Game.Press("QUÂN LỆNH");
+            PressIn(centre, "QUÂN CHỨC"); PressIn(centre, "ĐÓNG");
+            PressIn(offices, "BỔ NHIỆM"); PressIn(offices, "ĐÓNG");
+            Game.Press("QUÂN LỆNH");
+            PressIn(centre, "GIAO QUÂN");
+            var command = HeroCommandCenterController.Instance;
+            Assert.Equal(2, command.AssignedTroopCount);
+
+            // The archer goes into the Town Center, then the army is assigned again without it.
+            PressIn(centre, "ĐÓNG");
+            var tc = Object.FindObjectsByType<RtsBuilding>().Single(b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.TownCenter);
+            var archer = Soldiers().Single(u => u.Role == RtsUnitRole.Archer);
+            Game.ClickAt(archer.transform.position); Game.ClickAt(tc.transform.position, 1);
+            Assert.True(archer.IsGarrisoned);
+            Game.Press("QUÂN LỆNH");
+            PressIn(centre, "GIAO QUÂN");
+            Assert.Equal(1, command.AssignedTroopCount);
+            Assert.Equal(command.AssignedTroopCount, Soldiers().Count(u => u.ArmyHeroCode == command.AppointedHero.HeroCode));
+        }
     }
 }
