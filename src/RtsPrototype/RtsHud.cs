@@ -128,14 +128,14 @@ namespace RtsPrototype
             // Uses showRecruitment as cached by the last OnGUI pass, so the hit area follows the
             // previous frame's panel state. When collapsed, only a 200x34 strip counts.
             Rect recruitRect = Instance.showRecruitment
-                ? new Rect(recruitWidth, 88f, 314f, 365f)
+                ? RtsUiWindowManager.GetRect("recruitment", new Rect(Mathf.Max(12f, Screen.width - 336f - 16f), 88f, 336f, 365f))
                 : new Rect(recruitWidth + 114f, 88f, 200f, 34f);
             if (recruitRect.Contains(guiPoint))
                 return true;
 
             // Các cửa sổ có thể kéo.
             Rect helpRect = Instance.showHelp
-                ? new Rect(16f, 88f, 625f, Mathf.Min(724f, Screen.height - 104f))
+                ? RtsUiWindowManager.GetRect("help", new Rect(16f, 88f, 625f, Mathf.Min(724f, Screen.height - 104f)))
                 : Instance.empireOverviewExpanded
                     ? new Rect(16f, 88f, 304f, Mathf.Min(470f, Screen.height - 220f))
                     : new Rect(16f, 88f, 82f, 34f);
@@ -1653,8 +1653,8 @@ namespace RtsPrototype
         }
 
         /// <summary>
-        /// Construction tab: 16 buildings in 5 columns 59 pixels apart, 84 pixels per row. types,
-        /// symbols and names are parallel.
+        /// Construction tab: 16 buildings in 6 columns 53 pixels apart, 84 pixels per row, so the
+        /// third row ends above the detail line. types, symbols and names are parallel.
         /// </summary>
         private void DrawConstructionGrid(Rect panel)
         {
@@ -1688,11 +1688,11 @@ namespace RtsPrototype
                 "Chọn Nông Dân, sau đó chọn công trình";
             for (int i = 0; i < types.Length; i++)
             {
-                int column = i % 5;
-                int row = i / 5;
-                Rect tileRect = new Rect(panel.x + 9f + column * 59f,
+                int column = i % 6;
+                int row = i / 6;
+                Rect tileRect = new Rect(panel.x + 9f + column * 53f,
                     panel.y + 66f + row * 84f,
-                    55f, 79f);
+                    49f, 79f);
                 bool available = buildings.CanBeginBuilding(types[i]);
                 string cost = buildings.GetConstructionHint(types[i]);
                 Color oldButtonColor = GUI.backgroundColor;

@@ -48,7 +48,7 @@ namespace RtsPrototype.Tests
             Game.Key(KeyCode.Y); Game.Key(KeyCode.Equals);
             Assert.True(Game.WaitUntil(() => Object.FindObjectsByType<RtsUnit>().Any(u => u.Team == RtsTeam.Player && u.IsAlive && u.Role == RtsUnitRole.Archer), 300), "no archer trained");
             var archer = Object.FindObjectsByType<RtsUnit>().Single(u => u.Team == RtsTeam.Player && u.Role == RtsUnitRole.Archer);
-            Game.Hold(15, KeyCode.W);
+            Game.Hold(15, KeyCode.W); Game.CloseRecruitmentPanel();
             Vector2 at = Game.ScreenOf(archer.transform.position);
             Game.Drag(at.x - 14f, at.y - 30f, at.x + 14f, at.y + 6f);
             StrategyTests.PressIn("QUÂN ĐOÀN VÕ TƯỚNG", "GÁN QUÂN");

@@ -66,7 +66,7 @@ namespace RtsPrototype.Tests
             PressLeft("GIỮ VỊ TRÍ"); Assert.Equal(RtsCombatStance.HoldGround, Stance());
 
             Headless.MouseMove(1100f, 600f);
-            Game.Key(KeyCode.D); Game.ClickAt(TownCenter.transform.position + new Vector3(14f, 0f, 4f));
+            Game.Key(KeyCode.D); Game.ClickAt(Game.OpenGround(TownCenter.transform.position + new Vector3(14f, 0f, 4f)));
             Assert.All(Selection.SelectedUnits, u => Assert.Equal("Patrol", u.CurrentCommandName));
             Game.Key(KeyCode.S);
             Assert.DoesNotContain(Selection.SelectedUnits, u => u.CurrentCommandName == "Patrol");
@@ -142,7 +142,7 @@ namespace RtsPrototype.Tests
             Assert.Equal(1, tc.GarrisonedCount);
             Assert.Same(tc, Selection.SelectedBuilding);
 
-            Game.ClickAt(tc.transform.position + new Vector3(14f, 0f, 4f), 1);
+            Game.ClickAt(Game.OpenGround(tc.transform.position + new Vector3(14f, 0f, 4f)), 1);
             Assert.Equal("TownCenter rally: ground", Selection.TacticalStatus);
             Assert.Equal("GROUND", tc.RallyStatus);
         }

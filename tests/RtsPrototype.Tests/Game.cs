@@ -111,6 +111,14 @@ namespace RtsPrototype.Tests
             Headless.Step(1);
         }
 
+        /// <summary>Closes the HUD's recruitment panel with its X, for units that stand under it.</summary>
+        public static void CloseRecruitmentPanel()
+        {
+            Rect title = Headless.Controls.Last(c => c.Kind == "Label" && c.Text == "TRUNG TÂM LỆNH").Rect;
+            Rect close = Headless.Controls.Last(c => c.Kind == "Button" && c.Text == "X" && c.Rect.y < title.y && c.Rect.x > title.x + 250f).Rect;
+            Click(close.center.x, close.center.y);
+        }
+
         public static void Scroll(float notches) { Headless.Scroll(notches); Headless.Step(1); }
 
         public static bool Logged(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }

@@ -96,7 +96,7 @@ namespace RtsPrototype.Tests
             Game.Key(KeyCode.Y); Game.Key(KeyCode.Equals);
             Assert.True(Game.WaitUntil(() => Mine(RtsUnitRole.Archer).Length == 1, 300), "no archer trained");
             var archer = Mine(RtsUnitRole.Archer).Single();
-            Game.Hold(15, KeyCode.W);
+            Game.Hold(15, KeyCode.W); Game.CloseRecruitmentPanel();
             Vector2 at = Game.ScreenOf(archer.transform.position);
             Game.Drag(at.x - 14f, at.y - 30f, at.x + 14f, at.y + 6f);
             Assert.True(Selection.SelectedUnits.Contains(archer), "archer at " + archer.transform.position + " screen " + at);

@@ -84,6 +84,7 @@ namespace RtsPrototype.Tests
             PressIn(centre, "ĐÓNG");
             var tc = Object.FindObjectsByType<RtsBuilding>().Single(b => b.Team == RtsTeam.Player && b.Type == RtsBuildingType.TownCenter);
             var archer = Soldiers().Single(u => u.Role == RtsUnitRole.Archer);
+            Game.CloseRecruitmentPanel();
             Game.ClickAt(archer.transform.position); Game.ClickAt(tc.transform.position, 1);
             Assert.True(archer.IsGarrisoned);
             Game.Press("QUÂN LỆNH");
