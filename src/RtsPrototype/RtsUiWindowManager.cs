@@ -405,18 +405,19 @@ namespace RtsPrototype
             }
 
             // This runs on any MouseUp while nothing is dragging, including the release that just
-            // ended this panel's own move, which HandleDrag has already cleared.
+            // ended this panel's own move, which HandleDrag has already cleared. A panel that
+            // already sits at its docked place is left alone.
             if (!locked && e.type == EventType.MouseUp && draggingKey == null)
             {
                 bool docked = false;
                 // A left edge within 88 px of the screen edge docks left at x = 82.
-                if (rect.x <= AutoDockDistance)
+                if (rect.x <= AutoDockDistance && rect.x != 82f)
                 {
                     SetDockSide(key, "left");
                     rect.x = 82f;
                     docked = true;
                 }
-                else if (rect.xMax >= Screen.width - AutoDockDistance)
+                else if (rect.xMax >= Screen.width - AutoDockDistance && rect.x != Mathf.Max(0f, Screen.width - 74f - DockPanelGap - rect.width))
                 {
                     SetDockSide(key, "right");
                     // Docks right with a 74 px strip and an 8 px gap kept free at the screen edge.
