@@ -31,7 +31,7 @@ namespace RtsPrototype
             // Counts as standing only if enemy-owned and not also player-owned; a missing region
             // never triggers a restart.
             bool enemyCapitalStillStands = capital != null && capital.EnemyOwned && !capital.PlayerOwned;
-            if (match.IsFinished && enemyCapitalStillStands && !repaired)
+            if (match.IsFinished && match.PlayerVictory && enemyCapitalStillStands && !repaired)
             {
                 repaired = true;
                 Debug.LogError("[MultiMap V45.4] Premature match finish detected while enemy capital still stands. Resetting match state.");

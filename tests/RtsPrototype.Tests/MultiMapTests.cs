@@ -112,6 +112,30 @@ namespace RtsPrototype.Tests
         }
 
         [Fact]
+        public void ThuNganKhoPutsTheCityTreasuryIntoThePlayersGold()
+        {
+            Game.Boot(); Game.StartMatch("MultiMapSiege");
+            var city = RtsMultiMapCityOccupationV9.Instance.Cities.Single(c => c.RegionId == RtsMultiMapPassageController.Instance.ActiveRegionId);
+            Assert.True(Game.WaitUntil(() => city.TreasuryGold >= 2f, 900), "treasury " + city.TreasuryGold);
+            Game.Key(KeyCode.LeftControl, KeyCode.F9);
+            var economy = Object.FindAnyObjectByType<PlayerEconomy>();
+            int gold = economy.Gold, treasury = Mathf.RoundToInt(city.TreasuryGold);
+            Game.Press("THU NGÂN KHỐ");
+            Assert.True(city.TreasuryGold < 1f);
+            Assert.True(economy.Gold >= gold + treasury, "gold " + gold + " -> " + economy.Gold + ", treasury " + treasury);
+        }
+
+        [Fact]
+        public void ASurrenderStaysADefeatUnderThePlayabilityGuard()
+        {
+            Game.Boot(); Game.StartMatch("MultiMapSiege");
+            new GameObject("Playability Guard").AddComponent<RtsMultiMapPlayabilityGuardV454>();
+            Game.Key(KeyCode.Escape);
+            Game.Press("ĐẦU HÀNG"); Game.Press("CÓ"); Game.Wait(60);
+            Assert.True(RtsMatchController.Instance.IsFinished && !RtsMatchController.Instance.PlayerVictory);
+        }
+
+        [Fact]
         public void TheXiangyangCastleBodyStaysAtCentralWhenTheCapitalsMove()
         {
             Game.Boot(); Game.StartMatch("MultiMapSiege");
