@@ -60,8 +60,8 @@ namespace RtsPrototype
                 // other. Otherwise the agent keeps its readiness and tries again on a later pass.
                 if (Vector3.Distance(StandingFactionArmyController.Instance.GetArmyPosition(a.faction), StandingFactionArmyController.Instance.GetArmyPosition(target)) > 48f)
                     continue;
-                RunMission(a, target);
                 a.nextReady = Time.time + 38f;
+                RunMission(a, target);
             }
         }
 
