@@ -107,7 +107,6 @@ namespace RtsPrototype
             billboardGo.transform.SetParent(root.transform, true);
 
             BoxCollider picker = billboardGo.AddComponent<BoxCollider>();
-            picker.name = "Resource Sprite Picker";
             float pickWidth = type == ResourceType.Wood ? 6f : type == ResourceType.Food ? 5f : 8f;
             float pickHeight = type == ResourceType.Wood ? 18f : type == ResourceType.Food ? 9f : 11f;
             // The picker is a child of the scaled billboard, so its size is divided by the scale
@@ -263,7 +262,6 @@ namespace RtsPrototype
             // sizes below are divided by it where Attach multiplies by its inverse. Both give the
             // same world-sized hit box.
             float inverseScale = Mathf.Max(0.01f, billboard.lossyScale.y);
-            picker.name = "Resource Sprite Picker";
             float pickWidth = node != null && node.Type == ResourceType.Wood ? 6f : node != null && node.Type == ResourceType.Food ? 5f : 8f;
             float pickHeight = node != null && node.Type == ResourceType.Wood ? 18f : node != null && node.Type == ResourceType.Food ? 9f : 11f;
             picker.center = new Vector3(0f, Mathf.Clamp(spriteRenderer.sprite.bounds.center.y, -0.5f, 0.5f), 0f);
