@@ -50,8 +50,8 @@ namespace RtsPrototype
             if (!RtsMatchSetup.IsMultiMapMode) return;
             RtsMultiMapPassageController controller = RtsMultiMapPassageController.Instance;
             bool viewingCentral = controller != null && string.Equals(controller.ViewedRegionId, "central", System.StringComparison.OrdinalIgnoreCase);
-            // Once allowed, hidden heroes are reactivated only if central is being viewed; the set
-            // is cleared either way, so any not reactivated then stay inactive.
+            // Once allowed, hidden heroes are reactivated when central is being viewed; until
+            // then the set keeps them.
             if (AllowCentralHeroMaterialization)
             {
                 if (viewingCentral)
@@ -62,8 +62,8 @@ namespace RtsPrototype
                     {
                         if (returning != null && !returning.gameObject.activeSelf) returning.gameObject.SetActive(true);
                     }
+                    suppressed.Clear();
                 }
-                suppressed.Clear();
                 return;
             }
             if (!viewingCentral) return;
