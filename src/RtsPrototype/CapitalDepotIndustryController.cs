@@ -159,6 +159,7 @@ namespace RtsPrototype
         /// dividing by zero.
         /// </summary>
         public float StockRatio(string faction, CapitalDepotType type) { var d = Get(faction, type); return d == null || d.capacity <= 0 ? 0 : d.stock / d.capacity; }
+        public float Stock(string faction, CapitalDepotType type) { var d = Get(faction, type); return d == null ? 0 : d.stock; }
         public bool ReceiveShipment(string faction, CapitalDepotType type, float amount)
         {
             var d = Get(faction, type);

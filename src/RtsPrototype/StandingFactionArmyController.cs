@@ -89,10 +89,14 @@ namespace RtsPrototype
             // below cap until a later recruit tick.
             while (a.troops.Count < cap)
             {
-                // Capital infrastructure gates regeneration.
-                if ((FactionCapitalController.Instance != null && !FactionCapitalController.Instance.SpendRecruitFood(a.faction, 18f)) ||
-                    (CapitalDepotIndustryController.Instance != null && (!CapitalDepotIndustryController.Instance.Consume(a.faction, CapitalDepotType.Granary, 4f) ||
-                                                                         !CapitalDepotIndustryController.Instance.Consume(a.faction, CapitalDepotType.Arsenal, 2f)))) break;
+                // Capital infrastructure gates regeneration. All three stocks are checked before
+                // any is spent, so a short one costs nothing.
+                if ((FactionCapitalController.Instance != null && FactionCapitalController.Instance.GetFood(a.faction) < 18f) ||
+                    (CapitalDepotIndustryController.Instance != null && (CapitalDepotIndustryController.Instance.Stock(a.faction, CapitalDepotType.Granary) < 4f ||
+                                                                         CapitalDepotIndustryController.Instance.Stock(a.faction, CapitalDepotType.Arsenal) < 2f))) break;
+                FactionCapitalController.Instance?.SpendRecruitFood(a.faction, 18f);
+                CapitalDepotIndustryController.Instance?.Consume(a.faction, CapitalDepotType.Granary, 4f);
+                CapitalDepotIndustryController.Instance?.Consume(a.faction, CapitalDepotType.Arsenal, 2f);
                 int index = a.troops.Count;
                 var q = GameObject.CreatePrimitive(PrimitiveType.Capsule);
                 q.name = FactionVisualRegistry.ShortName(a.faction) + " Chính Quy " + (index + 1);
