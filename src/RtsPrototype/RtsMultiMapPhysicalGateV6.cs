@@ -58,9 +58,15 @@ namespace RtsPrototype
 
         void ClearSiegeCamps()
         {
+            // The tents' own materials, made by their renderer.material in RefreshSiegeCamps, go
+            // with them.
             foreach (GameObject go in siegeCamps)
                 if (go != null)
+                {
+                    foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
+                        Destroy(renderer.sharedMaterial);
                     Destroy(go);
+                }
             siegeCamps.Clear();
         }
 
